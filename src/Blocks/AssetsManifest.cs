@@ -64,7 +64,7 @@ namespace Blocks
     }
 
     [System.Serializable]
-    public class AssetEntityMeta
+    public partial class AssetEntityMeta
     {
         public string name;
         public string hash;
@@ -106,7 +106,7 @@ namespace Blocks
     }
 
     [System.Serializable]
-    public class AssetEntityManifest
+    public partial class AssetEntityManifest
     {
         public string entityName;
         public string fileshash;
@@ -214,7 +214,7 @@ namespace Blocks
     }
 
     [System.Serializable]
-    public class AssetEntityElement
+    public partial class AssetEntityElement
     {
         public string path;
         public string hash;
@@ -368,7 +368,7 @@ namespace Blocks
     }
 
     [System.Serializable]
-    public class AssetGlobalElement
+    public partial class AssetGlobalElement
     {
         public string name;
         public string hash;
