@@ -27,6 +27,7 @@ namespace Example
             Debug.Log("Game folder: " + Directory.GetCurrentDirectory() + ", platform " + Application.platform);
             Scene.Create(server?.Url);
             bool quit = Host.Run(seconds);
+            if (server != null) lock (server.Requests) foreach (var r in server.Requests) Debug.Log("Served: " + r);
             Debug.Log(quit ? "Application quit." : "Time limit reached.");
             server?.Stop();
             return 0;
@@ -45,7 +46,49 @@ namespace Example
         public static GameObject Create(string serverUrl)
         {
             var root = new GameObject("Main");
+            // Inactive while the components are added, so their serialized fields are set before Awake.
+            root.SetActive(false);
+            AddAssets(root, serverUrl);
+            // LuaMain after Assets: its script loader reads Assets.I when Lua launches.
+            var luaMain = root.AddComponent<Blocks.Lua.LuaMain>();
+            luaMain.launchAwake = Program.Setting("BLOCKS_LUA_LAUNCH_AWAKE", "true") == "true";
+            luaMain.mainFileName = Program.Setting("BLOCKS_LUA_MAIN", "main");
+            root.AddComponent<Blocks.GameManager>();
+            AddGameEntry(root, serverUrl);
+            root.SetActive(true);
             return root;
         }
+
+        /// <summary>The asset system (Assets) with its serialized fields from the BLOCKS_* settings.</summary>
+        static void AddAssets(GameObject root, string serverUrl)
+        {
+            var assets = root.AddComponent<Blocks.Assets>();
+            assets.assetLoadType = LoadType("BLOCKS_ASSET_LOAD");
+            assets.scriptLoadType = LoadType("BLOCKS_SCRIPT_LOAD");
+            assets.AssetDownloadUrl = Program.Setting("BLOCKS_ASSET_URL", serverUrl ?? "http://127.0.0.1/");
+            assets.AssetVersion = Program.Setting("BLOCKS_ASSET_VERSION", "");
+            assets.ConfigVersion = Program.Setting("BLOCKS_CONFIG_VERSION", "");
+            assets.SupportMultipartRange = Program.Setting("BLOCKS_MULTIPART_RANGE", "0") == "1";
+            assets.QueuedUpdate = Program.Setting("BLOCKS_QUEUED_UPDATE", "0") == "1";
+            string key = Program.Setting("BLOCKS_PUBLIC_KEY", "");
+            if (key.Length > 0) assets.publicKey = new TextAsset(File.ReadAllText(key));
+        }
+
+        /// <summary>The start-up (GameEntry) with its serialized fields from the BLOCKS_* settings; the boot views
+        /// come from Resources/View beside the program.</summary>
+        static void AddGameEntry(GameObject root, string serverUrl)
+        {
+            if (!AssetFiles.AssetRoots.Contains(AppContext.BaseDirectory)) AssetFiles.AssetRoots.Add(AppContext.BaseDirectory);
+            var entry = root.AddComponent<Blocks.GameEntry>();
+            entry.skipPing = Program.Setting("BLOCKS_SKIP_PING", "0") == "1";
+            bool served = serverUrl != null && Program.Setting("BLOCKS_SERVE", "").Length > 0;
+            entry.pingList = List("BLOCKS_PING_LIST", served ? serverUrl + "ping.json" : "");
+            entry.pingListSever = List("BLOCKS_PING_LIST_SERVER", "");
+        }
+
+        static string[] List(string setting, string fallback) => Program.Setting(setting, fallback).Split(',', StringSplitOptions.RemoveEmptyEntries);
+
+        static Blocks.AssetLoadType LoadType(string setting) =>
+            (Blocks.AssetLoadType)Enum.Parse(typeof(Blocks.AssetLoadType), Program.Setting(setting, "Resources"), true);
     }
 }

@@ -1,6 +1,8 @@
 using UnityEngine;
 using XLua;
 
+namespace Telromex
+{
 // The class initializes all Telromex SDK objects
 [LuaCallCSharp(GenFlag.No)]
 public class Telromex :MonoBehaviour
@@ -50,4 +52,5 @@ public class Telromex :MonoBehaviour
             }
         }
     }
+}
 }

@@ -60,7 +60,7 @@ public class TelromexAdEvent : MonoBehaviour
 
         // The Lua global must carry this exact name; if it is missing the call is skipped
         // silently.
-        Telromex.CallLuaFunction("TelromexAdEventOnFailed", param.session, param.placement, param.callback, param.code);
+        Telromex.Telromex.CallLuaFunction("TelromexAdEventOnFailed", param.session, param.placement, param.callback, param.code);
     }
 
     public void OnBind(string json) {
@@ -75,7 +75,7 @@ public class TelromexAdEvent : MonoBehaviour
         Debug.Log("TelromexAdEvent OnShown:" + json);
         OnShownEvent?.Invoke(param.session, param.placement, param.callback);
 
-        Telromex.CallLuaFunction("TelromexAdEventOnShown", param.session, param.placement, param.callback);
+        Telromex.Telromex.CallLuaFunction("TelromexAdEventOnShown", param.session, param.placement, param.callback);
     }
 
     public void OnImpression(string json) {
@@ -83,7 +83,7 @@ public class TelromexAdEvent : MonoBehaviour
         Debug.Log("TelromexAdEvent OnImpression:" + json);
         OnImpressionEvent?.Invoke(param.session, param.placement, param.callback);
 
-        Telromex.CallLuaFunction("TelromexAdEventOnImpression", param.session, param.placement, param.callback);
+        Telromex.Telromex.CallLuaFunction("TelromexAdEventOnImpression", param.session, param.placement, param.callback);
     }
 
     public void OnDismissed(string json) {
@@ -91,7 +91,7 @@ public class TelromexAdEvent : MonoBehaviour
         Debug.Log("TelromexAdEvent OnDismissed:" + json);
         OnDismissedEvent?.Invoke(param.session, param.placement, param.callback);
 
-        Telromex.CallLuaFunction("TelromexAdEventOnDismissed", param.session, param.placement, param.callback);
+        Telromex.Telromex.CallLuaFunction("TelromexAdEventOnDismissed", param.session, param.placement, param.callback);
     }
 
     public void OnClicked(string json) {
@@ -99,7 +99,7 @@ public class TelromexAdEvent : MonoBehaviour
         Debug.Log("TelromexAdEvent OnClicked:" + json);
         OnClickedEvent?.Invoke(param.session, param.placement, param.callback);
 
-        Telromex.CallLuaFunction("TelromexAdEventOnClicked", param.session, param.placement, param.callback);
+        Telromex.Telromex.CallLuaFunction("TelromexAdEventOnClicked", param.session, param.placement, param.callback);
     }
 
     public void OnLeave(string json)
@@ -108,7 +108,7 @@ public class TelromexAdEvent : MonoBehaviour
         Debug.Log("TelromexAdEvent OnLeave:" + json);
         OnLeaveEvent?.Invoke(param.session, param.placement, param.callback);
 
-        Telromex.CallLuaFunction("TelromexAdEventOnLeave", param.session, param.placement, param.callback);
+        Telromex.Telromex.CallLuaFunction("TelromexAdEventOnLeave", param.session, param.placement, param.callback);
     }
 
     public void OnRewarded(string json) {
@@ -116,7 +116,7 @@ public class TelromexAdEvent : MonoBehaviour
         Debug.Log("TelromexAdEvent OnRewarded:" + json);
         OnRewardedEvent?.Invoke(param.session, param.placement, param.callback);
 
-        Telromex.CallLuaFunction("TelromexAdEventOnRewarded", param.session, param.placement, param.callback);
+        Telromex.Telromex.CallLuaFunction("TelromexAdEventOnRewarded", param.session, param.placement, param.callback);
     }
 
     public void OnNetwork(string json) {

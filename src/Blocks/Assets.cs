@@ -82,6 +82,7 @@ namespace Blocks
                 result(ret); yield break;
             }
 
+            initialized = true;
             result(true);
         }
 

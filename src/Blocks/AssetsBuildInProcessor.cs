@@ -23,6 +23,9 @@ namespace Blocks
         {
             var outPath = AssetsConst.GetAssetStoragePath(AssetsConst.AssetFileType.None);// 存储路径
             var buildInPath = Path.ChangeExtension(AssetsConst.buildInRootPath, AssetsConst.AssetCompressExtension);
+            // The flag holds the app version whose archive is already unpacked, so a later start
+            // does not unpack it again over newer downloaded files.
+            if (PlayerPrefs.GetString(BuildInFlag, "") == Application.version) { yield break; }
             // On Android the bundled file sits inside the APK and cannot be opened with File APIs,
             // so it is read through a web request.
             if (Application.platform == RuntimePlatform.Android) // 安卓需要用WWW
@@ -46,6 +49,7 @@ namespace Blocks
                     {
                         yield return AssetsCompress.IDecompressStream(outPath, inStream, 100, progress);
                     }
+                    MoveMarshal(outPath); PlayerPrefs.SetString(BuildInFlag, Application.version);
                 }
             }
             else
@@ -60,6 +64,7 @@ namespace Blocks
                 {
                     yield return AssetsCompress.IDecompressStream(outPath, inStream, 100, progress);
                 }
+                MoveMarshal(outPath); PlayerPrefs.SetString(BuildInFlag, Application.version);
             }
         }
 

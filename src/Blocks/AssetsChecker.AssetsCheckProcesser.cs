@@ -541,7 +541,7 @@ namespace Blocks
                                 }
                                 if (request.isError)
                                 {
-                                    Debug.LogError("Unity Web Request Error:" + request.error + "   " + request.request.responseCode);
+                                    Debug.LogError("Unity Web Request Error:" + request.error + "   " + request.request?.responseCode);
                                     var err = request.iosLoseFocus ? AssetsCheckError.DownloadIOSAppLoseFocus : AssetsCheckError.DownloadNetError;
                                     SetError(err, request.url + " Error " + request.error);
                                     yield break;

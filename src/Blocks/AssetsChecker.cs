@@ -123,9 +123,6 @@ namespace Blocks
             if (!initialized)
             {
                 yield return ICheckAssetsManifest();
-                // The error field is only written by SetError and is never reset to None in the
-                // code shown, so after a failed manifest load this check stays true for every
-                // later call.
                 if (error != AssetsCheckError.None)
                 {
                     listener.OnCheckFinished(error, errorMessage);
@@ -224,6 +221,8 @@ namespace Blocks
         /// </summary>
         IEnumerator ICheckAssetsManifest()
         {
+            // Cleared on each load, so an earlier failure does not fail later checks.
+            error = AssetsCheckError.None;
             CheckTempCache();
             CheckGlobalAsset();
             string metaUrl = AssetsConst.GetAssetDownloadUrl(AssetsConst.AssetFileType.Meta);

@@ -10,8 +10,8 @@ using Debug = UnityEngine.Debug;
 namespace Blocks
 {
     /// <summary>
-    /// A byte range from s to e. GetRequestRange counts e - s + 1 bytes per range, IsDownloadEnd
-    /// counts e - s. Both skip ranges where e &lt;= s.
+    /// A byte range from s to e, inclusive: GetRequestRange and IsDownloadEnd count e - s + 1
+    /// bytes per range. Both skip ranges where e &lt;= s.
     /// </summary>
     [Serializable]
     public class AssetsRequestRange
@@ -46,8 +46,8 @@ namespace Blocks
         public string etag;
 
         /// <summary>
-        /// True when len reaches the sum of e - s over ranges with e &gt; s. For 0-999 and
-        /// 2000-2499 that sum is 1498.
+        /// True when len reaches the sum of e - s + 1 over ranges with e &gt; s. For 0-999 and
+        /// 2000-2499 that sum is 1500.
         /// </summary>
         public bool IsDownloadEnd(long len)
         {
@@ -57,7 +57,7 @@ namespace Blocks
                 var r = ranges[i];
                 if (r.e > r.s)
                 {
-                    all += r.e - r.s;
+                    all += r.e - r.s + 1;
                 }
             }
 
@@ -401,6 +401,7 @@ namespace Blocks
         private readonly List<UnityWebRequest> requestsList = new List<UnityWebRequest>();
         private readonly List<UnityWebRequest> runningRequestList = new List<UnityWebRequest>();
         private readonly List<byte[]> dataList = new List<byte[]>();
+        private readonly Dictionary<UnityWebRequest, int> rangeIndex = new Dictionary<UnityWebRequest, int>();
 
         private DownloadType downloadType;
         private byte[] downloadedData;
@@ -610,12 +611,12 @@ namespace Blocks
 
         /// <summary>
         /// Starts the next range and recurses until all ranges are started or 10 are running. index
-        /// other than -1 reuses that slot without advancing multiIndex, and useTemp false skips
-        /// reading the per-range temp files.
+        /// other than -1 (an index into ranges) starts that range again without advancing
+        /// multiIndex, and useTemp false drops the per-range temp file instead of resuming it.
         /// </summary>
         void SendMultiRequest(int index, bool useTemp)
         {
-            if (multiIndex >= ranges.Count)
+            if (index == -1 && multiIndex >= ranges.Count)
             {
                 return;
             }
@@ -634,6 +635,11 @@ namespace Blocks
 
             var tempPath = AssetsConst.GetDownloadTemporaryPath(url, tempRanges, false);
             var tempMetaPath = Path.ChangeExtension(tempPath, "temp.meta");
+            if (!useTemp && File.Exists(tempPath))
+            {
+                // A retry starts the range over, so the stale bytes must not stay in front.
+                File.Delete(tempPath);
+            }
 
             string realRange = null;
             string last_modify = null;
@@ -696,6 +702,7 @@ namespace Blocks
 
                 requestsList.Add(request);
                 runningRequestList.Add(request);
+                rangeIndex[request] = i;
                 request.SendWebRequest();
             }
 
@@ -786,7 +793,7 @@ namespace Blocks
                             else if (code == 412 || code == 416)
                             {
                                 requestsList.Remove(r);
-                                SendMultiRequest(i, false);
+                                SendMultiRequest(rangeIndex[r], false);
                             }
                         }
                         else

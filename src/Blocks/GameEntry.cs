@@ -154,7 +154,10 @@ namespace Blocks
                 view.ShowProgress(string.Format("正在解压资源，此过程不消耗流量...{0}%", (int)(p * 100)), p);
             });
 
-            LoadAssets();
+            if (skipPing)
+                LoadAssets();
+            else
+                StartCoroutine(Connect(new Dictionary<string, string>()));
         }
 
         private IEnumerator Connect(Dictionary<string, string> referrerInfo)
@@ -295,6 +298,8 @@ namespace Blocks
 
         private void CheckAssetsUpdate()
         {
+            if (!CheckVersionUpdate())
+                CheckAssets();
         }
 
         /// <summary>
@@ -414,7 +419,7 @@ namespace Blocks
 
         private void InstallApkRet(string url, AndroidTools.InstallResult ret)
         {
-            if (ret == AndroidTools.InstallResult.None)
+            if (ret == AndroidTools.InstallResult.Cancel)
             {
                 CheckAndroidUpdate();
             }
@@ -466,7 +471,7 @@ namespace Blocks
             {
                 LoadAssets();
             }
-            else if (error == AssetsCheckError.IOSLoseFocus)
+            else if (error == AssetsCheckError.DownloadIOSAppLoseFocus)
             {
                 Debug.LogError("ios Lose Focus,自动重试");
                 CheckAssets();
@@ -491,6 +496,8 @@ namespace Blocks
 
         private void CheckAssets()
         {
+            assetsChecking = true;
+            AssetsChecker.I.CheckAssetEntity("Lobby", this);
         }
 
         private void LoadAssets()
@@ -500,6 +507,8 @@ namespace Blocks
                 view.ShowProgress("资源检查完成，正在启动游戏...", 1);
                 LaunchGame();
             }
+            else
+                LoadAssetsEnd(false);
         }
 
         private void OnRepairAssets()
@@ -515,6 +524,9 @@ namespace Blocks
         /// </summary>
         private void RepairAssets()
         {
+            assetsRepairing = true;
+            AssetsChecker.I.RepairAll();
+            CheckAssets();
         }
 
         /// <summary>

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Reflection;
 using UnityEngine;
 
@@ -12,7 +13,10 @@ namespace Blocks
         internal static void Inject()
         {
             float timer = Time.realtimeSinceStartup;
-            Type[] typeArray = Assembly.GetExecutingAssembly().GetTypes();
+            // In the Unity build the game's scripts share this assembly; here they are the assemblies
+            // that reference it.
+            Type[] typeArray = AppDomain.CurrentDomain.GetAssemblies().Where(a => a == typeof(Reflection).Assembly
+                || a.GetReferencedAssemblies().Any(r => r.Name == typeof(Reflection).Assembly.GetName().Name)).SelectMany(a => a.GetTypes()).ToArray();
             foreach (var type in typeArray)
             {
                 var typeDeclarations = type.GetCustomAttributes(typeof(MessageReceiverAttribute), true) as
@@ -28,6 +32,7 @@ namespace Blocks
 
                     for (int i = 0; i < handlerDeclarations.Length; i++)
                     {
+                        Net.NetWrapper.messageHandlers[((MessageHandleAttribute)handlerDeclarations[i]).opcode] = (Net.NetResponseHandler)method.CreateDelegate(typeof(Net.NetResponseHandler));
                     }
                 }
             }

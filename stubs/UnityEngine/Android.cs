@@ -1,8 +1,11 @@
 // Stand-in for the Unity engine (UnityEngine): AndroidJavaObject and AndroidJavaClass. There is no Java VM
 // here: as in Unity off a device, nothing throws and every call answers the default value (null, 0, false)
-// unless the host or a test sets AndroidJavaObject.Answer. Not Unity's code; written from the calls src/ makes.
+// unless a test sets AndroidJavaObject.Answer. Not Unity's code; written from the calls src/ makes.
 using System;
 using System.Globalization;
+
+// Answer is for the tests only: internal, so a game's Lua script cannot reach it through CS (nor make billing pass).
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Tests")]
 
 namespace UnityEngine
 {
@@ -14,7 +17,7 @@ namespace UnityEngine
     public class AndroidJavaObject : IDisposable
     {
         /// <summary>Stand-in only: when set, every call is passed to it; when null, calls answer default values.</summary>
-        public static AndroidJavaAnswer Answer;
+        internal static AndroidJavaAnswer Answer;
 
         /// <summary>Stand-in only: the Java class name this object was made with.</summary>
         public string ClassName { get; }

@@ -26,6 +26,9 @@ namespace UnityEngine
         static Thread mainThread;
         static bool quitting;
 
+        // The player's runtime serializes with BinaryFormatter (GameUtils.DeepClone); .NET does only when this is on.
+        static Host() => AppContext.SetSwitch("System.Runtime.Serialization.EnableUnsafeBinaryFormatterSerialization", true);
+
         /// <summary>Seconds a frame lasts at most when Run paces the loop (0: as fast as it goes).</summary>
         public static float FrameTime = 1f / 60f;
         public static bool QuitRequested => quitting;
@@ -69,8 +72,9 @@ namespace UnityEngine
             context.Pump();
             StepCoroutines(false);
             foreach (var c in Ordered()) if (IsRunning(c)) Invoke(c, "LateUpdate", null);
-            StepCoroutines(true);
+            // Objects destroyed this frame are gone before rendering, so before WaitForEndOfFrame resumes.
             FlushDestroyed();
+            StepCoroutines(true);
         }
 
         /// <summary>Sends OnApplicationPause and OnApplicationFocus as the player does when the app goes to the background and back.</summary>

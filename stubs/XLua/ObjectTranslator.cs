@@ -156,6 +156,10 @@ end
 CS = setmetatable({}, nsmeta)
 function typeof(t) if type(t) == 'table' then return rawget(t, 'UnderlyingSystemType') end end
 table.insert(package.searchers, 1, H.wrap(searcher))
+local require54 = require -- Lua 5.4's require also returns the loader data; XLua's (5.3) gives the module only.
+-- Stripped of line info, so that require's errors do not carry this wrapper's position.
+require = load(string.dump(function(name) return (require54(name)) end, true), '=require', 'b')
+debug.setupvalue(require, 1, require54)
 function print(...)
   local t = {}
   for i = 1, select('#', ...) do t[i] = tostring((select(i, ...))) end
@@ -516,10 +520,10 @@ return H";
             if (name == ".ctor") m = new MethodGroup(t, name, true, t.GetConstructors());
             else
             {
-                var all = t.GetMember(name, MemberTypes.Field | MemberTypes.Property | MemberTypes.Method,
+                var all = t.GetMember(name, MemberTypes.Field | MemberTypes.Property | MemberTypes.Method | MemberTypes.Event,
                     BindingFlags.Public | (isStatic ? BindingFlags.Static | BindingFlags.FlattenHierarchy : BindingFlags.Instance));
                 var ms = all.OfType<MethodInfo>().Where(x => !x.ContainsGenericParameters).ToArray();
-                m = ms.Length > 0 ? new MethodGroup(t, name, isStatic, ms) : all.FirstOrDefault(x => x is FieldInfo || x is PropertyInfo p && p.GetIndexParameters().Length == 0);
+                m = ms.Length > 0 ? new MethodGroup(t, name, isStatic, ms) : all.FirstOrDefault(x => x is FieldInfo || x is EventInfo || x is PropertyInfo p && p.GetIndexParameters().Length == 0);
             }
             return members[key] = m;
         }
@@ -586,6 +590,21 @@ return H";
             return n;
         }
 
+        /// <summary>obj:Event("+", f) or CS.Type.Event("-", f), as in XLua: adds or removes the delegate made from f.</summary>
+        int Event(KLua l, EventInfo ev)
+        {
+            bool isStatic = ev.AddMethod.IsStatic;
+            var self = isStatic ? null : CSObj(l, 2);
+            if (!isStatic && !ev.DeclaringType.IsInstanceOfType(self)) throw new LuaErr("invalid self for event " + ev.Name + " (call it with ':')");
+            int i = isStatic ? 2 : 3;
+            var op = l.ToString(i, false);
+            var d = (Delegate)Checked(l, i + 1, ev.EventHandlerType, ev.Name);
+            if (op == "+") ev.AddEventHandler(self, d);
+            else if (op == "-") ev.RemoveEventHandler(self, d);
+            else throw new LuaErr("invalid operator for event " + ev.Name + ": '+' or '-' expected");
+            return 0;
+        }
+
         object Checked(KLua l, int i, Type t, string name)
             => Score(l, i, t) > 0 ? ToObject(l, i, t) : throw new LuaErr("invalid value for " + name + ": " + t.Name + " expected");
 
@@ -627,7 +646,7 @@ return H";
         int Invoke(IntPtr p)
         {
             var l = KLua.FromIntPtr(p);
-            try { return Call(l, (MethodGroup)CSObj(l, 1), 2); }
+            try { var x = CSObj(l, 1); return x is EventInfo ev ? Event(l, ev) : Call(l, (MethodGroup)x, 2); }
             catch (Exception e) { return Error(l, e); }
         }
 
@@ -641,6 +660,7 @@ return H";
                     switch (Member(o.GetType(), l.ToString(2, false), false))
                     {
                         case MethodGroup g: PushBound(l, g); l.PushCopy(2); l.PushCopy(-2); l.RawSet(3); return 1;
+                        case EventInfo ev: PushBound(l, ev); return 1;
                         case FieldInfo f: Push(l, f.GetValue(o)); return 1;
                         case PropertyInfo pi: Push(l, pi.GetValue(o)); return 1;
                     }
@@ -678,6 +698,7 @@ return H";
                     switch (Member(t, name, true))
                     {
                         case MethodGroup g: PushBound(l, g); break;
+                        case EventInfo ev: PushBound(l, ev); break;
                         case FieldInfo f: Push(l, f.GetValue(null)); cache = f.IsLiteral; break;
                         case PropertyInfo pi: Push(l, pi.GetValue(null)); cache = false; break;
                         default: l.PushNil(); cache = false; break;

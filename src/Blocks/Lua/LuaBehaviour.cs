@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using XLua;
 using UnityEngine.EventSystems;
+using Blocks.Core;
 
 namespace Blocks.Lua
 {
@@ -151,8 +152,12 @@ namespace Blocks.Lua
             LuaFunction f = null;
             if (behaviours.TryGetValue(type, out f) && f != null)
             {
-                // The script table is passed first, so Lua handlers get it as self.
-                f.Call(scriptEnv, objects);
+                // The script table is passed first, so Lua handlers get it as self, then the
+                // message's arguments.
+                var args = new object[objects.Length + 1];
+                args[0] = scriptEnv;
+                objects.CopyTo(args, 1);
+                f.Call(args);
             }
         }
 

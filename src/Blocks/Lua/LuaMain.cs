@@ -84,7 +84,7 @@ namespace Blocks.Lua {
             // breaks the require string.
             luaEnv.DoString (string.Format ("require '{0}'", mainFileName));
 
-            Telromex.AttachLuaEnv (luaEnv);
+            Telromex.Telromex.AttachLuaEnv (luaEnv);
         }
 
         void Update () {

@@ -96,6 +96,12 @@ namespace Blocks.Lua {
 
         static public void RepairAssetsEntity (string entityName, GameObject gameObject, LuaFunction callback) {
             var listener = gameObject.GetComponent<IAssetsCheckListener> ();
+            // Clears every downloaded asset, then checks the entity again with the listener.
+            AssetsChecker.I.RepairAll ();
+            AssetsChecker.I.CheckAssetEntity (entityName, listener);
+            if (callback != null) {
+                callback.Call ();
+            }
         }
 
         static public void RepairAllAssets () {
@@ -228,8 +234,11 @@ namespace Blocks.Lua {
             var view = FindView (viewName);
             if (view == null) { return null; }
             // Shows a copy from Caching built from the pooled view, not the pooled view itself, so
-            // one name can be shown many times.
+            // one name can be shown many times; the copy is bound with the pooled view's table.
+            var template = view.GetScriptTable ();
             view = Caching.Get (view.gameObject).GetComponent<LuaScript> ();
+            view.Instance (template);
+            view.OnCreate ();
             view.gameObject.SetActive (true);
             view.transform.SetAsLastSibling ();
             return view.GetScriptTable ();

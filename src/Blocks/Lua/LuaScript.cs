@@ -169,7 +169,10 @@ namespace Blocks.Lua
             {
                 if (func != null)
                 {
-                    func.Call(scriptEnv, objects);
+                    var args = new object[objects.Length + 1];
+                    args[0] = scriptEnv;
+                    objects.CopyTo(args, 1);
+                    func.Call(args);
                 }
             }
         }

@@ -168,9 +168,8 @@ namespace Blocks.Net
             if (!client.Connected) { return; }
             if (!stream.CanRead) { return; }
             var remain_client = client.Available;
-            // Nothing is read until at least 6 bytes are waiting, which also holds back the last
-            // few bytes of a partial pack until more data arrives.
-            if (remain_client < PACK_HEAD_SIZE) { return; }
+            // A new pack waits for its whole 6-byte header; a partial pack takes any bytes waiting.
+            if (remain_client < (remain != null ? 1 : PACK_HEAD_SIZE)) { return; }
             if (remain != null)
             {
                 // Continues a partial pack, never reading past its end, so bytes from the next
