@@ -48,7 +48,8 @@ namespace Blocks.Tests
         {
             Lobby();
             Pong(Application.version);
-            Write("site/pings.txt", "\n" + Server.Url + "ping.json");
+            // The listed ping answers 404; the backup list served beside it names the good one.
+            Write("site/pings.txt", Server.Url + "ping.json");
             Start("BLOCKS_PING_LIST", Server.Url + "nosuch", "BLOCKS_PING_LIST_SERVER", Server.Url + "pings.txt");
             var view = UnityEngine.Object.FindObjectOfType<UIGameEntryView>();
             bool progress = false;
@@ -176,14 +177,14 @@ namespace Blocks.Tests
         }
 
         [Fact]
-        public void RestartClearsTheViewsAndRunsEntryAgain()
+        public void RestartFromLuaClearsTheViewsAndRunsEntryAgain()
         {
             Lobby(builtIn: true);
             Start("BLOCKS_SKIP_PING", "1");
             Assert.True(Host.RunUntil(() => Launched, 20));
             var env = LuaMain.I.luaEnv;
             var view = UnityEngine.Object.FindObjectOfType<UIGameEntryView>();
-            GameManager.I.Restart();
+            env.DoString("CS.Blocks.Lua.LuaManager.ApplicationRestart()");
             Assert.True(Host.RunUntil(() => Launched && LuaMain.I.luaEnv != env, 20));
             Assert.True(view == null);
             Assert.NotNull(UnityEngine.Object.FindObjectOfType<UIGameEntryView>());
