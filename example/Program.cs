@@ -13,13 +13,14 @@ namespace Example
         public static int Main(string[] args)
         {
             string gameDir = args.Length > 0 ? args[0] : Setting("BLOCKS_GAME_DIR", Path.Combine(AppContext.BaseDirectory, "Game"));
+            string serve = Setting("BLOCKS_SERVE", "");
+            if (serve.Length > 0) serve = Path.GetFullPath(serve);
             Directory.SetCurrentDirectory(Path.GetFullPath(gameDir));
             double seconds = double.Parse(Setting("BLOCKS_RUN_SECONDS", "10"), System.Globalization.CultureInfo.InvariantCulture);
             Stubs.AssetServer server = null;
-            string serve = Setting("BLOCKS_SERVE", "");
             if (serve.Length > 0)
             {
-                server = new Stubs.AssetServer(Path.GetFullPath(serve), int.Parse(Setting("BLOCKS_SERVE_PORT", "0")));
+                server = new Stubs.AssetServer(serve, int.Parse(Setting("BLOCKS_SERVE_PORT", "0")));
                 server.Start();
                 Debug.Log("Stand-in server on " + server.Url + " serving " + serve);
             }

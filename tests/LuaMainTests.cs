@@ -33,6 +33,7 @@ return G";
             Console.SetOut(console);
             Directory.SetCurrentDirectory(cwd);
             Environment.SetEnvironmentVariable("BLOCKS_LUA_MAIN", null);
+            Environment.SetEnvironmentVariable("BLOCKS_LUA_LAUNCH_AWAKE", null);
             AndroidJavaObject.Answer = null;
             base.Dispose();
         }
@@ -40,6 +41,7 @@ return G";
         LuaMain Start(string main)
         {
             Environment.SetEnvironmentVariable("BLOCKS_LUA_MAIN", main);
+            Environment.SetEnvironmentVariable("BLOCKS_LUA_LAUNCH_AWAKE", "true");
             Example.Scene.Create(null);
             return LuaMain.I;
         }

@@ -27,6 +27,7 @@ namespace Blocks.Tests
             servers.Dispose();
             Directory.SetCurrentDirectory(cwd);
             Environment.SetEnvironmentVariable("BLOCKS_LUA_MAIN", null);
+            Environment.SetEnvironmentVariable("BLOCKS_LUA_LAUNCH_AWAKE", null);
             base.Dispose();
         }
 
@@ -37,6 +38,7 @@ namespace Blocks.Tests
             Write("Assets/LuaScripts/LuaGlobal.lua", "return {}");
             Write("Assets/LuaScripts/net.lua", Lua + script);
             Environment.SetEnvironmentVariable("BLOCKS_LUA_MAIN", "net");
+            Environment.SetEnvironmentVariable("BLOCKS_LUA_LAUNCH_AWAKE", "true");
             Example.Scene.Create(null);
             var env = LuaMain.I.luaEnv;
             Assert.True(Host.RunUntil(() => true.Equals(env.DoString("return " + until)[0]), 10), until);
