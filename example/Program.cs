@@ -52,8 +52,8 @@ namespace Example
             AddAssets(root, serverUrl);
             // LuaMain after Assets: its script loader reads Assets.I when Lua launches.
             var luaMain = root.AddComponent<Blocks.Lua.LuaMain>();
-            luaMain.launchAwake = Program.Setting("BLOCKS_LUA_LAUNCH_AWAKE", "true") == "true";
-            luaMain.mainFileName = Program.Setting("BLOCKS_LUA_MAIN", "main");
+            luaMain.launchAwake = Program.Setting("BLOCKS_LUA_LAUNCH_AWAKE", "false") == "true";
+            luaMain.mainFileName = Program.Setting("BLOCKS_LUA_MAIN", "LobbyMain");
             root.AddComponent<Blocks.GameManager>();
             AddGameEntry(root, serverUrl);
             root.SetActive(true);

@@ -42,6 +42,8 @@ return G");
             };
             foreach (var a in new[] { "exec", Path.Combine(AppContext.BaseDirectory, "Example.dll"), Path.Combine(Dir, "Game") }) run.ArgumentList.Add(a);
             run.Environment["UNITY_PLATFORM"] = "Android";
+            run.Environment["BLOCKS_LUA_LAUNCH_AWAKE"] = "true";
+            run.Environment["BLOCKS_LUA_MAIN"] = "main";
             run.Environment["BLOCKS_RUN_SECONDS"] = "20";
             using var program = Process.Start(run);
             var errors = program.StandardError.ReadToEndAsync();

@@ -32,6 +32,8 @@ namespace Blocks.Tests
         public override void Dispose()
         {
             AndroidJavaObject.Answer = null;
+            Environment.SetEnvironmentVariable("BLOCKS_LUA_LAUNCH_AWAKE", null);
+            Environment.SetEnvironmentVariable("BLOCKS_LUA_MAIN", null);
             Directory.SetCurrentDirectory(cwd);
             base.Dispose();
         }
@@ -48,6 +50,8 @@ namespace Blocks.Tests
         {
             Write("Assets/LuaScripts/LuaGlobal.lua", "return {}");
             Write("Assets/LuaScripts/main.lua", "R = {}\n" + main);
+            Environment.SetEnvironmentVariable("BLOCKS_LUA_LAUNCH_AWAKE", "true");
+            Environment.SetEnvironmentVariable("BLOCKS_LUA_MAIN", "main");
             Example.Scene.Create(null);
             Host.Frame();
             return LuaMain.I.luaEnv.Global.Get<LuaTable>("R");
@@ -191,13 +195,15 @@ CS.AndroidTools.I:ShowLongToast('long')");
             Action network = () => heard.Add("network");
             Action<int, string, string, string> note = (id, t, sub, cb) => heard.Add("note " + id + t + sub + cb);
             Action<string, string> config = (m, c) => heard.Add("config " + m + c);
-            Action<string, TelromexPayEvent.PurchaseEvent> bought = (id, e) => heard.Add("bought " + id + e.purchases[0].productId + e.purchases[0].purchaseTime);
+            Action<string, TelromexPayEvent.PurchaseEvent> bought = (id, e) =>
+                heard.Add("bought " + id + e.purchases[0].productId + e.purchases[0].purchaseTime);
             TelromexAdEvent.OnLoadEvent += load; TelromexAdEvent.OnFailedEvent += failed; TelromexAdEvent.OnNetworkEvent += network;
             TelromexNotificationEvent.OnLocalNotificationReceivedEvent += note; TelromexConfigEvent.OnConfigChangedEvent += config;
             TelromexPayEvent.OnPurchasesUpdatedEvent += bought;
             try
             {
-                const string adJson = "{\"session\":\"s\",\"placement\":\"p\",\"callback\":\"c\",\"code\":3}", noteJson = "{\"notification_id\":4,\"title\":\"t\",\"sub_title\":\"u\",\"callback\":\"c\"}";
+                const string adJson = "{\"session\":\"s\",\"placement\":\"p\",\"callback\":\"c\",\"code\":3}",
+                    noteJson = "{\"notification_id\":4,\"title\":\"t\",\"sub_title\":\"u\",\"callback\":\"c\"}";
                 Receiver<TelromexAdEvent>("TelromexAd").SendMessage("OnLoad", adJson);
                 Receiver<TelromexAdEvent>("TelromexAd").SendMessage("OnFailed", adJson);
                 Receiver<TelromexAdEvent>("TelromexAd").SendMessage("OnNetwork", "{}");

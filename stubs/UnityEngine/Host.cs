@@ -44,7 +44,7 @@ namespace UnityEngine
         }
 
         /// <summary>Runs frames until Application.Quit or the time limit; true when the game quit.</summary>
-        public static bool Run(double seconds) => RunUntil(() => false, seconds);
+        public static bool Run(double seconds) { RunUntil(() => false, seconds); return quitting; }
         /// <summary>Runs frames until the condition holds, Application.Quit, or the time limit; true when the condition held.</summary>
         public static bool RunUntil(Func<bool> condition, double seconds)
         {

@@ -30,6 +30,7 @@ namespace Blocks.UI
             if (animator == null)
             {
                 Debug.LogError("UIAnimationFader Animator is null!");
+                callback();
                 return;
             }
             // The callback waits for the length of the controller's first clip, whatever state OUT
