@@ -29,6 +29,9 @@ namespace Example
             Scene.Create(server?.Url);
             bool quit = Host.Run(seconds);
             if (server != null) lock (server.Requests) foreach (var r in server.Requests) Debug.Log("Served: " + r);
+            // Nothing is drawn: the texts on screen at the end go to the log instead.
+            foreach (var text in UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.Text>())
+                if (!string.IsNullOrEmpty(text.text)) Debug.Log("On screen: " + text.text);
             Debug.Log(quit ? "Application quit." : "Time limit reached.");
             server?.Stop();
             return 0;

@@ -32,9 +32,6 @@ namespace Blocks.Tests
 
         public override void Dispose()
         {
-            var loader = Static(typeof(AssetsLoader), "m_Instance");
-            (loader.GetValue(null) as AssetsLoader)?.CleanUp();
-            loader.SetValue(null, null);
             Server.Stop();
             base.Dispose();
         }

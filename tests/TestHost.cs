@@ -33,6 +33,10 @@ namespace Blocks.Tests
 
         public virtual void Dispose()
         {
+            // A started game leaves its entities in the loader singleton; the next test starts without them.
+            var loader = typeof(AssetsLoader).GetField("m_Instance", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            (loader.GetValue(null) as AssetsLoader)?.CleanUp();
+            loader.SetValue(null, null);
             Host.Reset();
             try { Directory.Delete(Dir, true); } catch (IOException) { }
         }

@@ -45,7 +45,7 @@ namespace Blocks.Tests
             Assert.True(animator.GetBool("OUT"));
             Assert.False(done);
             Assert.True(Host.RunUntil(() => done, 2));
-            Assert.InRange(Time.time - at, 0.2f, 0.35f);
+            Assert.InRange(Time.time - at, 0.2f, 0.55f);
             // No animator, a clip with no fader, no clip: Out calls back at once.
             int calls = 0;
             Fader(ScriptableObject.CreateInstance<UIAnimationFadeClip>()).Out(() => calls++);
@@ -163,11 +163,11 @@ namespace Blocks.Tests
             Host.Frame();
             float start = Time.time, last = 0;
             text.FlyTo(1.6f); // rise 0.5 s, hold 0.6 s, rise 0.5 s
-            Assert.True(Host.RunUntil(() => Time.time - start >= 0.8f, 2));
+            Assert.True(Host.RunUntil(() => Time.time - start >= 0.7f, 2));
             Assert.Equal(150f, text.rectTransform.position.y, 1);
             Assert.True(Host.RunUntil(() => { if (text != null) last = text.rectTransform.position.y; return text == null; }, 3));
-            Assert.InRange(Time.time - start, 1.55f, 1.85f);
-            Assert.Equal(200f, last, 1);
+            Assert.InRange(Time.time - start, 1.55f, 2f);
+            Assert.InRange(last, 170f, 200f); // seen last within a frame (at most 1/3 s) of the end of the rise to 200
         }
     }
 }

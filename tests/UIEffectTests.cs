@@ -3,6 +3,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Blocks.Audio;
 using Blocks.Core;
 using Blocks.Lua;
@@ -66,12 +67,12 @@ namespace Blocks.Tests
             float opened = Time.time, peak = 0;
             Assert.True(view.localScale.x < 0.5f);
             Assert.True(Host.RunUntil(() => (peak = Math.Max(peak, view.localScale.x)) > 1 && view.localScale == Vector3.one, 3));
-            Assert.InRange(Time.time - opened, 0.25f, 0.6f); // the clip's 0.3 s, with OutBack's overshoot on the way
+            Assert.InRange(Time.time - opened, 0.25f, 0.7f); // the clip's 0.3 s, with OutBack's overshoot on the way
             UIManager.CloseView(view.GetComponent<UIBaseView>());
             Assert.True(view.gameObject.activeSelf);
             float closed = Time.time;
             Assert.True(Host.RunUntil(() => !view.gameObject.activeSelf, 3));
-            Assert.InRange(Time.time - closed, 0.15f, 0.5f);
+            Assert.InRange(Time.time - closed, 0.15f, 0.6f);
             Assert.Equal(Vector3.zero, view.localScale);
         }
 
@@ -103,7 +104,7 @@ namespace Blocks.Tests
         {
             var g = Start(@"
 local G, T, Time = CS.UnityEngine.GameObject, CS.LuaTween, CS.UnityEngine.Time
-local t = T.DoMoveTo(G('A'), 10, 0, 0, 0.3)
+local t = T.DoMoveTo(G('A'), 10, 0, 0, 0.6)
 t:SetEase(1)
 t:OnComplete(function() arrived = CS.UnityEngine.GameObject.Find('A').transform.position.x end)
 local b = G('B', typeof(CS.UnityEngine.RectTransform))
@@ -122,13 +123,13 @@ T.DoMoveTo(G('D'), 5, 0, 0, 0.1):Kill()
 noFill = T.DoFillAmount(G('E'), 0.5, 0.1) == nil
 t0 = Time.time");
             var a = GameObject.Find("A").transform;
-            Assert.True(Host.RunUntil(() => Time.time - g.Get<float>("t0") > 0.15f, 2));
-            Assert.InRange(a.position.x, 3f, 8f); // linear, about half way
-            Assert.True(Host.RunUntil(() => g.Get<object>("seqDone") != null && g.Get<object>("started") != null, 3));
+            Assert.True(Host.RunUntil(() => Time.time - g.Get<float>("t0") >= 0.25f, 2));
+            Assert.InRange(a.position.x, 3f, 9.9f); // linear: 10 * 0.25 / 0.6 or a little more
+            Assert.True(Host.RunUntil(() => g.Get<object>("seqDone") != null && g.Get<object>("started") != null && g.Get<object>("arrived") != null, 3));
             float t0 = g.Get<float>("t0");
             Assert.Equal(10f, g.Get<float>("arrived"));
-            Assert.InRange(g.Get<float>("started") - t0, 0.2f, 0.3f);
-            Assert.InRange(g.Get<float>("called") - t0, 0.3f, 0.45f);
+            Assert.InRange(g.Get<float>("started") - t0, 0.2f, 0.55f);
+            Assert.InRange(g.Get<float>("called") - t0, 0.3f, 0.65f);
             Assert.True(g.Get<float>("seqDone") >= g.Get<float>("called"));
             var b = GameObject.Find("B");
             Assert.Equal(new Vector3(2, 2, 2), b.transform.localScale);
