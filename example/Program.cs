@@ -27,7 +27,11 @@ namespace Example
 
             Debug.Log("Game folder: " + Directory.GetCurrentDirectory() + ", platform " + Application.platform);
             Scene.Create(server?.Url);
-            bool quit = Host.Run(seconds);
+            // There is no user: BLOCKS_TAP names a button (by its text) that is tapped once it shows.
+            string tap = Setting("BLOCKS_TAP", "");
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            if (tap.Length > 0 && Host.RunUntil(() => Tap(tap), seconds)) Debug.Log("Tapped: " + tap);
+            bool quit = Host.Run(seconds - clock.Elapsed.TotalSeconds);
             if (server != null) lock (server.Requests) foreach (var r in server.Requests) Debug.Log("Served: " + r);
             // Nothing is drawn: the texts on screen at the end go to the log instead.
             foreach (var text in UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.Text>())
@@ -37,7 +41,20 @@ namespace Example
             return 0;
         }
 
-        public static string Setting(string name, string fallback)
+        static int shownFrames;
+        static bool Tap(string text)
+        {
+            foreach (var button in UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.Button>())
+                if (button.GetComponentInChildren<UnityEngine.UI.Text>()?.text == text && ++shownFrames > 1)
+                {
+                    // A frame after it shows, as a person would: its view's Start has bound the click by then.
+                    button.onClick.Invoke();
+                    return true;
+                }
+            return false;
+        }
+
+                public static string Setting(string name, string fallback)
         {
             var value = Environment.GetEnvironmentVariable(name);
             return string.IsNullOrEmpty(value) ? fallback : value;
