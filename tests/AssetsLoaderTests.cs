@@ -70,11 +70,26 @@ namespace Blocks.Tests
             checker.ResetAssetsCheck();
             Assert.NotEqual(AssetsCheckError.Finished, Check("Nope").Result); // reloads the manifest; Nope is not served
             Assert.Equal(AssetEntityStatus.NeedUpdate, checker.CheckAssetEntityUpdate("Lobby"));
-            var exist = new List<bool>();
-            checker.CheckRemoteAssetEntityExist("Lobby", exist.Add);
-            checker.CheckRemoteAssetEntityExist("Nope", exist.Add);
+            var exist = new Dictionary<string, bool>();
+            checker.CheckRemoteAssetEntityExist("Lobby", ok => exist["Lobby"] = ok);
+            checker.CheckRemoteAssetEntityExist("Nope", ok => exist["Nope"] = ok);
             Assert.True(Host.RunUntil(() => exist.Count == 2, 10));
-            Assert.Equal(new[] { true, false }, exist.OrderBy(x => !x));
+            Assert.True(exist["Lobby"]);
+            Assert.False(exist["Nope"]);
+        }
+
+        [Fact]
+        public void QueuedChecksRunOneAtATime()
+        {
+            Site();
+            Start("BLOCKS_QUEUED_UPDATE", "1");
+            Listener first = new Listener(), second = new Listener();
+            AssetsChecker.I.CheckAssetEntity("Base", first);
+            AssetsChecker.I.CheckAssetEntity("Lobby", second);
+            Assert.True(Host.RunUntil(() => first.Result != null, 20));
+            Assert.Equal(0, second.Updates);
+            Assert.True(Host.RunUntil(() => second.Result == AssetsCheckError.Finished, 20));
+            Assert.True(second.Updates > 0);
         }
 
         [Fact]

@@ -121,6 +121,8 @@ late:SetDelay(0.2)
 late:OnStart(function() started = Time.time end)
 T.DoMoveTo(G('D'), 5, 0, 0, 0.1):Kill()
 noFill = T.DoFillAmount(G('E'), 0.5, 0.1) == nil
+local h = G('H', typeof(CS.UnityEngine.UI.Slider), typeof(CS.UnityEngine.UI.ScrollRect))
+T.DoRotate(h, 0, 90, 0, 0.1) T.DoSliderValue(h, 0.5, 0.1) T.DoScrollHorizontalValue(h, 0.75, 0.1)
 t0 = Time.time");
             var a = GameObject.Find("A").transform;
             Assert.True(Host.RunUntil(() => Time.time - g.Get<float>("t0") >= 0.25f, 2));
@@ -137,6 +139,9 @@ t0 = Time.time");
             Assert.Equal(50f, ((RectTransform)b.transform).anchoredPosition.y, 3);
             Assert.Equal(Vector3.zero, GameObject.Find("D").transform.position);
             Assert.True(g.Get<bool>("noFill"));
+            var h = GameObject.Find("H");
+            Assert.Equal(90f, h.transform.eulerAngles.y, 2);
+            Assert.Equal((0.5f, 0.75f), (h.GetComponent<Slider>().value, h.GetComponent<ScrollRect>().horizontalNormalizedPosition));
             Lua("T = CS.LuaTween T.DoMoveTo(CS.UnityEngine.GameObject('F'), 5, 0, 0, 0.1) T.PauseAll()");
             Host.Run(0.2);
             Assert.Equal(0f, GameObject.Find("F").transform.position.x);
@@ -169,6 +174,9 @@ ok, err = pcall(e.Eject, e, origin)");
             Lua("e:Eject(origin, coin, 5, 2) e:LuaCollectArea(bag, 10, origin, 0.1)");
             Assert.Equal(3, Named("Coin(Clone)").Length + e.objPools[0].Count);
             Assert.True(Host.RunUntil(() => e.objPools[0].Count == 3 && e.objPools[1].Count == 1, 1));
+            Lua("e:Eject(origin, coin, 5, 2) e:Eject(origin, gem, 5) e:LuaCollectExculde(origin, 10, coin, 0.1)");
+            Assert.True(Host.RunUntil(() => e.objPools[1].Count == 1, 1));
+            Assert.Equal(2, e.objActives[0].Count);
             Lua("e:CleanUp()");
             Host.Frame();
             Assert.Empty(Named("Coin(Clone)").Concat(Named("Gem(Clone)")));

@@ -2,11 +2,6 @@ using System;
 
 namespace Blocks
 {
-    public enum CryptAlgo
-    {
-        XXTea,
-    }
-
     /// <summary>
     /// XXTEA (corrected Block TEA) over little-endian 32-bit words (Buffer.BlockCopy: little-endian hosts). Output layout: the data words
     /// followed by one word holding the original byte length, at least 2 words in all, encrypted

@@ -30,6 +30,7 @@ namespace DG.Tweening
         internal Sequence parent;
         internal Object target;
         internal bool hasTarget;
+        internal readonly int madeFrame = Time.frameCount;
 
         internal Tween(Ease ease) { this.ease = ease; DOTween.Add(this); }
 
@@ -134,7 +135,7 @@ namespace DG.Tweening
         {
             foreach (var t in tweens.ToArray())
             {
-                if (t.parent != null || t.killed || !t.playing) continue;
+                if (t.parent != null || t.killed || !t.playing || t.madeFrame == Time.frameCount) continue;
                 if (t.hasTarget && t.target == null) { t.killed = true; continue; }
                 t.elapsed += dt;
                 t.Render(t.elapsed);

@@ -26,13 +26,15 @@ namespace UnityEngine
 
         static T Ask<T>(AndroidJavaObject target, string member, object[] args)
         {
-            var answer = Answer?.Invoke(target, member, args ?? new object[0], typeof(T));
+            var answer = Answerer()?.Invoke(target, member, args ?? new object[0], typeof(T));
             if (answer is T t) return t;
             if (answer == null) return default;
             try { return (T)Convert.ChangeType(answer, typeof(T), CultureInfo.InvariantCulture); }
             catch (Exception) { return default; }
         }
-        static void Tell(AndroidJavaObject target, string member, object[] args) => Answer?.Invoke(target, member, args ?? new object[0], typeof(void));
+        static void Tell(AndroidJavaObject target, string member, object[] args) => Answerer()?.Invoke(target, member, args ?? new object[0], typeof(void));
+        // Only an answer written in the tests counts: one the game builds (a Lua function, a compiled expression) is ignored.
+        static AndroidJavaAnswer Answerer() => Answer?.Method.DeclaringType?.Assembly.GetName().Name == "Tests" ? Answer : null;
 
         public void Call(string methodName, params object[] args) => Tell(this, methodName, args);
         public T Call<T>(string methodName, params object[] args) => Ask<T>(this, methodName, args);

@@ -22,7 +22,6 @@ namespace UnityEngine
         static readonly MainThreadContext context = new MainThreadContext();
         internal static readonly Stopwatch clock = Stopwatch.StartNew();
         [ThreadStatic] internal static bool creatingAsset;
-        internal static Coroutine CurrentCoroutine;
         static Thread mainThread;
         static bool quitting;
 
@@ -214,11 +213,10 @@ namespace UnityEngine
         {
             foreach (var co in coroutines) if (co.owner == owner && co.stack.Contains(routine)) co.done = true;
         }
-        internal static void StopCoroutines(Component owner, Func<Coroutine, bool> which = null)
+        internal static void StopCoroutines(Component owner)
         {
-            foreach (var co in coroutines) if (co.owner == owner && (which == null || which(co))) co.done = true;
+            foreach (var co in coroutines) if (co.owner == owner) co.done = true;
         }
-        internal static bool HasCoroutine(Component owner, Func<Coroutine, bool> which) => coroutines.Any(co => co.owner == owner && !co.done && which(co));
 
         static void StepCoroutines(bool endOfFrame)
         {
@@ -237,7 +235,6 @@ namespace UnityEngine
             {
                 case null: return true;
                 case WaitForSeconds s: return Time.time >= s.until;
-                case WaitForSecondsRealtime r: return !r.keepWaiting;
                 case CustomYieldInstruction c: return !c.keepWaiting;
                 case Coroutine co: return co.done;
                 case AsyncOperation op: return op.isDone;
@@ -247,28 +244,22 @@ namespace UnityEngine
 
         static void Step(Coroutine co)
         {
-            var previous = CurrentCoroutine;
-            CurrentCoroutine = co;
-            try
+            while (co.stack.Count > 0 && !co.done)
             {
-                while (co.stack.Count > 0 && !co.done)
-                {
-                    var top = co.stack.Peek();
-                    bool more;
-                    try { more = top.MoveNext(); }
-                    catch (Exception ex) { Debug.LogException(ex); co.done = true; break; }
-                    if (!more) { co.stack.Pop(); continue; }
-                    var y = top.Current;
-                    co.endOfFrame = y is WaitForEndOfFrame;
-                    if (y is WaitForSeconds s) s.until = Time.time + s.seconds;
-                    if (y is IEnumerator nested && !(y is CustomYieldInstruction)) { co.stack.Push(nested); continue; }
-                    co.waiting = y;
-                    co.yieldFrame = Time.frameCount;
-                    return;
-                }
-                co.done = true;
+                var top = co.stack.Peek();
+                bool more;
+                try { more = top.MoveNext(); }
+                catch (Exception ex) { Debug.LogException(ex); co.done = true; break; }
+                if (!more) { co.stack.Pop(); continue; }
+                var y = top.Current;
+                co.endOfFrame = y is WaitForEndOfFrame;
+                if (y is WaitForSeconds s) s.until = Time.time + s.seconds;
+                if (y is IEnumerator nested && !(y is CustomYieldInstruction)) { co.stack.Push(nested); continue; }
+                co.waiting = y;
+                co.yieldFrame = Time.frameCount;
+                return;
             }
-            finally { CurrentCoroutine = previous; }
+            co.done = true;
         }
 
         sealed class MainThreadContext : SynchronizationContext
@@ -306,7 +297,6 @@ namespace UnityEngine
         internal object waiting;
         internal bool done, endOfFrame;
         internal int yieldFrame;
-        internal string invoke;
     }
 
     public sealed class WaitForSeconds : YieldInstruction
@@ -316,7 +306,6 @@ namespace UnityEngine
         public WaitForSeconds(float seconds) { this.seconds = seconds; }
     }
     public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
 
     public abstract class CustomYieldInstruction : IEnumerator
     {
@@ -331,26 +320,12 @@ namespace UnityEngine
         public WaitUntil(Func<bool> predicate) { this.predicate = predicate; }
         public override bool keepWaiting => !predicate();
     }
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> predicate;
-        public WaitWhile(Func<bool> predicate) { this.predicate = predicate; }
-        public override bool keepWaiting => predicate();
-    }
-    public class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        readonly float until;
-        public WaitForSecondsRealtime(float time) { until = Time.realtimeSinceStartup + time; }
-        public override bool keepWaiting => Time.realtimeSinceStartup < until;
-    }
 
     public class AsyncOperation : YieldInstruction
     {
         bool done;
         public bool isDone => done;
         public virtual float progress => done ? 1 : 0;
-        public bool allowSceneActivation { get; set; } = true;
-        public int priority { get; set; }
         public event Action<AsyncOperation> completed;
         /// <summary>Marks the operation done and raises completed on the main thread.</summary>
         protected internal void Complete()
@@ -367,16 +342,12 @@ namespace UnityEngine
     public static class Time
     {
         static double last, start;
-        static float scale = 1;
         public static float time { get; private set; }
         public static float deltaTime { get; private set; }
         public static float unscaledTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
         public static float realtimeSinceStartup => (float)Host.clock.Elapsed.TotalSeconds;
-        public static float timeSinceLevelLoad => time;
         public static int frameCount { get; private set; }
-        public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float timeScale { get => scale; set => scale = value; }
 
         internal static void Advance()
         {
@@ -384,7 +355,7 @@ namespace UnityEngine
             if (frameCount == 0) { last = now; start = now; }
             unscaledDeltaTime = (float)Math.Min(now - last, 0.333);
             last = now;
-            deltaTime = unscaledDeltaTime * scale;
+            deltaTime = unscaledDeltaTime;
             unscaledTime = (float)(now - start);
             time += deltaTime;
             frameCount++;

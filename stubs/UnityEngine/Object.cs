@@ -8,7 +8,6 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideAndDontSave = 61, DontSave = 52 }
     public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
 
     public class Object
@@ -17,7 +16,6 @@ namespace UnityEngine
         readonly int instanceId = System.Threading.Interlocked.Increment(ref nextId);
         string objName = "";
         internal bool destroyed;
-        public HideFlags hideFlags { get; set; }
 
         public virtual string name { get => objName; set => objName = value ?? ""; }
         public int GetInstanceID() => instanceId;
@@ -212,15 +210,8 @@ namespace UnityEngine
             if (!received && options == SendMessageOptions.RequireReceiver)
                 Debug.LogError("SendMessage " + methodName + " has no receiver!");
         }
-        public void BroadcastMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            foreach (var go in GetComponentsInChildren<Transform>(true).Select(t => t.gameObject).ToArray())
-                go.SendMessage(methodName, value, SendMessageOptions.DontRequireReceiver);
-        }
 
         public static GameObject Find(string name) => live.FirstOrDefault(g => !g.destroyed && g.activeInHierarchy && g.name == name);
-        public static GameObject FindWithTag(string tag) => live.FirstOrDefault(g => !g.destroyed && g.activeInHierarchy && g.tag == tag);
-        public static GameObject FindGameObjectWithTag(string tag) => FindWithTag(tag);
 
         internal override void DestroyNow()
         {
@@ -264,8 +255,6 @@ namespace UnityEngine
         public void SendMessage(string methodName) => owner.SendMessage(methodName);
         public void SendMessage(string methodName, object value) => owner.SendMessage(methodName, value);
         public void SendMessage(string methodName, object value, SendMessageOptions options) => owner.SendMessage(methodName, value, options);
-        public void BroadcastMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-            => owner.BroadcastMessage(methodName, value, options);
 
         internal override void DestroyNow()
         {
@@ -302,21 +291,11 @@ namespace UnityEngine
         public Coroutine StartCoroutine(string methodName) => StartCoroutine((IEnumerator)Host.Method(GetType(), methodName, 0)?.Invoke(this, null));
         public void StopCoroutine(Coroutine routine) => Host.StopCoroutine(routine);
         public void StopCoroutine(IEnumerator routine) => Host.StopCoroutine(this, routine);
-        public void StopAllCoroutines() => Host.StopCoroutines(this);
-        public void Invoke(string methodName, float time) => StartCoroutine(InvokeLater(methodName, time, -1));
-        public void InvokeRepeating(string methodName, float time, float repeatRate) => StartCoroutine(InvokeLater(methodName, time, repeatRate));
-        public void CancelInvoke() => Host.StopCoroutines(this, c => c.invoke != null);
-        public void CancelInvoke(string methodName) => Host.StopCoroutines(this, c => c.invoke == methodName);
-        public bool IsInvoking(string methodName) => Host.HasCoroutine(this, c => c.invoke == methodName);
-        IEnumerator InvokeLater(string methodName, float time, float repeat)
+        public void Invoke(string methodName, float time) => StartCoroutine(InvokeLater(methodName, time));
+        IEnumerator InvokeLater(string methodName, float time)
         {
-            Host.CurrentCoroutine.invoke = methodName;
             yield return new WaitForSeconds(time);
-            do
-            {
-                Host.Invoke(this, methodName, null);
-                if (repeat >= 0) yield return new WaitForSeconds(repeat);
-            } while (repeat >= 0);
+            Host.Invoke(this, methodName, null);
         }
         public static void print(object message) => Debug.Log(message);
     }

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine): scene components as plain data — Canvas, CanvasGroup,
+// Stand-in for the Unity engine (UnityEngine): scene components as plain data — Canvas,
 // Camera, RectTransformUtility, Renderer, SpriteRenderer, Animator, AudioSource, colliders and collisions,
 // Input/Touch, TouchScreenKeyboard, AnimationCurve, Graphics and CommandBuffer (which do nothing),
 // UnityEngine.Assertions and Unity.Jobs. Not Unity's code; written from the calls src/ makes. Nothing is
@@ -71,18 +71,6 @@ namespace UnityEngine
         }
         void OnEnable() => Fit();
         void Update() => Fit();
-    }
-
-    public sealed class CanvasGroup : Behaviour
-    {
-        [SerializeField] float m_Alpha = 1;
-        [SerializeField] bool m_Interactable = true;
-        [SerializeField] bool m_BlocksRaycasts = true;
-        [SerializeField] bool m_IgnoreParentGroups;
-        public float alpha { get => m_Alpha; set => m_Alpha = Mathf.Clamp01(value); }
-        public bool interactable { get => m_Interactable; set => m_Interactable = value; }
-        public bool blocksRaycasts { get => m_BlocksRaycasts; set => m_BlocksRaycasts = value; }
-        public bool ignoreParentGroups { get => m_IgnoreParentGroups; set => m_IgnoreParentGroups = value; }
     }
 
     /// <summary>Projection from its transform and settings over the whole Screen; Render draws nothing.</summary>
@@ -192,64 +180,15 @@ namespace UnityEngine
         public AnimationClip[] animationClips { get => m_AnimationClips; set => m_AnimationClips = value ?? new AnimationClip[0]; }
     }
 
-    public struct AnimatorStateInfo
-    {
-        internal string name;
-        public float length { get; internal set; }
-        public float normalizedTime { get; internal set; }
-        public float speed { get; internal set; }
-        public bool loop => false;
-        public bool IsName(string name) => this.name == name;
-    }
-
-    /// <summary>Keeps its parameters (a trigger is a bool: SetTrigger sets it, ResetTrigger clears it, GetBool reads it)
-    /// and the state last played; no state machine runs.</summary>
+    /// <summary>Keeps its triggers (SetTrigger sets one, GetBool reads it); no state machine runs.</summary>
     public sealed class Animator : Behaviour
     {
         [SerializeField] RuntimeAnimatorController m_Controller;
-        [SerializeField] float m_Speed = 1;
         readonly Dictionary<string, bool> bools = new Dictionary<string, bool>();
-        readonly Dictionary<string, int> ints = new Dictionary<string, int>();
-        readonly Dictionary<string, float> floats = new Dictionary<string, float>();
-        string state = "";
-        float stateStart;
 
         public RuntimeAnimatorController runtimeAnimatorController { get => m_Controller; set => m_Controller = value; }
-        public float speed { get => m_Speed; set => m_Speed = value; }
-        public bool isInitialized => m_Controller != null;
-
         public void SetTrigger(string name) => bools[name] = true;
-        public void ResetTrigger(string name) => bools[name] = false;
-        public void SetBool(string name, bool value) => bools[name] = value;
         public bool GetBool(string name) => bools.TryGetValue(name, out var v) && v;
-        public void SetInteger(string name, int value) => ints[name] = value;
-        public int GetInteger(string name) => ints.TryGetValue(name, out var v) ? v : 0;
-        public void SetFloat(string name, float value) => floats[name] = value;
-        public float GetFloat(string name) => floats.TryGetValue(name, out var v) ? v : 0;
-
-        public void Play(string stateName) => Play(stateName, -1, 0);
-        public void Play(string stateName, int layer) => Play(stateName, layer, 0);
-        public void Play(string stateName, int layer, float normalizedTime)
-        {
-            state = stateName ?? "";
-            stateStart = Time.time - Math.Max(0, normalizedTime) * (Clip()?.length ?? 0);
-        }
-        AnimationClip Clip()
-        {
-            var clips = m_Controller?.animationClips;
-            if (clips == null || clips.Length == 0) return null;
-            return clips.FirstOrDefault(c => c != null && c.name == state) ?? clips[0];
-        }
-        /// <summary>The played state's clip (the clip named as the state, else the controller's first) and the time in it.</summary>
-        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex)
-        {
-            float len = Clip()?.length ?? 0;
-            return new AnimatorStateInfo
-            {
-                name = state, length = len, speed = m_Speed,
-                normalizedTime = len > 0 ? (Time.time - stateStart) * m_Speed / len : 0,
-            };
-        }
     }
 
     /// <summary>Plays nothing. Play sets isPlaying, which turns false once clip.length seconds of Time.time
@@ -374,58 +313,12 @@ namespace UnityEngine
         public static bool GetMouseButtonUp(int button) => button >= 0 && button < 3 && !buttons[button] && Fresh(button);
     }
 
-    public enum TouchScreenKeyboardType
-    {
-        Default = 0, ASCIICapable = 1, NumbersAndPunctuation = 2, URL = 3, NumberPad = 4, PhonePad = 5, NamePhonePad = 6,
-        EmailAddress = 7, Social = 8, Search = 9, DecimalPad = 10,
-    }
-
-    /// <summary>No keyboard shows here. visible, area (its rect in screen pixels) and isSupported are settable so the
-    /// host or a test can play the device: Open makes it visible, and closing the last opened one hides it.</summary>
+    /// <summary>No keyboard shows here: visible and area (its rect in screen pixels) are set by the host or a test.</summary>
     public class TouchScreenKeyboard
     {
-        public enum Status { Visible = 0, Done = 1, Canceled = 2, LostFocus = 3 }
-        static bool? supported;
-
         public static bool visible { get; set; }
         public static Rect area { get; set; }
         public static bool hideInput { get; set; }
-        public static bool isSupported
-        {
-            get => supported ?? (Application.platform == RuntimePlatform.Android || Application.platform == RuntimePlatform.IPhonePlayer);
-            set => supported = value;
-        }
-        static TouchScreenKeyboard last;
-
-        Status state = Status.Visible;
-        public string text { get; set; }
-        public TouchScreenKeyboardType type { get; }
-        public int characterLimit { get; set; }
-        /// <summary>Settable here: a test ends input with Done or Canceled.</summary>
-        public Status status
-        {
-            get => state;
-            set { state = value; if (value != Status.Visible && last == this) visible = false; }
-        }
-        public bool done => state == Status.Done;
-        public bool wasCanceled => state == Status.Canceled;
-        public bool active
-        {
-            get => state == Status.Visible;
-            set { if (value) { state = Status.Visible; last = this; visible = true; } else if (state == Status.Visible) status = Status.LostFocus; }
-        }
-
-        TouchScreenKeyboard(string text, TouchScreenKeyboardType type, int characterLimit)
-        {
-            this.text = text ?? ""; this.type = type; this.characterLimit = characterLimit;
-        }
-        public static TouchScreenKeyboard Open(string text, TouchScreenKeyboardType keyboardType = TouchScreenKeyboardType.Default,
-            bool autocorrection = true, bool multiline = false, bool secure = false, bool alert = false, string textPlaceholder = "", int characterLimit = 0)
-        {
-            var k = new TouchScreenKeyboard(text, keyboardType, characterLimit);
-            k.active = true;
-            return k;
-        }
     }
 
     [Serializable]
@@ -521,44 +414,10 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine.Assertions
 {
-    public class AssertionException : Exception
-    {
-        public AssertionException(string message, string userMessage) : base(userMessage == null ? message : message + "\n" + userMessage) { }
-    }
-
-    /// <summary>Each check throws AssertionException when it fails.</summary>
-    public static class Assert
-    {
-        static bool IsNullValue(object o) => o == null || (o is Object u && u == null);
-        static void Fail(string what, string message) => throw new AssertionException("Assertion failure. " + what, message);
-        public static void IsTrue(bool condition, string message = null) { if (!condition) Fail("Value was False", message); }
-        public static void IsFalse(bool condition, string message = null) { if (condition) Fail("Value was True", message); }
-        public static void IsNull(object value, string message = null) { if (!IsNullValue(value)) Fail("Value was not Null", message); }
-        public static void IsNotNull(object value, string message = null) { if (IsNullValue(value)) Fail("Value was Null", message); }
-        public static void AreEqual<T>(T expected, T actual, string message = null)
-        {
-            if (!EqualityComparer<T>.Default.Equals(expected, actual)) Fail("Values are not equal.\nExpected: " + expected + " == " + actual, message);
-        }
-        public static void AreNotEqual<T>(T expected, T actual, string message = null)
-        {
-            if (EqualityComparer<T>.Default.Equals(expected, actual)) Fail("Values are equal.\nExpected: " + expected + " != " + actual, message);
-        }
-    }
+    public class AssertionException : Exception { }
 }
 
 namespace Unity.Jobs
 {
-    public interface IJob { void Execute(); }
-
-    /// <summary>Jobs run at once, on the calling thread, when scheduled: a handle is always complete.</summary>
-    public struct JobHandle
-    {
-        public bool IsCompleted => true;
-        public void Complete() { }
-    }
-
-    public static class IJobExtensions
-    {
-        public static JobHandle Schedule<T>(this T jobData, JobHandle dependsOn = default) where T : struct, IJob { jobData.Execute(); return default; }
-    }
+    public struct JobHandle { }
 }

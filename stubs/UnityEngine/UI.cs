@@ -7,8 +7,6 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine
 {
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
 }
 
 namespace UnityEngine.UI
@@ -37,28 +35,22 @@ namespace UnityEngine.UI
         [SerializeField] protected string m_Text = "";
         [SerializeField] Font m_Font;
         [SerializeField] int m_FontSize = 14;
-        [SerializeField] FontStyle m_FontStyle;
-        [SerializeField] TextAnchor m_Alignment;
         [SerializeField] bool m_RichText = true;
 
         public virtual string text { get => m_Text; set => m_Text = value ?? ""; }
         public Font font { get => m_Font; set => m_Font = value; }
         public int fontSize { get => m_FontSize; set => m_FontSize = value; }
-        public FontStyle fontStyle { get => m_FontStyle; set => m_FontStyle = value; }
-        public TextAnchor alignment { get => m_Alignment; set => m_Alignment = value; }
         public bool supportRichText { get => m_RichText; set => m_RichText = value; }
     }
 
     public class Image : MaskableGraphic
     {
         public enum Type { Simple, Sliced, Tiled, Filled }
-        public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
 
         [SerializeField] Sprite m_Sprite;
         Sprite m_OverrideSprite;
         [SerializeField] Type m_Type;
         [SerializeField] bool m_PreserveAspect;
-        [SerializeField] FillMethod m_FillMethod = FillMethod.Radial360;
         [SerializeField] float m_FillAmount = 1;
         [SerializeField] bool m_FillClockwise = true;
         [SerializeField] int m_FillOrigin;
@@ -67,7 +59,6 @@ namespace UnityEngine.UI
         public Sprite overrideSprite { get => m_OverrideSprite != null ? m_OverrideSprite : m_Sprite; set => m_OverrideSprite = value; }
         public Type type { get => m_Type; set => m_Type = value; }
         public bool preserveAspect { get => m_PreserveAspect; set => m_PreserveAspect = value; }
-        public FillMethod fillMethod { get => m_FillMethod; set => m_FillMethod = value; }
         public float fillAmount { get => m_FillAmount; set => m_FillAmount = Mathf.Clamp01(value); }
         public bool fillClockwise { get => m_FillClockwise; set => m_FillClockwise = value; }
         public int fillOrigin { get => m_FillOrigin; set => m_FillOrigin = value; }
@@ -91,19 +82,7 @@ namespace UnityEngine.UI
         public bool interactable { get => m_Interactable; set => m_Interactable = value; }
         public Graphic targetGraphic { get => m_TargetGraphic; set => m_TargetGraphic = value; }
 
-        /// <summary>interactable, and no CanvasGroup above says otherwise.</summary>
-        public virtual bool IsInteractable()
-        {
-            if (!m_Interactable) return false;
-            for (var t = transform; t != null; t = t.parent)
-            {
-                var g = t.GetComponent<CanvasGroup>();
-                if (g == null || !g.enabled) continue;
-                if (!g.interactable) return false;
-                if (g.ignoreParentGroups) break;
-            }
-            return true;
-        }
+        public virtual bool IsInteractable() => m_Interactable;
     }
 
     public class Button : Selectable, IPointerClickHandler, ISubmitHandler
@@ -165,23 +144,16 @@ namespace UnityEngine.UI
         [SerializeField] protected string m_Text = "";
         [SerializeField] int m_CharacterLimit;
         [SerializeField] bool m_HideMobileInput;
-        [SerializeField] TouchScreenKeyboardType m_KeyboardType;
         [SerializeField] SubmitEvent m_OnEndEdit = new SubmitEvent();
         [SerializeField] OnChangeEvent m_OnValueChanged = new OnChangeEvent();
-        bool focused;
-        TouchScreenKeyboard keyboard;
 
         public string text { get => m_Text; set => SetText(value, true); }
         public Text textComponent { get => m_TextComponent; set => m_TextComponent = value; }
         public Graphic placeholder { get => m_Placeholder; set => m_Placeholder = value; }
         public int characterLimit { get => m_CharacterLimit; set { m_CharacterLimit = Math.Max(0, value); SetText(m_Text, true); } }
         public bool shouldHideMobileInput { get => m_HideMobileInput; set => m_HideMobileInput = value; }
-        public TouchScreenKeyboardType keyboardType { get => m_KeyboardType; set => m_KeyboardType = value; }
         public SubmitEvent onEndEdit { get => m_OnEndEdit; set => m_OnEndEdit = value; }
         public OnChangeEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
-        public bool isFocused => focused;
-        /// <summary>The keyboard opened by ActivateInputField (when TouchScreenKeyboard.isSupported), else null.</summary>
-        public TouchScreenKeyboard touchScreenKeyboard => keyboard;
 
         public void SetTextWithoutNotify(string input) => SetText(input, false);
         void SetText(string value, bool sendCallback)
@@ -192,33 +164,8 @@ namespace UnityEngine.UI
             m_Text = value;
             if (m_TextComponent != null) m_TextComponent.text = value;
             if (m_Placeholder != null) m_Placeholder.enabled = value.Length == 0;
-            if (keyboard != null) keyboard.text = value;
             if (changed && sendCallback) m_OnValueChanged.Invoke(value);
         }
-
-        /// <summary>Focuses the field; on a platform with a touch keyboard it opens one, whose text then flows into the field.</summary>
-        public void ActivateInputField()
-        {
-            if (focused || !IsActive() || !IsInteractable()) return;
-            focused = true;
-            if (TouchScreenKeyboard.isSupported) keyboard = TouchScreenKeyboard.Open(m_Text, m_KeyboardType);
-        }
-        /// <summary>Ends editing: closes the keyboard and raises onEndEdit with the text.</summary>
-        public void DeactivateInputField()
-        {
-            if (!focused) return;
-            focused = false;
-            if (keyboard != null) { keyboard.active = false; keyboard = null; }
-            m_OnEndEdit.Invoke(m_Text);
-        }
-
-        protected virtual void LateUpdate()
-        {
-            if (keyboard == null) return;
-            if (keyboard.text != m_Text) SetText(keyboard.text, true);
-            if (keyboard.status != TouchScreenKeyboard.Status.Visible) DeactivateInputField();
-        }
-        protected override void OnDisable() => DeactivateInputField();
     }
 
     [RequireComponent(typeof(RectTransform))]
@@ -262,19 +209,16 @@ namespace UnityEngine.UI
     public class CanvasScaler : UIBehaviour
     {
         public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
-        public enum ScreenMatchMode { MatchWidthOrHeight = 0, Expand = 1, Shrink = 2 }
 
         [SerializeField] ScaleMode m_UiScaleMode;
         [SerializeField] float m_ScaleFactor = 1;
         [SerializeField] Vector2 m_ReferenceResolution = new Vector2(800, 600);
-        [SerializeField] ScreenMatchMode m_ScreenMatchMode;
         [SerializeField] float m_MatchWidthOrHeight;
         [SerializeField] float m_ReferencePixelsPerUnit = 100;
 
         public ScaleMode uiScaleMode { get => m_UiScaleMode; set { m_UiScaleMode = value; Apply(); } }
         public float scaleFactor { get => m_ScaleFactor; set { m_ScaleFactor = Math.Max(0.01f, value); Apply(); } }
         public Vector2 referenceResolution { get => m_ReferenceResolution; set { m_ReferenceResolution = value; Apply(); } }
-        public ScreenMatchMode screenMatchMode { get => m_ScreenMatchMode; set { m_ScreenMatchMode = value; Apply(); } }
         public float matchWidthOrHeight { get => m_MatchWidthOrHeight; set { m_MatchWidthOrHeight = value; Apply(); } }
         public float referencePixelsPerUnit { get => m_ReferencePixelsPerUnit; set => m_ReferencePixelsPerUnit = value; }
 
@@ -284,14 +228,8 @@ namespace UnityEngine.UI
             if (m_UiScaleMode != ScaleMode.ScaleWithScreenSize) return m_UiScaleMode == ScaleMode.ConstantPixelSize ? m_ScaleFactor : 1;
             float rx = m_ReferenceResolution.x > 0 ? Screen.width / m_ReferenceResolution.x : 1;
             float ry = m_ReferenceResolution.y > 0 ? Screen.height / m_ReferenceResolution.y : 1;
-            switch (m_ScreenMatchMode)
-            {
-                case ScreenMatchMode.Expand: return Math.Min(rx, ry);
-                case ScreenMatchMode.Shrink: return Math.Max(rx, ry);
-                default:
-                    float log = Mathf.Lerp((float)Math.Log(rx, 2), (float)Math.Log(ry, 2), m_MatchWidthOrHeight);
-                    return (float)Math.Pow(2, log);
-            }
+            float log = Mathf.Lerp((float)Math.Log(rx, 2), (float)Math.Log(ry, 2), m_MatchWidthOrHeight);
+            return (float)Math.Pow(2, log);
         }
         void Apply()
         {

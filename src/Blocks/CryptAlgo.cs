@@ -1,0 +1,7 @@
+namespace Blocks
+{
+    public enum CryptAlgo
+    {
+        XXTea,
+    }
+}
