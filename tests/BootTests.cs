@@ -141,6 +141,18 @@ namespace Blocks.Tests
             lock (Server.Requests) Assert.Contains(Server.Requests, r => r.StartsWith("GET /game.apk") && r.Contains("Range: bytes="));
         }
 
+        [Fact]
+        public void AnApkOfThatVersionAlreadyDownloadedIsOfferedForInstall()
+        {
+            HostSettings.Platform = RuntimePlatform.Android;
+            Write("Persistent/Apk/99.0.apk", "apk");
+            Pong("99.0", Server.Url + "game.apk");
+            Boot();
+            Alert("您已下载最新安装包");
+            Assert.Null(UnityEngine.Object.FindObjectOfType<UIClientUpdateView>());
+            lock (Server.Requests) Assert.DoesNotContain(Server.Requests, r => r.StartsWith("GET /game.apk"));
+        }
+
         void ClickUpdate()
         {
             Boot();

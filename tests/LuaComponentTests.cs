@@ -177,6 +177,11 @@ v.rows[1].gameObject.name, v.rows[2].userdata.name, v.Badge.kind, rawequal(v.cel
 copy.serial, getmetatable(copy) == view, copy.title.userdata ~= view.title.userdata end");
             Assert.Equal(new object[] { 2L, 3L, true, true, 4L, true, true }, r);
 
+            // GetWidgetByInstance binds a given copy with the given object's table (here the view) and gives the copy's table.
+            r = Lua(@"function() local go = CS.UnityEngine.Object.Instantiate(view.gameObject)
+local w3 = CS.Blocks.Lua.LuaManager.GetWidgetByInstance(view.gameObject, go)
+return w3.serial, getmetatable(w3) == view, rawequal(w3, go:GetComponent(typeof(CS.Blocks.Lua.LuaScript)):GetScriptTable()) end");
+            Assert.Equal(new object[] { 5L, true, true }, r);
             var w1 = g.Get<LuaTable>("w1").Get<GameObject>("gameObject");
             Lua("function() CS.Blocks.Lua.LuaManager.CleanWidgetCache('UITest') CS.Blocks.Lua.LuaManager.DestoryView('UITest') end");
             Host.Frame();
@@ -191,12 +196,18 @@ copy.serial, getmetatable(copy) == view, copy.title.userdata ~= view.title.userd
 M.ShowNativeDialog('Title', 'Message', 'OK', 'Cancel', function() log('ok') end, function() log('cancel') end)
 M.OpenSystemFile('file:///tmp/a b.txt')
 M.LoadAssetEntityAsync('Lobby', function(done, progress) log('loaded ' .. tostring(done) .. ' ' .. progress) end)
-M.LoadScene('Second', 1)");
+M.LoadScene('Second', 1)
+M.SetScreenOrientation(4)
+platform = M.Platform()");
             var dialog = Alert.Last;
             Assert.Equal(new[] { "Title", "Message", "OK", "Cancel" }, new[] { dialog.Title, dialog.Message, dialog.PositiveText, dialog.NegativeText });
             dialog.PressNegative();
             Assert.Equal(new[] { "loaded true 1.0", "cancel" }, Calls(g));
             Assert.Equal("file:///tmp/a%20b.txt", Application.LastOpenedURL);
+            Assert.Equal(ScreenOrientation.LandscapeRight, Screen.orientation);
+            Assert.Equal(Application.platform.ToString(), g.Get<string>("platform"));
+            Configuartion.version = "9";
+            Assert.Equal("9", Lua("function() return CS.Blocks.Lua.LuaManager.GetConfigVersion() end")[0]);
             Host.Frame();
             Assert.Equal(2, UnityEngine.SceneManagement.SceneManager.sceneCount);
             Lua("function() CS.Blocks.Lua.LuaManager.UnloadSceneAsync('Second') end");
@@ -231,6 +242,19 @@ M.CheckAssetEntity('Shop', checker)");
             Lua("function() CS.Blocks.Lua.LuaManager.RepairAssetsEntity('Shop', checker, function() log('repair ' .. CS.Blocks.Lua.LuaManager.AssetEntityStatus('Shop')) end) end");
             Assert.True(Host.RunUntil(() => Calls(g).Length == 7, 10), log.ToString());
             Assert.Equal(new[] { "repair 1", "update Shop", "update Global", "finished 1 0" }, Calls(g).Skip(3));
+
+            // After RepairAllAssets, a check whose listener is taken off reports nothing to it.
+            string meta = Path.Combine(Storage, "Shop", AssetsConst.AssetMetaName);
+            Lua("function() local M = CS.Blocks.Lua.LuaManager M.RepairAllAssets() M.CheckAssetEntity('Shop', checker) M.UnRegisterEntityCheckListener('Shop', checker) end");
+            Assert.False(Directory.Exists(Storage));
+            Assert.True(Host.RunUntil(() => File.Exists(meta), 10), log.ToString());
+            Host.Run(0.5);
+            Assert.Equal(7, Calls(g).Length);
+            // RepairDisactiveAssets keeps the folders of loaded entities only (the load reads storage).
+            Assets.I.assetLoadType = AssetLoadType.StorageAssets;
+            Lua("function() CS.Blocks.Lua.LuaManager.LoadAssetEntity('Shop') CS.Blocks.Lua.LuaManager.RepairDisactiveAssets() end");
+            Assert.True(File.Exists(meta));
+            Assert.False(Directory.Exists(Path.Combine(Storage, "Global")));
         }
 
         [Fact]
