@@ -11,16 +11,12 @@ namespace UnityEngine
     public enum RuntimePlatform
     {
         OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, IPhonePlayer = 8, Android = 11,
-        LinuxPlayer = 13, LinuxEditor = 16, WebGLPlayer = 17,
+        LinuxPlayer = 13, LinuxEditor = 16,
     }
 
-    public enum NetworkReachability { NotReachable = 0, ReachableViaCarrierDataNetwork = 1, ReachableViaLocalAreaNetwork = 2 }
+    public enum NetworkReachability { NotReachable = 0, ReachableViaLocalAreaNetwork = 2 }
 
-    public enum ScreenOrientation
-    {
-        Unknown = 0, Portrait = 1, PortraitUpsideDown = 2, LandscapeLeft = 3, LandscapeRight = 4, AutoRotation = 5,
-        Landscape = LandscapeLeft,
-    }
+    public enum ScreenOrientation { Portrait = 1, LandscapeLeft = 3, LandscapeRight = 4 }
 
     public static class SleepTimeout
     {
@@ -28,7 +24,7 @@ namespace UnityEngine
         public const int SystemSetting = -2;
     }
 
-    public enum ThreadPriority { Low = 0, BelowNormal = 1, Normal = 2, High = 4 }
+    public enum ThreadPriority { BelowNormal = 1, Normal = 2 }
 
     // The host's settings. Unset values come from environment variables, else from the current
     // directory, read on each access until the host sets them.
@@ -84,7 +80,6 @@ namespace UnityEngine
         public static string unityVersion => "2020.3.48f1";
         public static RuntimePlatform platform => HostSettings.Platform;
         public static bool isPlaying => true;
-        public static bool isEditor { get { var p = platform; return p == RuntimePlatform.OSXEditor || p == RuntimePlatform.WindowsEditor || p == RuntimePlatform.LinuxEditor; } }
         public static string dataPath => HostSettings.DataPath;
         public static string streamingAssetsPath => HostSettings.StreamingAssetsPath;
         public static string persistentDataPath => Made(HostSettings.PersistentDataPath);
@@ -115,31 +110,25 @@ namespace UnityEngine
         public static int sleepTimeout { get; set; } = SleepTimeout.SystemSetting;
     }
 
-    // Kept in <persistentDataPath>/PlayerPrefs.json as {"strings":{},"ints":{},"floats":{}}; written on each change.
+    // Kept in <persistentDataPath>/PlayerPrefs.json as {"strings":{}}; written on each change.
     public static class PlayerPrefs
     {
         static readonly object gate = new object();
-        static Dictionary<string, object> data;
+        static Dictionary<string, string> data;
         static string loadedFrom;
 
-        static Dictionary<string, object> Data()
+        static Dictionary<string, string> Data()
         {
             string path = Path.Combine(Application.persistentDataPath, "PlayerPrefs.json");
             if (data != null && path == loadedFrom) return data;
-            data = new Dictionary<string, object>();
+            data = new Dictionary<string, string>();
             loadedFrom = path;
             if (!File.Exists(path)) return data;
             try
             {
                 using var doc = JsonDocument.Parse(File.ReadAllText(path));
-                foreach (var sec in doc.RootElement.EnumerateObject())
-                    foreach (var kv in sec.Value.EnumerateObject())
-                    {
-                        var v = kv.Value;
-                        if (sec.Name == "ints") data[kv.Name] = v.GetInt32();
-                        else if (sec.Name == "floats") data[kv.Name] = v.ValueKind == JsonValueKind.String ? float.Parse(v.GetString(), CultureInfo.InvariantCulture) : v.GetSingle();
-                        else if (sec.Name == "strings") data[kv.Name] = v.GetString();
-                    }
+                if (doc.RootElement.TryGetProperty("strings", out var strings))
+                    foreach (var kv in strings.EnumerateObject()) data[kv.Name] = kv.Value.GetString();
             }
             catch (Exception e) { Debug.LogWarning("PlayerPrefs: cannot read " + path + ": " + e.Message); }
             return data;
@@ -147,54 +136,21 @@ namespace UnityEngine
 
         static void Write()
         {
-            var d = Data();
             string tmp = loadedFrom + ".tmp";
-            using (var fs = File.Create(tmp))
-            using (var w = new Utf8JsonWriter(fs, new JsonWriterOptions { Indented = true }))
-            {
-                w.WriteStartObject();
-                foreach (var sec in new[] { "strings", "ints", "floats" })
-                {
-                    w.WriteStartObject(sec);
-                    foreach (var kv in d)
-                    {
-                        if (sec == "strings" && kv.Value is string s) w.WriteString(kv.Key, s);
-                        else if (sec == "ints" && kv.Value is int i) w.WriteNumber(kv.Key, i);
-                        else if (sec == "floats" && kv.Value is float f)
-                        {
-                            if (float.IsFinite(f)) w.WriteNumber(kv.Key, f);
-                            else w.WriteString(kv.Key, f.ToString(CultureInfo.InvariantCulture));
-                        }
-                    }
-                    w.WriteEndObject();
-                }
-                w.WriteEndObject();
-            }
+            File.WriteAllText(tmp, JsonSerializer.Serialize(new Dictionary<string, Dictionary<string, string>> { ["strings"] = Data() }));
             File.Move(tmp, loadedFrom, true);
         }
 
-        static void Set(string key, object value)
+        public static void SetString(string key, string value)
         {
             if (key == null) throw new ArgumentNullException(nameof(key));
-            lock (gate) { Data()[key] = value; Write(); }
+            lock (gate) { Data()[key] = value ?? ""; Write(); }
         }
-        static T Get<T>(string key, T def)
+        public static string GetString(string key) => GetString(key, "");
+        public static string GetString(string key, string defaultValue)
         {
-            lock (gate) return key != null && Data().TryGetValue(key, out var o) && o is T t ? t : def;
+            lock (gate) return key != null && Data().TryGetValue(key, out var v) ? v : defaultValue;
         }
-
-        public static void SetString(string key, string value) => Set(key, value ?? "");
-        public static void SetInt(string key, int value) => Set(key, value);
-        public static void SetFloat(string key, float value) => Set(key, value);
-        public static string GetString(string key) => Get(key, "");
-        public static string GetString(string key, string defaultValue) => Get(key, defaultValue);
-        public static int GetInt(string key) => Get(key, 0);
-        public static int GetInt(string key, int defaultValue) => Get(key, defaultValue);
-        public static float GetFloat(string key) => Get(key, 0f);
-        public static float GetFloat(string key, float defaultValue) => Get(key, defaultValue);
-        public static bool HasKey(string key) { lock (gate) return key != null && Data().ContainsKey(key); }
-        public static void DeleteKey(string key) { lock (gate) if (key != null && Data().Remove(key)) Write(); }
-        public static void DeleteAll() { lock (gate) { Data().Clear(); Write(); } }
         public static void Save() { lock (gate) Write(); }
     }
 

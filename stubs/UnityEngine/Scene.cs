@@ -79,11 +79,7 @@ namespace UnityEngine
         [SerializeField] bool m_Orthographic;
         [SerializeField] float m_OrthographicSize = 5;
         [SerializeField] float m_FieldOfView = 60;
-        [SerializeField] float m_NearClipPlane = 0.3f;
-        [SerializeField] float m_FarClipPlane = 1000;
         [SerializeField] float m_Depth;
-        [SerializeField] int m_CullingMask = -1;
-        [SerializeField] Color m_BackGroundColor = new Color(0.19f, 0.3f, 0.47f, 0);
         float aspectSet = -1;
 
         /// <summary>The first active enabled camera tagged MainCamera, else the first active enabled camera.</summary>
@@ -91,24 +87,16 @@ namespace UnityEngine
         {
             get
             {
-                var all = allCameras;
+                var all = FindObjectsOfType<Camera>();
                 return all.FirstOrDefault(c => c.CompareTag("MainCamera")) ?? all.FirstOrDefault();
             }
         }
-        public static Camera[] allCameras => FindObjectsOfType<Camera>();
 
         public bool orthographic { get => m_Orthographic; set => m_Orthographic = value; }
         public float orthographicSize { get => m_OrthographicSize; set => m_OrthographicSize = value; }
         public float fieldOfView { get => m_FieldOfView; set => m_FieldOfView = value; }
-        public float nearClipPlane { get => m_NearClipPlane; set => m_NearClipPlane = value; }
-        public float farClipPlane { get => m_FarClipPlane; set => m_FarClipPlane = value; }
         public float depth { get => m_Depth; set => m_Depth = value; }
-        public int cullingMask { get => m_CullingMask; set => m_CullingMask = value; }
-        public Color backgroundColor { get => m_BackGroundColor; set => m_BackGroundColor = value; }
         public float aspect { get => aspectSet > 0 ? aspectSet : Screen.height > 0 ? (float)Screen.width / Screen.height : 1; set => aspectSet = value; }
-        public void ResetAspect() { aspectSet = -1; }
-        public int pixelWidth => Screen.width;
-        public int pixelHeight => Screen.height;
         public void Render() { }
 
         // Half extents of the view at distance z: (half width, half height).
@@ -117,25 +105,12 @@ namespace UnityEngine
             float h = m_Orthographic ? m_OrthographicSize : Math.Abs(z) * Mathf.Tan(m_FieldOfView * 0.5f * Mathf.Deg2Rad);
             return new Vector2(h * aspect, h);
         }
-        public Vector3 WorldToViewportPoint(Vector3 position)
+        public Vector3 WorldToScreenPoint(Vector3 position)
         {
             var local = Quaternion.Inverse(transform.rotation) * (position - transform.position);
             var e = HalfExtents(local.z);
-            return new Vector3(e.x == 0 ? 0.5f : local.x / e.x * 0.5f + 0.5f, e.y == 0 ? 0.5f : local.y / e.y * 0.5f + 0.5f, local.z);
+            return new Vector3((e.x == 0 ? 0.5f : local.x / e.x * 0.5f + 0.5f) * Screen.width, (e.y == 0 ? 0.5f : local.y / e.y * 0.5f + 0.5f) * Screen.height, local.z);
         }
-        public Vector3 ViewportToWorldPoint(Vector3 position)
-        {
-            var e = HalfExtents(position.z);
-            var local = new Vector3((position.x - 0.5f) * 2 * e.x, (position.y - 0.5f) * 2 * e.y, position.z);
-            return transform.position + transform.rotation * local;
-        }
-        public Vector3 WorldToScreenPoint(Vector3 position)
-        {
-            var v = WorldToViewportPoint(position);
-            return new Vector3(v.x * Screen.width, v.y * Screen.height, v.z);
-        }
-        public Vector3 ScreenToWorldPoint(Vector3 position)
-            => ViewportToWorldPoint(new Vector3(position.x / Screen.width, position.y / Screen.height, position.z));
     }
 
     public static class RectTransformUtility
@@ -159,11 +134,8 @@ namespace UnityEngine
     {
         [SerializeField] Sprite m_Sprite;
         [SerializeField] Color m_Color = Color.white;
-        [SerializeField] bool m_FlipX, m_FlipY;
         public Sprite sprite { get => m_Sprite; set => m_Sprite = value; }
         public Color color { get => m_Color; set => m_Color = value; }
-        public bool flipX { get => m_FlipX; set => m_FlipX = value; }
-        public bool flipY { get => m_FlipY; set => m_FlipY = value; }
     }
 
     public class AnimationClip : Object
@@ -212,7 +184,6 @@ namespace UnityEngine
         public bool playOnAwake { get => m_PlayOnAwake; set => m_PlayOnAwake = value; }
         /// <summary>Stand-in only: the clip and volume scale of the last PlayOneShot.</summary>
         public AudioClip LastOneShotClip { get; private set; }
-        public float LastOneShotVolume { get; private set; }
 
         float Elapsed => ((paused ? pausedAt : Time.time) - startTime) * Math.Abs(m_Pitch);
         public bool isPlaying => playing && !paused && m_audioClip != null && (m_Loop || Elapsed < m_audioClip.length);
@@ -229,9 +200,8 @@ namespace UnityEngine
         }
         public void Stop() { playing = false; paused = false; }
         public void Pause() { if (playing && !paused) { paused = true; pausedAt = Time.time; } }
-        public void UnPause() { if (paused) { paused = false; startTime += Time.time - pausedAt; } }
         public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1);
-        public void PlayOneShot(AudioClip clip, float volumeScale) { LastOneShotClip = clip; LastOneShotVolume = volumeScale; }
+        public void PlayOneShot(AudioClip clip, float volumeScale) { LastOneShotClip = clip; }
 
         void OnEnable() { if (m_PlayOnAwake && !playing) Play(); }
         void OnDisable() => Stop();
@@ -259,29 +229,23 @@ namespace UnityEngine
         public Collider collider { get; set; }
         public GameObject gameObject => collider != null ? collider.gameObject : null;
         public Transform transform => collider != null ? collider.transform : null;
-        public Vector3 relativeVelocity { get; set; }
     }
 
     public class Collision2D
     {
         public Collision2D() { }
-        public Collision2D(Collider2D collider, Collider2D otherCollider = null) { this.collider = collider; this.otherCollider = otherCollider; }
+        public Collision2D(Collider2D collider) { this.collider = collider; }
         public Collider2D collider { get; set; }
-        public Collider2D otherCollider { get; set; }
         public GameObject gameObject => collider != null ? collider.gameObject : null;
         public Transform transform => collider != null ? collider.transform : null;
-        public Vector2 relativeVelocity { get; set; }
     }
 
     public enum TouchPhase { Began = 0, Moved = 1, Stationary = 2, Ended = 3, Canceled = 4 }
 
     public struct Touch
     {
-        public int fingerId { get; set; }
         public Vector2 position { get; set; }
-        public Vector2 deltaPosition { get; set; }
         public float deltaTime { get; set; }
-        public int tapCount { get; set; }
         public TouchPhase phase { get; set; }
     }
 
@@ -295,9 +259,6 @@ namespace UnityEngine
 
         public static Touch[] touches { get => (Touch[])touchList.Clone(); set => touchList = value ?? new Touch[0]; }
         public static int touchCount => touchList.Length;
-        public static Touch GetTouch(int index) => touchList[index];
-        public static bool touchSupported => true;
-        public static bool multiTouchEnabled { get; set; } = true;
         public static Vector3 mousePosition { get; set; }
 
         /// <summary>Stand-in only: presses (true) or releases (false) mouse button 0, 1 or 2.</summary>
@@ -403,8 +364,6 @@ namespace UnityEngine.Rendering
     public class CommandBuffer : IDisposable
     {
         public string name { get; set; } = "";
-        public int sizeInBytes => 0;
-        public void IssuePluginEvent(IntPtr callback, int eventID) { }
         public void IssuePluginEventAndData(IntPtr callback, int eventID, IntPtr data) { }
         public void Clear() { }
         public void Release() { }

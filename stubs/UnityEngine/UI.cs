@@ -85,7 +85,7 @@ namespace UnityEngine.UI
         public virtual bool IsInteractable() => m_Interactable;
     }
 
-    public class Button : Selectable, IPointerClickHandler, ISubmitHandler
+    public class Button : Selectable
     {
         [Serializable] public class ButtonClickedEvent : UnityEvent { }
         [SerializeField] ButtonClickedEvent m_OnClick = new ButtonClickedEvent();
