@@ -12,25 +12,19 @@ namespace UnityEngine
     public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
 
     /// <summary>A root Canvas that is not WorldSpace keeps its RectTransform sized to the screen divided by scaleFactor
-    /// (bottom-left anchored, centred on the screen; in ScreenSpaceCamera placed planeDistance in front of worldCamera).</summary>
+    /// (bottom-left anchored, centred on the screen; in ScreenSpaceCamera placed m_PlaneDistance in front of m_Camera).</summary>
     [RequireComponent(typeof(RectTransform))]
     public sealed class Canvas : Behaviour
     {
         [SerializeField] RenderMode m_RenderMode;
         [SerializeField] Camera m_Camera;
         [SerializeField] float m_PlaneDistance = 100;
-        [SerializeField] bool m_PixelPerfect;
-        [SerializeField] bool m_OverrideSorting;
         [SerializeField] int m_SortingOrder;
         [SerializeField] string m_SortingLayerName = "Default";
         [SerializeField] float m_ScaleFactor = 1;
         [SerializeField] float m_ReferencePixelsPerUnit = 100;
 
         public RenderMode renderMode { get => m_RenderMode; set { m_RenderMode = value; Fit(); } }
-        public Camera worldCamera { get => m_Camera; set { m_Camera = value; Fit(); } }
-        public float planeDistance { get => m_PlaneDistance; set { m_PlaneDistance = value; Fit(); } }
-        public bool pixelPerfect { get => m_PixelPerfect; set => m_PixelPerfect = value; }
-        public bool overrideSorting { get => m_OverrideSorting; set => m_OverrideSorting = value; }
         public int sortingOrder { get => m_SortingOrder; set => m_SortingOrder = value; }
         public string sortingLayerName { get => m_SortingLayerName; set => m_SortingLayerName = value ?? "Default"; }
         public float scaleFactor { get => m_ScaleFactor; set { m_ScaleFactor = Math.Max(0.0001f, value); Fit(); } }
@@ -249,29 +243,13 @@ namespace UnityEngine
         public TouchPhase phase { get; set; }
     }
 
-    /// <summary>Reads the input state the host or a test sets: touches and mousePosition are settable here,
-    /// and SetMouseButton presses or releases a button (GetMouseButtonDown/Up answer true until the end of the next frame).</summary>
+    /// <summary>Reads the input state the host or a test sets: touches are settable here.</summary>
     public static class Input
     {
         static Touch[] touchList = new Touch[0];
-        static readonly bool[] buttons = new bool[3];
-        static readonly int[] changedFrame = { -10, -10, -10 };
 
         public static Touch[] touches { get => (Touch[])touchList.Clone(); set => touchList = value ?? new Touch[0]; }
         public static int touchCount => touchList.Length;
-        public static Vector3 mousePosition { get; set; }
-
-        /// <summary>Stand-in only: presses (true) or releases (false) mouse button 0, 1 or 2.</summary>
-        public static void SetMouseButton(int button, bool pressed)
-        {
-            if (buttons[button] == pressed) return;
-            buttons[button] = pressed;
-            changedFrame[button] = Time.frameCount;
-        }
-        static bool Fresh(int button) => button >= 0 && button < 3 && Time.frameCount <= changedFrame[button] + 1;
-        public static bool GetMouseButton(int button) => button >= 0 && button < 3 && buttons[button];
-        public static bool GetMouseButtonDown(int button) => GetMouseButton(button) && Fresh(button);
-        public static bool GetMouseButtonUp(int button) => button >= 0 && button < 3 && !buttons[button] && Fresh(button);
     }
 
     /// <summary>No keyboard shows here: visible and area (its rect in screen pixels) are set by the host or a test.</summary>
@@ -315,18 +293,6 @@ namespace UnityEngine
         public int length => m_Curve?.Length ?? 0;
         public Keyframe this[int index] => m_Curve[index];
 
-        public int AddKey(float time, float value) => AddKey(new Keyframe(time, value));
-        public int AddKey(Keyframe key)
-        {
-            var list = (m_Curve ?? new Keyframe[0]).ToList();
-            if (list.Any(k => k.time == key.time)) return -1;
-            int i = list.FindIndex(k => k.time > key.time);
-            if (i < 0) i = list.Count;
-            list.Insert(i, key);
-            m_Curve = list.ToArray();
-            return i;
-        }
-
         public float Evaluate(float time)
         {
             var k = m_Curve;
@@ -348,8 +314,6 @@ namespace UnityEngine
             float slope = timeEnd == timeStart ? 0 : (valueEnd - valueStart) / (timeEnd - timeStart);
             return new AnimationCurve(new Keyframe(timeStart, valueStart, 0, slope), new Keyframe(timeEnd, valueEnd, slope, 0));
         }
-        public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd)
-            => new AnimationCurve(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
     }
 
     public static class Graphics

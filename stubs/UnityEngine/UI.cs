@@ -15,32 +15,24 @@ namespace UnityEngine.UI
     public abstract class Graphic : UIBehaviour
     {
         [SerializeField] Color m_Color = Color.white;
-        [SerializeField] bool m_RaycastTarget = true;
 
         public virtual Color color { get => m_Color; set => m_Color = value; }
-        public virtual bool raycastTarget { get => m_RaycastTarget; set => m_RaycastTarget = value; }
         public RectTransform rectTransform => transform as RectTransform;
         public Canvas canvas => GetComponentInParent<Canvas>();
         public virtual void SetNativeSize() { }
     }
 
-    public abstract class MaskableGraphic : Graphic
-    {
-        [SerializeField] bool m_Maskable = true;
-        public bool maskable { get => m_Maskable; set => m_Maskable = value; }
-    }
+    public abstract class MaskableGraphic : Graphic { }
 
     public class Text : MaskableGraphic
     {
         [SerializeField] protected string m_Text = "";
         [SerializeField] Font m_Font;
         [SerializeField] int m_FontSize = 14;
-        [SerializeField] bool m_RichText = true;
 
         public virtual string text { get => m_Text; set => m_Text = value ?? ""; }
         public Font font { get => m_Font; set => m_Font = value; }
         public int fontSize { get => m_FontSize; set => m_FontSize = value; }
-        public bool supportRichText { get => m_RichText; set => m_RichText = value; }
     }
 
     public class Image : MaskableGraphic
@@ -50,18 +42,12 @@ namespace UnityEngine.UI
         [SerializeField] Sprite m_Sprite;
         Sprite m_OverrideSprite;
         [SerializeField] Type m_Type;
-        [SerializeField] bool m_PreserveAspect;
         [SerializeField] float m_FillAmount = 1;
-        [SerializeField] bool m_FillClockwise = true;
-        [SerializeField] int m_FillOrigin;
 
         public Sprite sprite { get => m_Sprite; set => m_Sprite = value; }
         public Sprite overrideSprite { get => m_OverrideSprite != null ? m_OverrideSprite : m_Sprite; set => m_OverrideSprite = value; }
         public Type type { get => m_Type; set => m_Type = value; }
-        public bool preserveAspect { get => m_PreserveAspect; set => m_PreserveAspect = value; }
         public float fillAmount { get => m_FillAmount; set => m_FillAmount = Mathf.Clamp01(value); }
-        public bool fillClockwise { get => m_FillClockwise; set => m_FillClockwise = value; }
-        public int fillOrigin { get => m_FillOrigin; set => m_FillOrigin = value; }
 
         /// <summary>Sizes the rect to the sprite's pixel size (a sprite and canvas of equal pixels per unit).</summary>
         public override void SetNativeSize()
@@ -77,10 +63,8 @@ namespace UnityEngine.UI
     public class Selectable : UIBehaviour
     {
         [SerializeField] bool m_Interactable = true;
-        [SerializeField] Graphic m_TargetGraphic;
 
         public bool interactable { get => m_Interactable; set => m_Interactable = value; }
-        public Graphic targetGraphic { get => m_TargetGraphic; set => m_TargetGraphic = value; }
 
         public virtual bool IsInteractable() => m_Interactable;
     }
@@ -112,8 +96,6 @@ namespace UnityEngine.UI
         [SerializeField] protected float m_Value;
         [SerializeField] SliderEvent m_OnValueChanged = new SliderEvent();
 
-        public float minValue { get => m_MinValue; set { m_MinValue = value; Set(m_Value, true); } }
-        public float maxValue { get => m_MaxValue; set { m_MaxValue = value; Set(m_Value, true); } }
         public bool wholeNumbers { get => m_WholeNumbers; set { m_WholeNumbers = value; Set(m_Value, true); } }
         public virtual float value { get => m_WholeNumbers ? Mathf.Round(m_Value) : m_Value; set => Set(value, true); }
         public float normalizedValue
@@ -122,7 +104,6 @@ namespace UnityEngine.UI
             set => this.value = Mathf.Lerp(m_MinValue, m_MaxValue, value);
         }
         public SliderEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
-        public virtual void SetValueWithoutNotify(float input) => Set(input, false);
 
         protected virtual void Set(float input, bool sendCallback)
         {
@@ -155,7 +136,6 @@ namespace UnityEngine.UI
         public SubmitEvent onEndEdit { get => m_OnEndEdit; set => m_OnEndEdit = value; }
         public OnChangeEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
 
-        public void SetTextWithoutNotify(string input) => SetText(input, false);
         void SetText(string value, bool sendCallback)
         {
             value = (value ?? "").Replace("\0", "");
@@ -175,7 +155,6 @@ namespace UnityEngine.UI
 
         [SerializeField] RectTransform m_Content;
         [SerializeField] RectTransform m_Viewport;
-        [SerializeField] bool m_Horizontal = true;
         [SerializeField] bool m_Vertical = true;
         [SerializeField] Vector2 m_NormalizedPosition = new Vector2(0, 1);
         [SerializeField] ScrollRectEvent m_OnValueChanged = new ScrollRectEvent();
@@ -183,7 +162,6 @@ namespace UnityEngine.UI
 
         public RectTransform content { get => m_Content; set => m_Content = value; }
         public RectTransform viewport { get => m_Viewport; set => m_Viewport = value; }
-        public bool horizontal { get => m_Horizontal; set => m_Horizontal = value; }
         public bool vertical { get => m_Vertical; set => m_Vertical = value; }
         public Vector2 velocity { get => m_Velocity; set => m_Velocity = value; }
         public ScrollRectEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
@@ -202,7 +180,6 @@ namespace UnityEngine.UI
         }
         public float horizontalNormalizedPosition { get => m_NormalizedPosition.x; set => normalizedPosition = new Vector2(value, m_NormalizedPosition.y); }
         public float verticalNormalizedPosition { get => m_NormalizedPosition.y; set => normalizedPosition = new Vector2(m_NormalizedPosition.x, value); }
-        public virtual void StopMovement() { m_Velocity = Vector2.zero; }
     }
 
     [RequireComponent(typeof(Canvas))]
