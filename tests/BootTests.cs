@@ -148,7 +148,8 @@ namespace Blocks.Tests
             Write("Persistent/Apk/99.0.apk", "apk");
             Pong("99.0", Server.Url + "game.apk");
             Boot();
-            Alert("您已下载最新安装包");
+            Alert("您已下载最新安装包").R_ConfirmBtn.onClick.Invoke();
+            Alert("自动安装失败"); // the install fails at once here: its dialog, opened from the confirm, stays shown
             Assert.Null(UnityEngine.Object.FindObjectOfType<UIClientUpdateView>());
             lock (Server.Requests) Assert.DoesNotContain(Server.Requests, r => r.StartsWith("GET /game.apk"));
         }

@@ -22,16 +22,18 @@ namespace Blocks
 
         private void OnClickConfirmButton()
         {
+            // Closed first, so a dialog the callback opens again stays shown.
+            UIManager.CloseView(this);
             if (confirmCallBack != null)
                 confirmCallBack();
-            UIManager.CloseView(this);
         }
 
         private void OnClickCancelButton()
         {
+            // Closed first, so a dialog the callback opens again stays shown.
+            UIManager.CloseView(this);
             if (cancleCallBack != null)
                 cancleCallBack();
-            UIManager.CloseView(this);
         }
 
         public void ShowDialog(string content, Action confirmFunc = null, Action cancelFunc = null,string titleTxt = null,string confirmTxt = null,string cancelTxt = null)
