@@ -557,20 +557,9 @@ namespace UnityEngine
         object Value(JsonElement e, Type t, object existing)
         {
             if (Special(e, out var kind, out var arg)) return kind == "ref" ? Ref(arg, t) : Asset(arg, t);
-            var elem = t.IsArray ? t.GetElementType() : t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>) ? t.GetGenericArguments()[0] : null;
+            var elem = JsonUtility.ElementType(t);
             if (elem != null && e.ValueKind == JsonValueKind.Array && (HasSpecial(e) || typeof(Object).IsAssignableFrom(elem)))
-            {
-                var items = e.EnumerateArray().Select(x => Value(x, elem, null)).ToList();
-                if (t.IsArray)
-                {
-                    var a = Array.CreateInstance(elem, items.Count);
-                    for (int i = 0; i < items.Count; i++) a.SetValue(items[i], i);
-                    return a;
-                }
-                var list = (IList)Activator.CreateInstance(t);
-                foreach (var item in items) list.Add(item);
-                return list;
-            }
+                return JsonUtility.Collection(t, e.EnumerateArray().Select(x => Value(x, elem, null)).ToList());
             if (typeof(Object).IsAssignableFrom(t))
             {
                 if (e.ValueKind != JsonValueKind.Null) Debug.LogWarning("Prefab " + rootJsonName + ": a " + t.Name + " needs {\"ref\":...} or {\"asset\":...}");

@@ -37,7 +37,21 @@ namespace UnityEngine
         });
 
         static bool IsList(Type t) => t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>);
-        static Type ElementType(Type t) => t.IsArray ? t.GetElementType() : IsList(t) ? t.GetGenericArguments()[0] : null;
+        internal static Type ElementType(Type t) => t.IsArray ? t.GetElementType() : IsList(t) ? t.GetGenericArguments()[0] : null;
+
+        /// <summary>An array or List&lt;T&gt; of type t holding the items.</summary>
+        internal static object Collection(Type t, List<object> items)
+        {
+            if (t.IsArray)
+            {
+                var arr = Array.CreateInstance(t.GetElementType(), items.Count);
+                for (int i = 0; i < items.Count; i++) arr.SetValue(items[i], i);
+                return arr;
+            }
+            var list = (IList)Activator.CreateInstance(t);
+            foreach (var item in items) list.Add(item);
+            return list;
+        }
         static bool IsLeaf(Type t) => t.IsPrimitive || t == typeof(string) || t.IsEnum;
 
         static bool IsSerializableType(Type t)
@@ -202,16 +216,7 @@ namespace UnityEngine
                 if (et != null)
                 {
                     if (k != JsonValueKind.Array) return existing;
-                    var items = e.EnumerateArray().Select(x => ReadValue(x, et, null) ?? (et.IsValueType ? Activator.CreateInstance(et) : null)).ToList();
-                    if (t.IsArray)
-                    {
-                        var arr = Array.CreateInstance(et, items.Count);
-                        for (int i = 0; i < items.Count; i++) arr.SetValue(items[i], i);
-                        return arr;
-                    }
-                    var list = (IList)Activator.CreateInstance(t);
-                    foreach (var item in items) list.Add(item);
-                    return list;
+                    return Collection(t, e.EnumerateArray().Select(x => ReadValue(x, et, null) ?? (et.IsValueType ? Activator.CreateInstance(et) : null)).ToList());
                 }
                 if (k != JsonValueKind.Object) return existing ?? (t.IsValueType ? Activator.CreateInstance(t) : null);
                 var target = existing ?? NewInstance(t);
