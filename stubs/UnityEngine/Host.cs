@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine (UnityEngine): the player loop the host drives. It sends the messages
-// (Awake, OnEnable, Start, Update, LateUpdate, OnDisable, OnDestroy, OnApplication*), steps coroutines,
+// (Awake, OnEnable, Start, Update, LateUpdate, OnGUI, OnDisable, OnDestroy, OnApplication*), steps coroutines,
 // pumps the main thread's SynchronizationContext, keeps Time, and destroys objects at the end of the
 // frame. Host is not a Unity type: it is the part the Unity player plays, called by example/ and tests/.
 using System;
@@ -73,6 +73,8 @@ namespace UnityEngine
             foreach (var c in Ordered()) if (IsRunning(c)) Invoke(c, "LateUpdate", null);
             // Objects destroyed this frame are gone before rendering, so before WaitForEndOfFrame resumes.
             FlushDestroyed();
+            // OnGUI runs after rendering, before WaitForEndOfFrame resumes.
+            foreach (var c in Ordered()) if (IsRunning(c)) Invoke(c, "OnGUI", null);
             StepCoroutines(true);
         }
 
