@@ -190,6 +190,19 @@ return w3.serial, getmetatable(w3) == view, rawequal(w3, go:GetComponent(typeof(
         }
 
         [Fact]
+        public void APrefabPropertyOfASpriteAssetReachesTheViewsLuaAsASprite()
+        {
+            // A PNG header of a 4x4 image.
+            File.WriteAllBytes(Write("Assets/Resources/Images/star.png", ""), new byte[] { 0x89, 80, 78, 71, 13, 10, 26, 10, 0, 0, 0, 13, 73, 72, 68, 82, 0, 0, 0, 4, 0, 0, 0, 4 });
+            Write("Assets/LuaScripts/ui/star.lua", "return { OnCreate = function(self) self.gameObject:GetComponent(typeof(CS.UnityEngine.UI.Image)).sprite = self.star end }");
+            Prefab("View/Star", @"{'name':'Star','components':[{'type':'UnityEngine.UI.Image'},{'type':'Blocks.Lua.LuaScript','fields':{'m_ScriptDump':'return require [[ui.star]]',
+'Single':true,'properties':[{'name':'star','type':'Sprite','obj':{'asset':'Images/star#UnityEngine.Sprite'}}]}}]}");
+            var g = Launch("view = CS.Blocks.Lua.LuaManager.OpenView('Star')");
+            var sprite = g.Get<LuaTable>("view").Get<GameObject>("gameObject").GetComponent<UnityEngine.UI.Image>().sprite;
+            Assert.Equal(("star", 4f), (sprite?.name, sprite?.rect.width));
+        }
+
+        [Fact]
         public void ManagerCallsReachTheDeviceScenesEntitiesAndRestart()
         {
             var g = Launch(@"local M = CS.Blocks.Lua.LuaManager

@@ -20,7 +20,8 @@
 //   rules), else through a writable public property of that name. A plain JSON value is read as JsonUtility reads it;
 //   {"ref":"path#Type"} is an object of the prefab (path by names from the root, "" or the root's name for the root;
 //   #Type picks a component, else the field's type decides); {"asset":"path"} is an asset of the field's type, looked up
-//   in the same bundle first (when the prefab comes from one), then with Resources.Load. Arrays and lists may hold
+//   in the same bundle first (when the prefab comes from one), then with Resources.Load; {"asset":"path#Type"} loads it
+//   as that type instead (e.g. "Images/star#UnityEngine.Sprite" for a Sprite in an Object field). Arrays and lists may hold
 //   both, and so may nested [Serializable] objects. Transform fields: localPosition, localScale, localRotation (euler
 //   {"x","y","z"}), localEulerAngles; RectTransform also anchoredPosition, sizeDelta, pivot, anchorMin, anchorMax.
 //   A loaded prefab is an asset: its objects are in no scene and get no messages; Instantiate copies it into the scene.
@@ -599,10 +600,13 @@ namespace UnityEngine
             return found;
         }
 
-        Object Asset(string path, Type want)
+        Object Asset(string spec, Type want)
         {
-            var found = (bundle != null ? bundle.LoadAsset(path, want) : null) ?? Resources.Load(path, want);
-            if (found == null) Debug.LogWarning("Prefab " + rootJsonName + ": asset " + path + " finds no " + want.Name);
+            int hash = spec.LastIndexOf('#');
+            string path = hash < 0 ? spec : spec.Substring(0, hash);
+            var t = hash < 0 ? want : AssetLoader.FindType(spec.Substring(hash + 1));
+            var found = t == null || !want.IsAssignableFrom(t) ? null : (bundle != null ? bundle.LoadAsset(path, t) : null) ?? Resources.Load(path, t);
+            if (found == null) Debug.LogWarning("Prefab " + rootJsonName + ": asset " + spec + " finds no " + want.Name);
             return found;
         }
     }
