@@ -30,7 +30,8 @@ namespace Blocks.Net
 
         private IEnumerator WaitConnect(ISession s, NetConnectAsync connectAsync, Action onDone)
         {
-            while (!connectAsync.IsDone() && !s.IsConnect())
+            // A TcpSession sets its connectAsync done once connected, so only the WebSocket session is asked.
+            while (!connectAsync.IsDone() && (s is TcpSession || !s.IsConnect()))
             {
                 yield return null;
             }

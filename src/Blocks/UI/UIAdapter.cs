@@ -64,6 +64,7 @@ namespace Blocks.UI
 
         protected override void Awake()
         {
+            CheckResolution();
         }
 
         /// <summary>
