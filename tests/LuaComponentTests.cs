@@ -15,13 +15,12 @@ namespace Blocks.Tests
     public class LuaComponentTests : AssetsTestHost
     {
         readonly string cwd = Directory.GetCurrentDirectory();
-        readonly TextWriter console = Console.Out;
-        readonly StringWriter log = new StringWriter();
+        readonly StringWriter log;
 
         public LuaComponentTests()
         {
             Directory.SetCurrentDirectory(Dir);
-            Console.SetOut(log);
+            log = CaptureLog();
             Write("Assets/LuaScripts/LuaGlobal.lua", "return {}");
             // Every call of log(...) in Lua is kept, in order, in the global list calls.
             Write("Assets/LuaScripts/log.lua", "calls = {}\nfunction log(s) calls[#calls + 1] = s end");
@@ -29,7 +28,6 @@ namespace Blocks.Tests
 
         public override void Dispose()
         {
-            Console.SetOut(console);
             Directory.SetCurrentDirectory(cwd);
             // The view and widget pools and the dialogs are static: they outlive the player's reset.
             LuaManager.CleanAllView();

@@ -19,18 +19,16 @@ function G.Update(dt) G.frames = G.frames + 1; G.dt = dt end
 function G.OnSceneLoaded(name) G.scene = name end
 return G";
         readonly string cwd = Directory.GetCurrentDirectory();
-        readonly TextWriter console = Console.Out;
-        readonly StringWriter log = new StringWriter();
+        readonly StringWriter log;
 
         public LuaMainTests()
         {
             Directory.SetCurrentDirectory(Dir);
-            Console.SetOut(log);
+            log = CaptureLog();
         }
 
         public override void Dispose()
         {
-            Console.SetOut(console);
             Directory.SetCurrentDirectory(cwd);
             Environment.SetEnvironmentVariable("BLOCKS_LUA_MAIN", null);
             Environment.SetEnvironmentVariable("BLOCKS_LUA_LAUNCH_AWAKE", null);

@@ -32,6 +32,7 @@ namespace Blocks.Tests
         public override void Dispose()
         {
             AndroidJavaObject.Answer = null;
+            TouchScreenKeyboard.visible = false;
             Environment.SetEnvironmentVariable("BLOCKS_LUA_LAUNCH_AWAKE", null);
             Environment.SetEnvironmentVariable("BLOCKS_LUA_MAIN", null);
             Directory.SetCurrentDirectory(cwd);
@@ -231,34 +232,24 @@ CS.AndroidTools.I:ShowLongToast('long')");
         public void UnansweredTheSdkAndTheDeviceGiveLuaTheChannelTheKeyboardHeightAndAPauseWithoutExceptions()
         {
             typeof(TelromexAnalytics).GetField("sUserInfo", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-            var console = Console.Out;
-            var log = new StringWriter();
-            Console.SetOut(log);
-            try
-            {
-                var r = Game(@"R.ok, R.heights = pcall(function() R.channel = CS.TelromexAnalytics.GetChannel() end), {}
+            var log = CaptureLog();
+            var r = Game(@"R.ok, R.heights = pcall(function() R.channel = CS.TelromexAnalytics.GetChannel() end), {}
 local canvas = CS.UnityEngine.GameObject('Canvas', typeof(CS.UnityEngine.RectTransform), typeof(CS.UnityEngine.UI.CanvasScaler))
 local input = CS.UnityEngine.GameObject('Input', typeof(CS.UnityEngine.RectTransform))
 input.transform:SetParent(canvas.transform)
 input:AddComponent(typeof(CS.Blocks.UI.AdaptiveMobileKeyboard)).OnKeyboardHeightChanged = function(h) R.heights[#R.heights + 1] = h end");
-                // The user opens an 800-pixel keyboard on the 1080x1920 screen (the canvas's size), then closes it.
-                TouchScreenKeyboard.area = new Rect(0, 1120, 1080, 800);
-                TouchScreenKeyboard.visible = true;
-                Host.Frame();
-                TouchScreenKeyboard.visible = false;
-                Host.Frame();
-                Host.ApplicationPause(true);
-                Host.ApplicationPause(false);
-                Assert.Equal(new object[] { true, null }, new[] { r.Get<object>("ok"), r.Get<object>("channel") });
-                var heights = r.Get<LuaTable>("heights");
-                Assert.Equal(new[] { 800.0, 0.0 }, Enumerable.Range(1, heights.Length).Select(i => heights.Get<int, double>(i)));
-                Assert.DoesNotContain("[Exception]", log.ToString());
-            }
-            finally
-            {
-                Console.SetOut(console);
-                TouchScreenKeyboard.visible = false;
-            }
+            // The user opens an 800-pixel keyboard on the 1080x1920 screen (the canvas's size), then closes it.
+            TouchScreenKeyboard.area = new Rect(0, 1120, 1080, 800);
+            TouchScreenKeyboard.visible = true;
+            Host.Frame();
+            TouchScreenKeyboard.visible = false;
+            Host.Frame();
+            Host.ApplicationPause(true);
+            Host.ApplicationPause(false);
+            Assert.Equal(new object[] { true, null }, new[] { r.Get<object>("ok"), r.Get<object>("channel") });
+            var heights = r.Get<LuaTable>("heights");
+            Assert.Equal(new[] { 800.0, 0.0 }, Enumerable.Range(1, heights.Length).Select(i => heights.Get<int, double>(i)));
+            Assert.DoesNotContain("[Exception]", log.ToString());
         }
 
         /// <summary>The receiver Telromex.Init made, when the bridge's first use in this process fell in this test; else one made the same way.</summary>

@@ -11,6 +11,7 @@ namespace Blocks.Tests
     public abstract class TestHost : IDisposable
     {
         protected readonly string Dir = Path.Combine(Path.GetTempPath(), "blocks-tests", Guid.NewGuid().ToString("N"));
+        TextWriter console;
 
         protected TestHost()
         {
@@ -31,8 +32,18 @@ namespace Blocks.Tests
             return path;
         }
 
+        /// <summary>Keeps what the game logs (Debug writes to the console) until the test ends.</summary>
+        protected StringWriter CaptureLog()
+        {
+            console ??= Console.Out;
+            var log = new StringWriter();
+            Console.SetOut(log);
+            return log;
+        }
+
         public virtual void Dispose()
         {
+            if (console != null) Console.SetOut(console);
             // A started game leaves its entities in the loader singleton; the next test starts without them.
             var loader = typeof(AssetsLoader).GetField("m_Instance", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
             (loader.GetValue(null) as AssetsLoader)?.CleanUp();
