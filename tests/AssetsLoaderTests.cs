@@ -18,13 +18,38 @@ namespace Blocks.Tests
             var progress = new List<float>();
             bool done = false;
             SpriteAtlas bound = null;
+            SpriteAtlas second = null;
             Assert.True(AssetsLoader.I.LoadEntityAsync("Lobby", (d, p) => { done = d; progress.Add(p); }));
             Assert.True(SpriteAtlasManager.RequestAtlas("ui", a => bound = a));
+            Assert.True(SpriteAtlasManager.RequestAtlas("ui", a => second = a)); // a second caller waits too
             Assert.Null(bound);
             Assert.True(Host.RunUntil(() => done, 10));
             Assert.True(progress.Count > 1 && progress.Last() == 1f);
             Assert.Equal("icon", bound.GetSprite("icon").name);
+            Assert.Same(bound, second);
             Assert.Equal("common", AssetsLoader.I.LoadAsset<TextAsset>("Base/Common").text);
+        }
+
+        [Fact]
+        public void UnloadingAPackageKeepsTheSameNamedAtlasAndFontOfAnother()
+        {
+            string src = Path.Combine(Dir, "src", "Global");
+            foreach (var n in new[] { "ui", "uicopy" }) Bundle(Path.Combine(src, "global_atlas_" + n), "assets/res/atlas/ui.spriteatlas", "[\"icon\"]");
+            foreach (var n in new[] { "main", "maincopy" }) Bundle(Path.Combine(src, "global_font_" + n), "assets/res/fonts/main.ttf", "");
+            Global(src);
+            Entity("Lobby", Folder("Lobby"), null, new[] { "global_atlas_ui" }, new[] { "global_font_main" });
+            Entity("Game", Folder("Game"), null, new[] { "global_atlas_uicopy" }, new[] { "global_font_maincopy" });
+            Start();
+            Assert.Equal(AssetsCheckError.Finished, Check("Lobby", "Game").Result);
+            Assert.True(AssetsLoader.I.LoadEntity("Lobby", true));
+            Assert.True(AssetsLoader.I.LoadEntity("Game"));
+            AssetsLoader.I.GetEntity("Game").Release();
+            SpriteAtlas bound = null;
+            SpriteAtlasManager.RequestAtlas("ui", a => bound = a);
+            Assert.True(bound);
+            var fonts = (System.Collections.IDictionary)typeof(AssetsLoader).Assembly.GetType("Blocks.GlobalAssetsLoader")
+                .GetField("fontDict", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+            Assert.True(fonts.Contains("main"));
         }
 
         [Fact]

@@ -72,7 +72,7 @@ namespace Blocks.Tests
         protected string[] PackRequests() { lock (Server.Requests) return Server.Requests.Where(r => r.Contains(".zip")).ToArray(); }
 
         /// <summary>Serves the folder as an entity (pack, meta, manifest with record ranges), listed in the top manifest.</summary>
-        protected void Entity(string name, string src, string[] dependencies = null, string[] atlas = null)
+        protected void Entity(string name, string src, string[] dependencies = null, string[] atlas = null, string[] fonts = null)
         {
             string dir = Path.Combine(Served, name), pack = Path.Combine(dir, name + ".zip");
             Directory.CreateDirectory(dir);
@@ -82,6 +82,7 @@ namespace Blocks.Tests
             var meta = new AssetEntityMeta { name = name, hash = Md5(File.ReadAllBytes(pack)), size = new FileInfo(pack).Length };
             meta.dependencies.AddRange(dependencies ?? new string[0]);
             meta.atlas.AddRange(atlas ?? new string[0]);
+            meta.fonts.AddRange(fonts ?? new string[0]);
             File.WriteAllBytes(Path.Combine(dir, AssetsConst.AssetMetaName), meta.ToBytes());
             File.WriteAllBytes(Path.Combine(dir, AssetsConst.AssetEntityManifestName), manifest.ToBytes());
             Manifest.entities.RemoveAll(e => e.name == name);

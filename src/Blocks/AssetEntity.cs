@@ -220,6 +220,7 @@ namespace Blocks
                 // loaded only once.
                 if (GlobalAssetsLoader.TryLoad(altasName))
                 {
+                    globalAssetBundles.Add(altasName);
                     continue;
                 }
                 var fullFile = Path.Combine(path, altasName);
@@ -242,6 +243,7 @@ namespace Blocks
                 var fontAltname = meta.fonts[i];
                 if (GlobalAssetsLoader.TryLoad(fontAltname))
                 {
+                    globalAssetBundles.Add(fontAltname);
                     continue;
                 }
                 var fullFile = Path.Combine(fontPath, fontAltname);
@@ -346,7 +348,12 @@ namespace Blocks
                 for (int i = 0; i < meta.atlas.Count; i++)
                 {
                     var altasName = meta.atlas[i];
-                    if (GlobalAssetsLoader.TryLoad(altasName) || HasProcessBundle( altasName))
+                    if (GlobalAssetsLoader.TryLoad(altasName))
+                    {
+                        globalAssetBundles.Add(altasName);
+                        continue;
+                    }
+                    if (HasProcessBundle( altasName))
                     {
                         continue;
                     }
@@ -361,7 +368,12 @@ namespace Blocks
                 for (int i = 0; i < meta.fonts.Count; i++)
                 {
                     var fontAltname = meta.fonts[i];
-                    if (GlobalAssetsLoader.TryLoad(fontAltname) || HasProcessBundle(fontAltname))
+                    if (GlobalAssetsLoader.TryLoad(fontAltname))
+                    {
+                        globalAssetBundles.Add(fontAltname);
+                        continue;
+                    }
+                    if (HasProcessBundle(fontAltname))
                     {
                         continue;
                     }

@@ -53,8 +53,11 @@ namespace Blocks
             if (force)
             {
                 // A forced unload ignores both the keep flag and the count, and sets the count to
-                // 0.
-                bundle.Unload(force);
+                // 0. A bundle that failed to load has nothing to unload.
+                if (bundle != null)
+                {
+                    bundle.Unload(force);
+                }
                 count = 0;
                 return true;
             }
@@ -140,17 +143,19 @@ namespace Blocks
                     {
                         continue;
                     }
-                    // While other references remain, nothing is unregistered and the count is not
-                    // decremented here, so a shared package is not released by this call.
+                    // While other references remain, nothing is unregistered and only this
+                    // reference is dropped, so a shared package is released by its last Unload.
                     if (!info.WillUnload())
                     {
+                        info.Unload();
                         continue;
                     }
 
                     for (int j = 0; j < info.atlas.Count; j++)
                     {
                         var tag = info.atlas[j].tag;
-                        if (atlasDict.ContainsKey(tag))
+                        // Only this package's own atlas is unregistered, not another's of the same tag.
+                        if (atlasDict.ContainsKey(tag) && atlasDict[tag] == info.atlas[j])
                         {
                             atlasDict.Remove(tag);
                         }
@@ -159,7 +164,7 @@ namespace Blocks
                     for (int j = 0; j < info.fonts.Count; j++)
                     {
                         var fontName = info.fonts[j].name;
-                        if (fontDict.ContainsKey(fontName))
+                        if (fontDict.ContainsKey(fontName) && fontDict[fontName] == info.fonts[j])
                         {
                             fontDict.Remove(fontName);
                         }
@@ -193,12 +198,10 @@ namespace Blocks
                 }
             }
 
-            // Only the first callback per tag is stored; any later requests for the same tag are
-            // dropped.
-            if (!spriteAtlasRequests.ContainsKey(atlasTag))
-            {
-                spriteAtlasRequests.Add(atlasTag, callback);
-            }
+            // Every caller's callback is stored for the tag, each one once.
+            Action<SpriteAtlas> pending = null;
+            spriteAtlasRequests.TryGetValue(atlasTag, out pending);
+            spriteAtlasRequests[atlasTag] = pending - callback + callback;
         }
 
         static void AddAtlas(SpriteAtlas atlas)
@@ -222,8 +225,8 @@ namespace Blocks
             atlasDict.Add(atlas.tag, atlas);
 
             Action<SpriteAtlas> action = null;
-            // The pending request is invoked but stays in the dictionary, so it is called again if
-            // an atlas with that tag is registered after an unload.
+            // The pending requests are invoked but stay in the dictionary, so they are called again
+            // if an atlas with that tag is registered after an unload.
             if (spriteAtlasRequests.TryGetValue(atlas.tag, out action))
             {
                 if (action != null)
