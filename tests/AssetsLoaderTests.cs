@@ -31,6 +31,29 @@ namespace Blocks.Tests
         }
 
         [Fact]
+        public void AsyncLoadSkipsACorruptBundleAndReleasesScenes()
+        {
+            Site();
+            Start();
+            Assert.Equal(AssetsCheckError.Finished, Check("Lobby").Result);
+            string lobby = Path.Combine(Storage, "Lobby"), scene = Path.Combine(lobby, "lobby_scene_main");
+            Bundle(Path.Combine(lobby, "Lobby"), "assetbundlemanifest", "{\"lobby_resources_pack\": [\"lobby_prefab_panel\"]}");
+            File.WriteAllText(Path.Combine(lobby, "lobby_prefab_panel"), "corrupt");
+            Bundle(scene, "assets/scenes/main.unity", "");
+            File.WriteAllBytes(Path.Combine(lobby, AssetsConst.AssetEntityMappingName), new AssetEntityMapping { elements = new[] {
+                new AssetEntityMappingElement { name = "lobby_resources_pack", assets = new[] { "Config/Hello" } },
+                new AssetEntityMappingElement { name = "lobby_scene_main", assets = new[] { "Scenes/Main" } } } }.ToBytes());
+            bool done = false;
+            Assert.True(AssetsLoader.I.LoadEntityAsync("Lobby", (d, p) => done = d));
+            Assert.True(Host.RunUntil(() => done, 10));
+            Assert.Equal("hello", AssetsLoader.I.LoadAsset<TextAsset>("Config/Hello").text);
+            AssetsLoader.I.CleanUp();
+            Assert.True(Free(scene)); // the scene bundle went with its entity
+            Assert.True(AssetsLoader.I.LoadEntity("Lobby"));
+            AssetsLoader.I.CleanUp(); // the corrupt bundle has nothing to unload
+        }
+
+        [Fact]
         public void UnloadingAPackageKeepsTheSameNamedAtlasAndFontOfAnother()
         {
             string src = Path.Combine(Dir, "src", "Global");
@@ -50,6 +73,14 @@ namespace Blocks.Tests
             var fonts = (System.Collections.IDictionary)typeof(AssetsLoader).Assembly.GetType("Blocks.GlobalAssetsLoader")
                 .GetField("fontDict", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
             Assert.True(fonts.Contains("main"));
+        }
+
+        static bool Free(string bundle)
+        {
+            var b = AssetBundle.LoadFromFile(bundle);
+            bool loaded = b;
+            if (loaded) b.Unload(true);
+            return loaded;
         }
 
         [Fact]

@@ -476,7 +476,7 @@ namespace Blocks
         {
             public string bundleName;
             public AssetsConst.AssetPackType assetPackType;
-            public UnityEngine.Object[] allAsset;
+            public UnityEngine.Object[] allAsset = new UnityEngine.Object[0];
             public AssetBundle bundle;
             public long size;
             public long loaded {
@@ -556,7 +556,7 @@ namespace Blocks
                         catch(Exception error)
                         {
                             // On an exception the request ends as done without a bundle, and Load
-                            // still runs for it.
+                            // still runs for it and records it by its name alone.
                             isDone = true;
                             Debug.LogErrorFormat("LoadAssetBundle {0} form file error : {1} ",bundleName,error.Message);
                         }
@@ -596,6 +596,7 @@ namespace Blocks
                         }
                         // A bundle with no asset load to do, or a null bundle, finishes here with
                         // isDone still false; this is fine because the caller removes it at once.
+                        // Load then records a failed bundle by its name alone.
                         return true;
                     case 2:
                         if (!assetRequest.isDone)
@@ -613,6 +614,16 @@ namespace Blocks
 
             internal void Load()
             {
+                if (bundle == null)
+                {
+                    // Recorded without a bundle, as the synchronous load records a failed one, so
+                    // bundles that depend on it stop waiting.
+                    if (!isGlobal)
+                    {
+                        entity.assetBundles[bundleName] = new AssetBundleInfo();
+                    }
+                    return;
+                }
                 if(assetPackType == AssetsConst.AssetPackType.Altas)
                 {
                     var info = new AssetBundleInfo( bundle, isGlobal , false);
@@ -639,11 +650,11 @@ namespace Blocks
                         }
                     }
                     entity.AddBundleInfo(info);
-                }else if( assetPackType == AssetsConst.AssetPackType.Resource)
+                }else if( assetPackType == AssetsConst.AssetPackType.Resource || assetPackType == AssetsConst.AssetPackType.Scene)
                 {
                     var info = new AssetBundleInfo(bundle, isGlobal, true);
                     entity.AddBundleInfo(info);
-                }else if( assetPackType == AssetsConst.AssetPackType.Prefab)
+                }else
                 {
                     var info = new AssetBundleInfo(bundle ,isGlobal , false);
                     entity.AddBundleInfo(info);
