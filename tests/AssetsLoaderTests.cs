@@ -54,6 +54,32 @@ namespace Blocks.Tests
         }
 
         [Fact]
+        public void EntitiesShareADependencyAndAGlobalPackUntilTheLastLetsGo()
+        {
+            Site();
+            Entity("Game", Folder("Game"), new[] { "Base" }, new[] { "global_atlas_ui" });
+            Entity("Hall", Folder("Hall"), new[] { "Lobby", "Game" });
+            Start();
+            Assert.Equal(AssetsCheckError.Finished, Check("Hall").Result);
+            var loader = AssetsLoader.I;
+            Assert.True(loader.LoadEntity("Hall"));
+            var hall = loader.GetEntity("Hall");
+            Assert.Same(hall.dependencies[0].dependencies[0], hall.dependencies[1].dependencies[0]); // one Base
+            loader.CleanUp();
+            Assert.True(loader.LoadEntity("Lobby"));
+            var common = loader.LoadAsset<TextAsset>("Base/Common");
+            Assert.True(loader.LoadEntity("Game")); // Lobby goes to the pool; Game takes its Base and atlas pack
+            loader.Flush();
+            Assert.True(common);
+            SpriteAtlas bound = null;
+            SpriteAtlasManager.RequestAtlas("ui", a => bound = a);
+            Assert.True(bound);
+            loader.CleanUp();
+            Assert.True(Free(Path.Combine(AssetsConst.GetAssetGlobalStoragePath(), "global_atlas_ui")));
+            Assert.True(Free(Path.Combine(Storage, "Base", "base_resources_pack")));
+        }
+
+        [Fact]
         public void UnloadingAPackageKeepsTheSameNamedAtlasAndFontOfAnother()
         {
             string src = Path.Combine(Dir, "src", "Global");

@@ -49,6 +49,9 @@ namespace Blocks
         }
 
         internal LoadStep loadStep;
+        // Whoever holds this entity: the one that built it, plus each entity that took it already
+        // built as a dependency. Release drops one hold and frees the entity with the last.
+        private int holders;
         private AssetEntityMeta meta;
         private AssetBundleManifest bundleManifest;
         private AssetEntityManifest entityManifest;
@@ -69,13 +72,18 @@ namespace Blocks
 
         /// <summary>
         /// Subscribes to atlasRequested for the lifetime of the entity; Release must run to remove
-        /// the handler, or the entity stays referenced by the static event.
+        /// the handler, or the entity stays referenced by the static event. built lists the
+        /// entities made for one load, so a dependency shared by two of them is made once.
         /// </summary>
-        internal AssetEntity(string entityName)
+        internal AssetEntity(string entityName, List<AssetEntity> built = null)
         {
             name = entityName;
             broken = false;
             SpriteAtlasManager.atlasRequested += AtlasRequested;
+            // The loader holds what it builds; a dependency is held by the entities that take it.
+            holders = built == null ? 1 : 0;
+            built = built ?? new List<AssetEntity>();
+            built.Add(this);
             SetLoadStep(LoadStep.UnLoad);
             assetPath = AssetsConst.GetAssetEntityStoragePath(entityName);
             Debug.Log("Load Entity:" + entityName + "from :" + assetPath);
@@ -100,13 +108,12 @@ namespace Blocks
             for (int i = 0; i < meta.dependencies.Count; i++)
             {
                 string ent = meta.dependencies[i];
-                var entity = AssetsLoader.I.GetEntity(ent);
+                var entity = AssetsLoader.I.GetEntity(ent) ?? built.Find(e => e.name == ent);
                 if (entity == null)
                 {
-                    // A dependency not yet known to AssetsLoader is built here recursively and is
-                    // not registered by this code, so two entities sharing it may each hold a
-                    // separate instance.
-                    entity = new AssetEntity(ent);
+                    // A dependency not yet known to AssetsLoader nor made for this load is built
+                    // here recursively.
+                    entity = new AssetEntity(ent, built);
                 }
                 if (entity == null || entity.broken == true)
                 {
@@ -146,6 +153,11 @@ namespace Blocks
                 Debug.LogErrorFormat("Load EntityMapping of {0} Failed", entityName);
                 broken = true;
                 return;
+            }
+            // Only an entity that is not broken holds its dependencies.
+            for (int i = 0; i < dependencies.Count; i++)
+            {
+                dependencies[i].holders++;
             }
 
             // The bundle manifest file is optional: without it the entity stays usable, but bundle
@@ -1002,12 +1014,16 @@ namespace Blocks
         }
 
         /// <summary>
-        /// Releases dependencies first, then unhooks the atlas callback, then global and local
-        /// bundles with Unload(true), which also destroys assets loaded from them, and finally
-        /// un-requires the Lua modules.
+        /// Drops one hold; only the last one releases, once: dependencies first, then the atlas
+        /// callback is unhooked, then global and local bundles go with Unload(true), which also
+        /// destroys assets loaded from them, and finally the Lua modules are un-required.
         /// </summary>
         public void Release()
         {
+            if (--holders != 0)
+            {
+                return;
+            }
             for (int i = 0; i < dependencies.Count; i++)
             {
                 dependencies[i].Release();
