@@ -71,15 +71,15 @@ namespace Blocks
         private List<AssetBundleRequestInfo> asyncLoadingRequests = new List<AssetBundleRequestInfo>();
 
         /// <summary>
-        /// Subscribes to atlasRequested for the lifetime of the entity; Release must run to remove
-        /// the handler, or the entity stays referenced by the static event. built lists the
-        /// entities made for one load, so a dependency shared by two of them is made once.
+        /// Once its files are read, subscribes to atlasRequested for the lifetime of the entity;
+        /// Release must run to remove the handler, or the entity stays referenced by the static
+        /// event. A broken entity does not subscribe. built lists the entities made for one load, so
+        /// a dependency shared by two of them is made once.
         /// </summary>
         internal AssetEntity(string entityName, List<AssetEntity> built = null)
         {
             name = entityName;
             broken = false;
-            SpriteAtlasManager.atlasRequested += AtlasRequested;
             // The loader holds what it builds; a dependency is held by the entities that take it.
             holders = built == null ? 1 : 0;
             built = built ?? new List<AssetEntity>();
@@ -154,6 +154,7 @@ namespace Blocks
                 broken = true;
                 return;
             }
+            SpriteAtlasManager.atlasRequested += AtlasRequested;
             // Only an entity that is not broken holds its dependencies.
             for (int i = 0; i < dependencies.Count; i++)
             {
