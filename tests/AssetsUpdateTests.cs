@@ -110,6 +110,48 @@ namespace Blocks.Tests
         }
 
         [Fact]
+        public void AGlobalFileNotFetchedIsNotRecordedAsCurrent()
+        {
+            Site();
+            Start();
+            Assert.Equal(AssetsCheckError.Finished, Check("Lobby").Result);
+            var src = Path.Combine(Dir, "src", "Global", "global_atlas_ui");
+            Bundle(src, "assets/res/atlas/ui.spriteatlas", "[\"icon\",\"star\"]");
+            Global(Path.GetDirectoryName(src));
+            AssetsChecker.I.ResetAssetsCheck();
+            // Another caller holds the download of the same global range, so the check gets no request.
+            var e = Manifest.globalManifest.elements[0];
+            var other = AssetsDownloader.I.GetRequest(AssetsConst.GetGlobalAssetsDownloadUrl(AssetsConst.AssetFileType.Asset),
+                new List<AssetsRequestRange> { new AssetsRequestRange(e.start, e.end) });
+            Assert.Equal(AssetsCheckError.DownloadNetError, Check("Lobby").Result);
+            other.Dispose();
+            other.CleanUpCache();
+            Assert.Equal(AssetsCheckError.Finished, Check("Lobby").Result);
+            Assert.Equal(File.ReadAllBytes(src), File.ReadAllBytes(Path.Combine(Storage, "Global", "global_atlas_ui")));
+        }
+
+        [Fact]
+        public void RepairAllStopsTheRunningQueuedCheck()
+        {
+            var src = Folder("Base");
+            Entity("Base", src);
+            Start("BLOCKS_QUEUED_UPDATE", "1");
+            // Stopped while it asks for Base's meta, the check unpacks nothing into the cleared storage.
+            AssetsChecker.I.CheckAssetEntity("Base", new Listener());
+            Assert.True(Host.RunUntil(() => { lock (Server.Requests) return Server.Requests.Any(r => r.Contains("Base/meta")); }, 10));
+            AssetsChecker.I.RepairAll();
+            Host.Run(1);
+            Assert.False(Directory.Exists(Storage));
+            // Stopped while it downloads, it frees the pack's temp path for the next check.
+            var l = new Listener();
+            AssetsChecker.I.CheckAssetEntity("Base", l);
+            Assert.True(Host.RunUntil(() => l.Updates > 0, 10));
+            AssetsChecker.I.RepairAll();
+            Assert.Equal(AssetsCheckError.Finished, Check("Base").Result);
+            Unpacked(src);
+        }
+
+        [Fact]
         public void EditorDirectSkipsTheCheck()
         {
             Start("BLOCKS_ASSET_LOAD", "Edior_Direct");

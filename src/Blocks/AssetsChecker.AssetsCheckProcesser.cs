@@ -47,13 +47,21 @@ namespace Blocks
             public UpdateAssetsFunc OnUpdateAssets;
             public DecompressFilesFunc OnDecompressFiles;
 
+            /// <summary>
+            /// For a processor whose coroutine was stopped: disposing the download step leaves the
+            /// using block it waits in, which disposes the request in progress (the others were
+            /// disposed when their blocks ended), and the temp paths are freed, so a later check
+            /// can request the same ranges again.
+            /// </summary>
             public void Abort()
             {
+                (updating as System.IDisposable)?.Dispose();
                 for(int i =0;i < requests.Count;i++)
                 {
-                    requests[i].Dispose();
+                    requests[i].CleanUpCache();
                 }
             }
+            IEnumerator updating;
             void SetError(AssetsCheckError _error, string _errorMessage)
             {
                 error = _error;
@@ -80,7 +88,7 @@ namespace Blocks
                 {
                     yield return ICollectEntitiesUpdateInfo(entitiesName[i]);
                 }
-                yield return IUpdateAssetEntity();
+                yield return updating = IUpdateAssetEntity();
                 bool finished = false;
                 if (error == AssetsCheckError.None)
                 {
@@ -678,10 +686,10 @@ namespace Blocks
                         }
                         else
                         {
-                            // A null global request is only logged, so these globals are neither
-                            // extracted nor released by error, yet they are still written into the
-                            // global manifest below.
-                            Debug.LogError("Global Request is null:" + globalAssetUrl);
+                            // Without a request these globals are not fetched, so the run fails
+                            // here and the global manifest below does not record them.
+                            SetError(AssetsCheckError.DownloadNetError, "Global Request is null:" + globalAssetUrl);
+                            yield break;
                         }                       
                     }
                 }

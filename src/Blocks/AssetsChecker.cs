@@ -459,6 +459,17 @@ namespace Blocks
         //移除全部下载好的文件
         public void RepairAll()
         {
+            // A queued processor still running is stopped and its downloads released, so it writes
+            // nothing more and the next queued processor does not run beside it.
+            if (queueUpdating)
+            {
+                StopCoroutine(updatingCoroutine);
+                foreach (var processer in processersDict.Values)
+                {
+                    processer.Abort();
+                }
+                globalAssetMutex.Clear();
+            }
             queuedProcessors.Clear();
             processersDict.Clear();
             queueUpdating = false;
