@@ -66,9 +66,10 @@ namespace Blocks
             // GetFiles returns them.
             var filePath = Directory.GetFiles(inPutPath, "*.*", SearchOption.AllDirectories);
             // This strips the root folder and its separator from each path. For example, "C:\a"
-            // has length 4, so the offset is 5. "C:\a\" already ends with a separator, so the
-            // offset is its length, 5.
+            // has length 4, so the offset is 5. "C:\a\" or "C:\a/" already ends with a separator,
+            // so the offset is its length, 5.
             var offset = inPutPath[inPutPath.Length - 1] == Path.DirectorySeparatorChar
+                || inPutPath[inPutPath.Length - 1] == Path.AltDirectorySeparatorChar
                 ? inPutPath.Length
                 : inPutPath.Length + 1;
             // FileMode.Create truncates an existing archive, so the output always holds only this
