@@ -30,7 +30,7 @@ namespace Blocks
             // so it is read through a web request.
             if (Application.platform == RuntimePlatform.Android) // 安卓需要用WWW
             {
-                UnityWebRequest req = UnityWebRequest.Get(buildInPath);
+                using UnityWebRequest req = UnityWebRequest.Get(buildInPath);
                 yield return req.SendWebRequest();
                 // A failed read is only logged; the coroutine ends without unpacking anything.
                 if (req.isHttpError || req.isNetworkError)

@@ -172,9 +172,11 @@ namespace Blocks
                 if (!request.isDone || request.isNetworkError || request.isHttpError)
                 {
                     SetError(AssetsCheckError.DownloadNetError, request.url + " Error " + request.error);
+                    request.Dispose();
                     yield break;
                 }
                 byte[] metaBytes = request.downloadHandler.data;
+                request.Dispose();
                 AssetEntityMeta serverMeta = AssetEntityMeta.FromBytes(metaBytes);
                 updateInfo.meta = serverMeta;
 
@@ -212,9 +214,11 @@ namespace Blocks
                     if (!request.isDone || request.isNetworkError || request.isHttpError)
                     {
                         SetError(AssetsCheckError.DownloadNetError, request.url + " Error:" + request.error);
+                        request.Dispose();
                         yield break;
                     }
                     serverManifest = AssetEntityManifest.FromBytes(request.downloadHandler.data);
+                    request.Dispose();
                 }
                 else
                 {
@@ -227,9 +231,11 @@ namespace Blocks
                         if (!request.isDone || request.isNetworkError || request.isHttpError)
                         {
                             SetError(AssetsCheckError.DownloadNetError, request.url + " Error:" + request.error);
+                            request.Dispose();
                             yield break;
                         }
                         serverManifest = AssetEntityManifest.FromBytes(request.downloadHandler.data);
+                        request.Dispose();
                         if (!serverManifest.Avaliable())
                         {
                             SetError(AssetsCheckError.DataException, "Manifest init Failed!");

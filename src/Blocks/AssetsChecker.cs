@@ -85,7 +85,7 @@ namespace Blocks
         IEnumerator ICheckRemoteAssetEntityExist(string entityName, System.Action<bool> existCallback)
         {
             string assetMetaUrl = Path.Combine(AssetsConst.GetAssetEntityDownloadUrl(entityName), AssetsConst.AssetMetaName);
-            var request = UnityWebRequest.Get(assetMetaUrl);
+            using var request = UnityWebRequest.Get(assetMetaUrl);
             // UnityWebRequest.timeout is in seconds.
             request.timeout = 100;
             yield return request.SendWebRequest();
@@ -231,9 +231,11 @@ namespace Blocks
             if (request.isNetworkError || request.isHttpError || (!request.isDone))
             {
                 SetError(AssetsCheckError.DownloadNetError, request.url + " Error " + request.error);
+                request.Dispose();
                 yield break;
             }
             string text = request.downloadHandler.text;
+            request.Dispose();
             string manifestPath = AssetsConst.GetAssetStoragePath(AssetsConst.AssetFileType.Manifest);
             var md5 = new MD5CryptoServiceProvider();
             bool needDownload = true;
@@ -248,10 +250,10 @@ namespace Blocks
                     {
                         assetsManifest = AssetsManifest.FromBytes(fileBytes);
                     }
-                    catch(AssetsCompressException e)
+                    catch(AssetsCompressException)
                     {
-                        SetError(AssetsCheckError.DecompressError, "Decompress AssetManifest failed,perhaps manifest format is wrong! Error:" + e.Message);
-                        yield break;
+                        // A local manifest that does not parse is downloaded again below.
+                        assetsManifest = null;
                     }
                     if (assetsManifest != null)
                     {
@@ -267,11 +269,13 @@ namespace Blocks
                 if (request.isNetworkError || request.isHttpError || (!request.isDone))
                 {
                     SetError(AssetsCheckError.DownloadNetError, request.url + " Error " + request.error);
+                    request.Dispose();
                     yield break;
                 }
                 // The raw bytes are written to disk only after they parse. A corrupt download
                 // therefore never replaces the cached manifest.
                 byte[] fileBytes = request.downloadHandler.data;
+                request.Dispose();
                 try
                 {
                     assetsManifest = AssetsManifest.FromBytes(fileBytes);

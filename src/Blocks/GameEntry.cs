@@ -216,8 +216,8 @@ namespace Blocks
                                 string text = req.downloadHandler.text;
                                 if (!string.IsNullOrEmpty(text))
                                 {
-                                    var lineSeparater = System.Environment.NewLine;
-                                    string[] result = text.Split(new string[] { lineSeparater }, StringSplitOptions.None);
+                                    // The list may end its lines with "\r\n" or "\n", whatever the device's platform.
+                                    string[] result = text.Split(new string[] { "\r\n", "\n" }, StringSplitOptions.None);
                                     yield return PingServer(result, urlValues);
                                     if(!string.IsNullOrEmpty(pongJson))
                                         break;
@@ -387,7 +387,7 @@ namespace Blocks
         /// <returns></returns>
         private IEnumerator IDownloadAndroid(string url, string downloadPath)
         {
-            UnityWebRequest request = UnityWebRequest.Get(url);
+            using UnityWebRequest request = UnityWebRequest.Get(url);
             ContinuableDownloadHandler handler = new ContinuableDownloadHandler(request, downloadPath);
             request.downloadHandler = handler;
             request.SendWebRequest();
