@@ -98,6 +98,32 @@ target:OnCreate()");
         }
 
         [Fact]
+        public void EnterMessagesFromARootObjectWithoutLuaGiveNil()
+        {
+            Write("Assets/LuaScripts/hit.lua", @"local M = {}
+for _, n in ipairs({ 'OnTriggerEnter', 'OnTriggerEnter2D', 'OnCollisionEnter', 'OnCollisionEnter2D' }) do
+  M[n] = function(self, t, tag) log(n .. ' ' .. tostring(t) .. ' ' .. tag) end
+end
+return M");
+            const string mask = "'behaviourMask':'OnTriggerEnter, OnTriggerEnter2D, OnCollisionEnter, OnCollisionEnter2D'";
+            Prefab("Prefabs/Hit", "{'name':'Hit','components':[{'type':'Blocks.Lua.LuaBehaviour','fields':{'luaScript':'hit'," + mask + "}},"
+                + "{'type':'Blocks.Lua.LuaScript','fields':{'m_ScriptDump':'return require [[hit]]','Single':true,'NeedBehaviour':true," + mask + "}}]}");
+            var g = Launch(@"hit = CS.UnityEngine.Object.Instantiate(CS.UnityEngine.Resources.Load('Prefabs/Hit'))
+local script = hit:GetComponent(typeof(CS.Blocks.Lua.LuaScript))
+script:Instance()
+script:OnCreate()");
+            Host.Frame();
+            var hit = g.Get<GameObject>("hit");
+            var ground = new GameObject("Ground", typeof(Collider), typeof(Collider2D));
+            hit.SendMessage("OnTriggerEnter", ground.GetComponent<Collider>());
+            hit.SendMessage("OnTriggerEnter2D", ground.GetComponent<Collider2D>());
+            hit.SendMessage("OnCollisionEnter", new Collision(ground.GetComponent<Collider>()));
+            hit.SendMessage("OnCollisionEnter2D", new Collision2D(ground.GetComponent<Collider2D>()));
+            var calls = new[] { "OnTriggerEnter", "OnTriggerEnter2D", "OnCollisionEnter", "OnCollisionEnter2D" }.Select(n => n + " nil Untagged");
+            Assert.Equal(calls.SelectMany(c => new[] { c, c }), Calls(g));
+        }
+
+        [Fact]
         public void LuaViewHooksRunOnTheViewThenItsChildrenAndScrollElementsAreCreated()
         {
             // A view module logs each hook with its name; Instantiate gives each object its own table.

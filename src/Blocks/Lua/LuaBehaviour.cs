@@ -207,8 +207,8 @@ namespace Blocks.Lua
                 }
                 else
                 {
-                    // Throws if the other collider has no parent transform.
-                    luaScript = other.transform.parent.GetComponent<LuaScript>();
+                    // A collider with no parent transform gives a nil table.
+                    luaScript = other.transform.parent?.GetComponent<LuaScript>();
                     if (luaScript != null)
                     {
                         table = luaScript.GetScriptTable();
@@ -246,7 +246,7 @@ namespace Blocks.Lua
                 }
                 else
                 {
-                    luaScript = collision.transform.parent.GetComponent<LuaScript>();
+                    luaScript = collision.transform.parent?.GetComponent<LuaScript>();
                     if (luaScript != null)
                     {
                         table = luaScript.GetScriptTable();
@@ -285,7 +285,7 @@ namespace Blocks.Lua
                 }
                 else
                 {
-                    luaScript = collision.transform.parent.GetComponent<LuaScript>();
+                    luaScript = collision.transform.parent?.GetComponent<LuaScript>();
                     if (luaScript != null)
                     {
                         table = luaScript.GetScriptTable();
@@ -322,7 +322,7 @@ namespace Blocks.Lua
                 }
                 else
                 {
-                    luaScript = collision.transform.parent.GetComponent<LuaScript>();
+                    luaScript = collision.transform.parent?.GetComponent<LuaScript>();
                     if (luaScript != null)
                     {
                         table = luaScript.GetScriptTable();

@@ -213,9 +213,8 @@ namespace Blocks.Lua
                 }
                 else
                 {
-                    // transform.parent is null for a root object, and this line then throws; a
-                    // root collider needs a LuaScript or LuaBehaviour on itself.
-                    luaScript = other.transform.parent.GetComponent<LuaScript>();
+                    // transform.parent is null for a root object, which then gives a nil table.
+                    luaScript = other.transform.parent?.GetComponent<LuaScript>();
                     if (luaScript != null)
                     {
                         table = luaScript.GetScriptTable();
@@ -258,7 +257,7 @@ namespace Blocks.Lua
                 }
                 else
                 {
-                    luaScript = collision.transform.parent.GetComponent<LuaScript>();
+                    luaScript = collision.transform.parent?.GetComponent<LuaScript>();
                     if (luaScript != null)
                     {
                         table = luaScript.GetScriptTable();
@@ -299,9 +298,8 @@ namespace Blocks.Lua
                 }
                 else
                 {
-                    // Same root-object rule as the trigger lookup: parent must exist when neither
-                    // component sits on the hit object.
-                    luaScript = collision.transform.parent.GetComponent<LuaScript>();
+                    // Same root-object rule as the trigger lookup: no parent gives a nil table.
+                    luaScript = collision.transform.parent?.GetComponent<LuaScript>();
                     if (luaScript != null)
                     {
                         table = luaScript.GetScriptTable();
@@ -340,7 +338,7 @@ namespace Blocks.Lua
                 }
                 else
                 {
-                    luaScript = collision.transform.parent.GetComponent<LuaScript>();
+                    luaScript = collision.transform.parent?.GetComponent<LuaScript>();
                     if (luaScript != null)
                     {
                         table = luaScript.GetScriptTable();
