@@ -77,6 +77,22 @@ CS.UnityEngine.SceneManagement.SceneManager.LoadScene('Second')");
         }
 
         [Fact]
+        public void ALaunchWhoseLuaGlobalFailsKeepsNoHookOfTheOldEnvironment()
+        {
+            Write("Assets/LuaScripts/LuaGlobal.lua", Global);
+            Write("Assets/LuaScripts/main.lua", "");
+            var lua = Start("main");
+            Host.Frame();
+            Write("Assets/LuaScripts/LuaGlobal.lua", "return 1");
+            lua.Launch();
+            UnityEngine.SceneManagement.SceneManager.LoadScene("Second");
+            Host.Frame();
+            Host.Frame();
+            Assert.Contains("Cannot Found LuaGlobal!", log.ToString());
+            Assert.DoesNotContain("disposed", log.ToString());
+        }
+
+        [Fact]
         public void RequireAsksLuaLoaderThenLaterLoadersThenLuasOwnSearchers()
         {
             Write("Assets/LuaScripts/LuaGlobal.lua", "return {}");

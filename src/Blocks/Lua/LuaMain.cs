@@ -56,10 +56,11 @@ namespace Blocks.Lua {
             if (!string.IsNullOrEmpty (mainName)) {
                 mainFileName = mainName;
             }
-            // Functions cached from the old environment belong to it, so they are replaced below
-            // and must not be called after this dispose.
+            // Functions cached from the old environment belong to it, so they are dropped with it
+            // and fetched again below from the new LuaGlobal table.
             if (luaEnv != null) {
                 luaEnv.Dispose ();
+                luaGlobalUpdate = luaGlobalSceneLoaded = luaGlobalSceneUnloaded = luaUnRequireFunc = luaGlobalApplicationPause = luaGlobalApplicationFoucus = null;
             }
             luaEnv = new LuaEnv ();
             luaEnv.AddLoader (new LuaLoader ());
@@ -69,8 +70,7 @@ namespace Blocks.Lua {
             luaGlobal = RequireTable ("LuaGlobal");
             if (luaGlobal == null) {
                 Debug.LogError ("Cannot Found LuaGlobal!");
-                // Leaves the environment alive but with the old hook fields; Update then runs only
-                // if an earlier launch left luaGlobalUpdate set.
+                // Leaves the environment alive with no hooks, so Update does nothing.
                 return;
             }
             luaGlobalUpdate = luaGlobal.Get<LuaFunction> ("Update");
