@@ -214,6 +214,22 @@ return w3.serial, getmetatable(w3) == view, rawequal(w3, go:GetComponent(typeof(
         }
 
         [Fact]
+        public void AViewOpensAgainAfterItsDestroyAndOnceAfterAnAdditiveSceneUnloads()
+        {
+            TestView();
+            Launch("CS.Blocks.Lua.LuaManager.OpenView('UITest') CS.Blocks.Lua.LuaManager.DestoryView('UITest')");
+            Host.Frame();
+            Assert.NotNull(Lua("function() return CS.Blocks.Lua.LuaManager.OpenView('UITest') end")[0]);
+            Lua("function() CS.Blocks.Lua.LuaManager.LoadScene('Second', 1) end");
+            Host.Frame();
+            Lua("function() CS.Blocks.Lua.LuaManager.UnloadSceneAsync('Second') end");
+            Host.Frame();
+            Lua("function() CS.Blocks.Lua.LuaManager.OpenView('UITest') end");
+            Host.Frame();
+            Assert.Single(UnityEngine.Object.FindObjectsOfType<LuaScript>(), s => s.name == "UITest");
+        }
+
+        [Fact]
         public void APrefabPropertyOfASpriteAssetReachesTheViewsLuaAsASprite()
         {
             // A PNG header of a 4x4 image.

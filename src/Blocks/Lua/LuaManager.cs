@@ -20,7 +20,8 @@ namespace Blocks.Lua {
         }
 
         /// <summary>
-        /// Any scene unload, including an additive one, empties both pools.
+        /// Any scene unload, including an additive one, empties both pools and destroys what they
+        /// hold.
         /// </summary>
         private static void OnSceneUnLoaded (Scene scene) {
             CleanUp ();
@@ -277,8 +278,12 @@ namespace Blocks.Lua {
         }
 
         static public void DestoryView (LuaScript view) {
-            // Only the LuaScript component is destroyed; the GameObject stays, inactive, and its
-            // pool entry is kept.
+            // Only the LuaScript component is destroyed; the GameObject stays, inactive, and a
+            // pooled view leaves the pool, so the next open of its name creates it again.
+            LuaScript pooled = null;
+            if (viewPool.TryGetValue (view.name, out pooled) && pooled == view) {
+                viewPool.Remove (view.name);
+            }
             view.gameObject.SetActive (false);
             GameObject.Destroy (view);
         }
@@ -294,7 +299,12 @@ namespace Blocks.Lua {
         }
 
         static public void CleanAllView () {
-            // Only the pool is emptied; view GameObjects are not destroyed here.
+            foreach (var item in viewPool) {
+                if (item.Value != null && item.Value.gameObject != null) {
+                    // Destroyed with the pool, so a later open does not find the old view still shown.
+                    GameObject.Destroy (item.Value.gameObject);
+                }
+            }
             viewPool.Clear ();
         }
 
