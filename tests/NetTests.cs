@@ -157,6 +157,16 @@ N.PostHttpRequest(url .. 'post', 'raw text', cb('raw'))",
             Assert.Equal("200:a=x+y", r.Get<string>("form"));
             Assert.Equal("200:raw+text", r.Get<string>("raw"));
         }
+        [Fact]
+        public void BestHttpGetOfAnUnreachableServerCallsBackWithMinusOne()
+        {
+            // A loopback port that nothing listens on any more.
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            probe.Stop();
+            var r = Run("N.GetBestHttpRequest('http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/', function(code, text) R.code, R.text = code, tostring(text) end)", "R.code ~= nil");
+            Assert.Equal((-1L, "nil"), (r.Get<long>("code"), r.Get<string>("text")));
+        }
     }
 
     /// <summary>

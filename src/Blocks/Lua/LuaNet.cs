@@ -220,9 +220,14 @@ namespace Blocks.Lua {
         /// Http
         /// Besthttp
         static public void GetBestHttpRequest (string url, LuaFunction callback) {
-            // The URL and the response are logged at error level on every call.
+            // The URL and the response are logged at error level on every call. With no response
+            // (no connection, timeout) Lua gets -1 and nil, as the Unity requests below give -1.
             Debug.LogError (url);
             HTTPRequest req = new HTTPRequest (new System.Uri (url), (request, response) => {
+                if (response == null) {
+                    callback.Call (-1, null);
+                    return;
+                }
                 Debug.LogError (response.StatusCode + " " + response.DataAsText);
                 callback.Call (response.StatusCode, response.DataAsText);
             });
