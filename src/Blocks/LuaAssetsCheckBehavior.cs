@@ -57,8 +57,10 @@ namespace Blocks
 
         private void OnDestroy()
         {
+            m_WaittingUpdateFunc = null;
             m_UpdateAssetsFunc = null;
             m_DecompressFunc = null;
+            m_FinishedFunc = null;
         }
     }
 }

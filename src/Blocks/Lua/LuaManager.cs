@@ -202,9 +202,9 @@ namespace Blocks.Lua {
         }
 
         static public LuaTable OpenView (string viewName) {
-            // FindView returns null for an unknown name, and this call then throws on the null
-            // view.
+            // FindView returns null for an unknown name, and so does this call then.
             var view = FindView (viewName);
+            if (view == null) { return null; }
             view.gameObject.SetActive (true);
             // Moving it to the end of its parent draws the view above its siblings.
             view.transform.SetAsLastSibling ();

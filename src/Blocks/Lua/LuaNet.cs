@@ -240,7 +240,7 @@ namespace Blocks.Lua {
         }
 
         static IEnumerator IGetHttpRequest (string url, LuaFunction callback) {
-            var request = UnityWebRequest.Get (url);
+            using var request = UnityWebRequest.Get (url);
 
             yield return request.SendWebRequest ();
 
@@ -265,7 +265,7 @@ namespace Blocks.Lua {
                     form.Add (k, v);
                 }
             });
-            var request = UnityWebRequest.Post (url, form);
+            using var request = UnityWebRequest.Post (url, form);
             yield return request.SendWebRequest ();
 
             if (request.isHttpError || request.isNetworkError) {
@@ -282,7 +282,7 @@ namespace Blocks.Lua {
         static IEnumerator IPostHttpRequest (string url, string postData, LuaFunction callback) {
             // The string is sent as the body in UnityWebRequest's default form encoding, not as
             // raw JSON.
-            var request = UnityWebRequest.Post (url, postData);
+            using var request = UnityWebRequest.Post (url, postData);
             yield return request.SendWebRequest ();
 
             if (request.isHttpError || request.isNetworkError) {

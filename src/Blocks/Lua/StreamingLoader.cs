@@ -21,7 +21,7 @@ namespace Blocks.Lua
             path = Path.ChangeExtension(path, DEFAULT_SEARCH_EXTENSION);
             if (Application.platform == RuntimePlatform.Android)
             {
-                UnityWebRequest www = UnityWebRequest.Get(path);
+                using UnityWebRequest www = UnityWebRequest.Get(path);
                 www.downloadHandler = new DownloadHandlerBuffer();
                 www.Send();
                 // Busy-waits on the main thread until the request finishes, so the frame is
