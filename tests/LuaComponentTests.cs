@@ -219,7 +219,9 @@ return w3.serial, getmetatable(w3) == view, rawequal(w3, go:GetComponent(typeof(
             TestView();
             Launch("CS.Blocks.Lua.LuaManager.OpenView('UITest') CS.Blocks.Lua.LuaManager.DestoryView('UITest')");
             Host.Frame();
-            Assert.NotNull(Lua("function() return CS.Blocks.Lua.LuaManager.OpenView('UITest') end")[0]);
+            // The view opened again is a new one, with its script.
+            var view = (LuaTable)Lua("function() return CS.Blocks.Lua.LuaManager.OpenView('UITest') end")[0];
+            Assert.True(view.Get<LuaScript>("userdata") != null);
             Lua("function() CS.Blocks.Lua.LuaManager.LoadScene('Second', 1) end");
             Host.Frame();
             Lua("function() CS.Blocks.Lua.LuaManager.UnloadSceneAsync('Second') end");
