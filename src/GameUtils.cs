@@ -258,6 +258,6 @@ public static class GameUtils
     public static long GetTimeStamp()
     {
         // Milliseconds since the Unix epoch; the cast drops the fraction.
-        return (long)(DateTime.Now - TimeZone.CurrentTimeZone.ToLocalTime(new DateTime(1970, 1, 1))).TotalMilliseconds; // 相差毫秒数
+        return (long)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds; // 相差毫秒数
     }
 }

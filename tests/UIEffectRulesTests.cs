@@ -144,6 +144,28 @@ namespace Blocks.Tests
         }
 
         [Fact]
+        public void TimeStampIsTheUnixTimeInAZoneNowOnDaylightSavingTime()
+        {
+            // Neither zone kept daylight saving time in January 1970; one of them keeps it now.
+            var tz = Environment.GetEnvironmentVariable("TZ");
+            try
+            {
+                foreach (var zone in new[] { "America/New_York", "Australia/Sydney" })
+                {
+                    Environment.SetEnvironmentVariable("TZ", zone);
+                    TimeZoneInfo.ClearCachedData();
+                    if (TimeZoneInfo.Local.IsDaylightSavingTime(DateTime.Now)) break;
+                }
+                Assert.InRange(GameUtils.GetTimeStamp() - DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), -1000, 0);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", tz);
+                TimeZoneInfo.ClearCachedData();
+            }
+        }
+
+        [Fact]
         public void ResizeTextureSamplesNearestOrBlendsBilinear()
         {
             var tex = new Texture2D(2, 1);
