@@ -76,6 +76,15 @@ namespace Blocks.Tests
             state.SetLayerOrder(3, "Top");
             state.SetLayerOrder(4);
             Assert.Equal((4, "Top"), (renderer.sortingOrder, renderer.sortingLayerName));
+            // Before Awake, GetSprite, SetColor and SetLayerOrder read the states first too.
+            StateSprite Asleep() { var g = new GameObject("S"); g.SetActive(false); var s = g.AddComponent<StateSprite>(); s.states = state.states; return s; }
+            Assert.Same(a, Asleep().GetSprite(null));
+            var colored = Asleep();
+            colored.SetColor("00FF00");
+            Assert.True(colored.GetComponent<SpriteRenderer>().color == new Color(0, 1, 0, 1));
+            var layered = Asleep();
+            layered.SetLayerOrder(2);
+            Assert.Equal(2, layered.GetComponent<SpriteRenderer>().sortingOrder);
         }
 
         [Fact]

@@ -66,16 +66,28 @@ namespace Blocks
 
         public void SetColor(string hex)
         {
+            if (stateMapping == null)
+            {
+                Init();
+            }
             m_spr.SetColor(hex);
         }
 
         public void SetLayerOrder(int order, string layer = null)
         {
+            if (stateMapping == null)
+            {
+                Init();
+            }
             m_spr.SetLayerOrder(order, layer);
         }
 
         public Sprite GetSprite(string state)
         {
+            if (stateMapping == null)
+            {
+                Init();
+            }
             if (state == null)
                 state = curState;
 

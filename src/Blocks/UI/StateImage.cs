@@ -72,6 +72,10 @@ namespace Blocks.UI
 
         public void SetColor(string hex)
         {
+            if (stateMapping == null)
+            {
+                Init();
+            }
             m_Image.SetColor(hex);
         }
 
@@ -80,6 +84,10 @@ namespace Blocks.UI
         /// </summary>
         public Sprite GetSprite(string state)
         {
+            if (stateMapping == null)
+            {
+                Init();
+            }
             if (state == null)
             {
                 state = curState;
