@@ -30,10 +30,10 @@ public class UnityWebRequestAwaiter : INotifyCompletion {
     }
 
     /// <summary>
-    /// This relies on OnCompleted having been called before the operation finishes. The
-    /// continuation is only set there.
+    /// The continuation is only set in OnCompleted; an operation already done when awaited has
+    /// none, as await then goes on at once.
     /// </summary>
     private void OnRequestCompleted(UnityEngine.AsyncOperation obj) {
-        continuation();
+        continuation?.Invoke();
     }
 }

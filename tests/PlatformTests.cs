@@ -268,6 +268,23 @@ input:AddComponent(typeof(CS.Blocks.UI.AdaptiveMobileKeyboard)).OnKeyboardHeight
             Assert.True(Text(op).IsCompleted);
         }
 
+        [Fact]
+        public void AnAwaiterWhoseRequestEndsBeforeItIsAskedGoesOnWithoutAContinuation()
+        {
+            var log = CaptureLog();
+            var probe = new TcpListener(System.Net.IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            // A refused request ends on the network thread; await asks IsCompleted after that and gives no continuation.
+            var op = UnityWebRequest.Get("http://127.0.0.1:" + port + "/").SendWebRequest();
+            var awaiter = op.GetAwaiter();
+            Assert.True(System.Threading.SpinWait.SpinUntil(() => op.isDone, 10000));
+            Assert.True(awaiter.IsCompleted);
+            Host.Frame();
+            Assert.DoesNotContain("NullReferenceException", log.ToString());
+        }
+
         static async Task<(string, bool)> Text(UnityWebRequestAsyncOperation op)
         {
             await op;
