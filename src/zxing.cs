@@ -7,11 +7,12 @@ using System.IO;
 using ZXing;
 using ZXing.QrCode;
 /// <summary>
-/// Single instance created on first access of I; it holds no state.
+/// Single instance created on first access of I; it keeps only the QR code sprites it has shown.
 /// </summary>
 public class Zxing
 {
     private static Zxing _instance;
+    private readonly HashSet<Sprite> qrSprites = new HashSet<Sprite>();
     public static Zxing I
     {
         get
@@ -52,11 +53,11 @@ public class Zxing
     /// <param name="qrCodeUrl">存储到二维码的地址</param>
     public void ShowQrCode(Image img, string qrCodeUrl)
     {
-        Texture2D t2d = new Texture2D(256, 256);
         string url = qrCodeUrl;
         // A null URL leaves the image's current sprite as it was.
         if (url != null)
         {
+            Texture2D t2d = new Texture2D(256, 256);
             var color32 = Encode(qrCodeUrl, t2d.width, t2d.height);
             t2d.SetPixels32(color32);
             // Apply uploads the pixels; without it the sprite would show the texture's initial
@@ -64,7 +65,14 @@ public class Zxing
             t2d.Apply();
             // Pivot is the sprite's centre.
             Sprite sprite = Sprite.Create(t2d, new Rect(0, 0, t2d.width, t2d.height), new Vector2(0.5f, 0.5f));
+            // The sprite made here for the image's last code goes, with its texture.
+            if (qrSprites.Remove(img.sprite))
+            {
+                UnityEngine.Object.Destroy(img.sprite.texture);
+                UnityEngine.Object.Destroy(img.sprite);
+            }
             img.sprite = sprite;
+            qrSprites.Add(sprite);
         }
     }
 
@@ -111,6 +119,7 @@ public class Zxing
         texture.Apply();
         yield return 0;
         byte[] bytes = texture.EncodeToPNG();
+        UnityEngine.Object.Destroy(texture);
         File.WriteAllBytes(sspath, bytes);
        
         Debug.Log("Screenshot saved: " + sspath);

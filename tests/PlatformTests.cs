@@ -111,6 +111,13 @@ R.code = CS.DeepLink.GetInviteCode('" + link + "')");
             for (int y = 0; y < 256; y++)
                 for (int x = 0; x < 256; x++) gray[y * 256 + x] = (byte)(pixels[(255 - y) * 256 + x].r * 255);
             Assert.Equal(link, new BarcodeReaderGeneric().Decode(new RGBLuminanceSource(gray, 256, 256, RGBLuminanceSource.BitmapFormat.Gray8))?.Text);
+            // A new code destroys the sprite and texture made for the image's last one; a sprite made elsewhere stays.
+            var other = GameObject.Find("NoUrl").GetComponent<Image>();
+            var theirs = other.sprite = Sprite.Create(new Texture2D(4, 4), new Rect(0, 0, 4, 4), Vector2.zero);
+            Zxing.I.ShowQrCode(GameObject.Find("Qr").GetComponent<Image>(), link);
+            Zxing.I.ShowQrCode(other, link);
+            Host.Frame();
+            Assert.Equal((false, false, true, true), ((bool)sprite, (bool)sprite.texture, (bool)theirs, (bool)theirs.texture));
         }
 
         [Theory]
