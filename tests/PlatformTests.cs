@@ -259,6 +259,24 @@ input:AddComponent(typeof(CS.Blocks.UI.AdaptiveMobileKeyboard)).OnKeyboardHeight
             Assert.DoesNotContain("[Exception]", log.ToString());
         }
 
+        [Fact]
+        public void OnIPhoneTheKeyboardHeightIsItsAreaWithoutJavaCalls()
+        {
+            HostSettings.Platform = RuntimePlatform.IPhonePlayer;
+            Record();
+            var log = CaptureLog();
+            var input = new GameObject("Input", typeof(RectTransform));
+            input.transform.SetParent(new GameObject("Canvas", typeof(RectTransform), typeof(CanvasScaler)).transform);
+            var heights = new List<float>();
+            input.AddComponent<Blocks.UI.AdaptiveMobileKeyboard>().OnKeyboardHeightChanged = h => heights.Add(h);
+            TouchScreenKeyboard.area = new Rect(0, 1120, 1080, 800);
+            TouchScreenKeyboard.visible = true;
+            Host.Frame();
+            Assert.Equal(new[] { 800f }, heights);
+            Assert.Empty(calls);
+            Assert.DoesNotContain("[Exception]", log.ToString());
+        }
+
         /// <summary>The receiver Telromex.Init made, when the bridge's first use in this process fell in this test; else one made the same way.</summary>
         static GameObject Receiver<T>(string name) => GameObject.Find(name) ?? new GameObject(name, typeof(T));
 

@@ -125,7 +125,11 @@ namespace Blocks.UI
 
         float GetKeyboardHeight()
         {
-            return GetAndroidKeyboardHeight();
+            if (Application.platform == RuntimePlatform.Android)
+            {
+                return GetAndroidKeyboardHeight();
+            }
+            return GetIOSKeyboardHeight();
         }
 
         /// <summary>
@@ -136,9 +140,9 @@ namespace Blocks.UI
         {
             using (AndroidJavaClass unityClass = new AndroidJavaClass("com.unity3d.player.UnityPlayer"))
             {
-                var unityActivity = unityClass.GetStatic<AndroidJavaObject>("currentActivity");
-                var unityPlayer = unityActivity.Get<AndroidJavaObject>("mUnityPlayer");
-                var viewObject = unityPlayer.Call<AndroidJavaObject>("getView");
+                using var unityActivity = unityClass.GetStatic<AndroidJavaObject>("currentActivity");
+                using var unityPlayer = unityActivity.Get<AndroidJavaObject>("mUnityPlayer");
+                using var viewObject = unityPlayer.Call<AndroidJavaObject>("getView");
                 if (viewObject != null)
                 {
                     using (var rect = new AndroidJavaObject("android.graphics.Rect"))
