@@ -104,6 +104,22 @@ end)", "R.c ~= nil");
             Assert.Equal(1, r.Get<int>("c"));
         }
 
+        [Fact]
+        public void TcpBufferSizeOfADialThatFoundNoServerIsZero()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            var r = Run(@"N.CreateNetWork(0, 'tcp')
+N.DialNetWork('tcp', '127.0.0.1', " + port + @", '', function()
+    R.connected = N.GetNetAvaliable('tcp')
+    R.ok, R.buf = pcall(N.TcpBufferSize, 'tcp')
+end)", "R.ok ~= nil");
+            Assert.False(r.Get<bool>("connected"));
+            Assert.Equal((true, 0), (r.Get<bool>("ok"), r.Get<int>("buf")));
+        }
+
         const string Simulator = @"N.Init(function(op, err, bytes) R.push = op return true end, nil, nil)
 local server
 server = CS.Blocks.Lua.LuaSimServer.CreateServer(function(op, data) server:SendMessage(op + 1, 'sim:' .. data) end)

@@ -2,6 +2,7 @@ using UnityEngine;
 using System;
 using System.IO;
 using System.Net.Sockets;
+using System.Threading;
 
 namespace Blocks.Net
 {
@@ -47,6 +48,7 @@ namespace Blocks.Net
         NetworkStream stream;
         Pack remain;
         IResponseDelegate responseDelegate;
+        readonly SemaphoreSlim sendLock = new SemaphoreSlim(1, 1);
 
         public NetConnectAsync Dial(string ipAddress, int port, string args)
         {
@@ -80,9 +82,10 @@ namespace Blocks.Net
                 UnityEngine.Debug.LogFormat("Try to connect server {0} : {1}", ipAddress, port);
                 await client.ConnectAsync(ipAddress, port);
                 // If connectAsync has already finished by the time the connect completes, the
-                // result is dropped and SetDone is not called again.
+                // connection is closed and SetDone is not called again.
                 if(connectAsync.IsDone())
                 {
+                    client.Close();
                     return;
                 }
                 if (client.Connected)
@@ -99,6 +102,7 @@ namespace Blocks.Net
             catch (Exception e)
             {
                 UnityEngine.Debug.LogErrorFormat("Dila Server {0} Error:{1}", ipAddress, e.Message);
+                connectAsync.SetDone(false);
             }
         }
 
@@ -108,7 +112,7 @@ namespace Blocks.Net
         }
 
         /// <summary>
-        /// Fire-and-forget write; with several quick calls, writes may overlap on the same stream.
+        /// Fire-and-forget write; with several quick calls, each write waits for the one before it.
         /// </summary>
         private async void sendMessage(uint opcode, byte[] bytes)
         {
@@ -135,6 +139,7 @@ namespace Blocks.Net
                     ms.Write(bytes, 0, bytes.Length);
                 }
                 var chunk = ms.ToArray();
+                await sendLock.WaitAsync();
                 try
                 {
                     await stream.WriteAsync(chunk, 0, chunk.Length);
@@ -143,6 +148,10 @@ namespace Blocks.Net
                 {
                     Debug.LogError("There is someting wrong with network stream:" + e.Message);
                     client.Close();
+                }
+                finally
+                {
+                    sendLock.Release();
                 }
             }
         }
@@ -242,7 +251,7 @@ namespace Blocks.Net
         public void Close()
         {
             if (client == null) { return; }
-            if (stream == null) { return; }
+            if (stream == null) { client.Close(); return; }
             stream.Flush();
             stream.Close();
             client.Close();
@@ -267,8 +276,7 @@ namespace Blocks.Net
 
         public int GetBufferSize()
         {
-            // Throws if stream is null, that is, before a successful connect.
-            if (!stream.CanRead) { return 0; }
+            if (stream == null || !stream.CanRead) { return 0; }
             return client.Available;
         }
     }
