@@ -67,6 +67,7 @@ public class LuaWeChat {
         if (WeChat.I == null)
         {
             Debug.LogWarning("WeChat is Null");
+            if (func != null) func.Call(-1);
             return;
         }
 

@@ -146,8 +146,9 @@ public class TelromexAnalyticsEvent : MonoBehaviour
         command.IssuePluginEventAndData(TelromexPlugin.GetRenderThreadFunctionPointer(), COMMAND_STOP, recorder.GetRawObject());
         Graphics.ExecuteCommandBuffer(command);
 
-        // Cleared so the next StartRecording builds a new recorder.
+        // Cleared so the next StartRecording builds a new recorder, whose frames start empty.
         recorder = null;
+        recorderFrame = null;
     }
 
     void LateUpdate() {
