@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using UnityEngine;
+using UnityEngine.Networking;
 using Xunit;
 
 namespace Blocks.Tests
@@ -98,6 +99,41 @@ namespace Blocks.Tests
             File.WriteAllBytes(temp, data);
             File.WriteAllText(Path.ChangeExtension(temp, "temp.meta"), "{\"url\":\"" + url + "\",\"ranges\":[{\"s\":" + s + ",\"e\":" + e + "}],\"etag\":\"" + etag?.Replace("\"", "\\\"") + "\"}");
             return temp;
+        }
+
+        [Fact]
+        public void TheHandlerWritesEachPartOnceWhereverAChunkEndsAndA200StartsItsFileOver()
+        {
+            var file = Enumerable.Range(0, 300).Select(i => (byte)i).ToArray();
+            File.WriteAllBytes(Path.Combine(Dir, "site", "f.bin"), file);
+            string temp = Path.Combine(Dir, "f.temp");
+            var parts = Get("f.bin", "bytes=0-99,200-299");
+            for (int at = 1; at < parts.body.Length; at++)
+            {
+                File.Delete(temp);
+                Assert.Equal(file[..100].Concat(file[200..]), Handle(parts.r, temp, parts.body[..at], parts.body[at..]));
+            }
+            // A resumed download whose server ignores the range and sends the whole file.
+            var whole = Get("f.bin", null);
+            File.WriteAllBytes(temp, file[..50]);
+            Assert.Equal(file, Handle(whole.r, temp, whole.body));
+        }
+
+        (UnityWebRequest r, byte[] body) Get(string path, string range)
+        {
+            var r = UnityWebRequest.Get(Server.Url + path);
+            if (range != null) r.SetRequestHeader("Range", range);
+            r.SendWebRequest();
+            Assert.True(Host.RunUntil(() => r.isDone, 10));
+            return (r, r.downloadHandler.data);
+        }
+
+        static byte[] Handle(UnityWebRequest r, string temp, params byte[][] chunks)
+        {
+            var h = new AssetsDownloadHandler(r, new List<AssetsRequestRange>(), temp, temp + ".meta");
+            foreach (var c in chunks) Assert.True(h.ReceiveDataInternal(c, c.Length));
+            h.CompleteContentInternal();
+            return h.data;
         }
 
         [Fact]

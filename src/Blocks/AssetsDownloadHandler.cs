@@ -14,7 +14,7 @@ namespace Blocks
     /// file on the first response so a later request can resume. For a multipart/byteranges
     /// response it strips the part headers and writes only the part bodies, one after another.
     /// GetData returns the whole temp file once complete, so it includes bytes written by earlier
-    /// sessions.
+    /// sessions, unless a 200 (the whole file) replaced them.
     /// </summary>
     public class AssetsDownloadHandler : DownloadHandlerScript
     {
@@ -158,8 +158,8 @@ namespace Blocks
                 var temp = Encoding.UTF8.GetBytes(content);
                 File.WriteAllBytes(templateMetaPath, temp);
                 // Append mode, so bytes from a resumed session follow the bytes already in the
-                // file.
-                writeStream = File.Open(templatePath, FileMode.Append, FileAccess.Write);
+                // file. A 200 carries the whole file from its first byte, so the file starts over.
+                writeStream = File.Open(templatePath, code == 200 ? FileMode.Create : FileMode.Append, FileAccess.Write);
                 return true;
             }
 
@@ -171,21 +171,28 @@ namespace Blocks
 
         /// <summary>
         /// Parses the buffer from position 0. It ends in WaitingNew on the closing boundary or a
-        /// malformed header (-1). It ends in WaitingFull when the buffer ran out, so waitingSize
-        /// bytes of the current part body arrive in later chunks.
+        /// malformed or unfinished header (-1), keeping only the bytes from that header on, so the
+        /// next chunk is added to them and the parts already written are not parsed again. It ends
+        /// in WaitingFull when the buffer ran out, so waitingSize bytes of the current part body
+        /// arrive in later chunks.
         /// </summary>
         private void ReadParticleContent()
         {
             particleStream.Position = 0;
             int result = -1;
+            long start;
             do
             {
+                start = particleStream.Position;
                 result = ReadSegment();
             } while (result > 0);
 
             if (result == -1)
             {
                 particleStep = AnalyseStep.WaitingNew;
+                var rest = particleStream.ToArray();
+                particleStream.SetLength(0);
+                particleStream.Write(rest, (int) start, rest.Length - (int) start);
             }
             else
             {
@@ -195,7 +202,7 @@ namespace Blocks
 
         /// <summary>
         /// Expects boundary, Content-Type, Content-Range, a blank line, then the body. Returns -1
-        /// for the closing boundary or any other layout; otherwise returns the bytes left in the
+        /// for the closing boundary, headers the buffer ends in, or any other layout; otherwise returns the bytes left in the
         /// buffer after copying as much body as it holds.
         /// </summary>
         int ReadSegment()
@@ -229,7 +236,15 @@ namespace Blocks
                 return -1;
             }
 
+            // The blank line ends the headers; when the buffer ends before its line feed, the
+            // body has not begun yet.
+            long blank = particleStream.Position;
             ReadLine();
+            if (particleStream.Position == blank || particleStream.GetBuffer()[particleStream.Position - 1] != 10)
+            {
+                return -1;
+            }
+
             var m = Regex.Match(range, ContentRangeRegex);
             long s = long.Parse(m.Groups[1].Value);
             long e = long.Parse(m.Groups[2].Value);
