@@ -89,6 +89,44 @@ namespace Blocks.Tests
             Unpacked(src);
         }
 
+        [Fact]
+        public void MoreThanTenRangesThatAllFailEndTheCheckWithANetError()
+        {
+            Entity("Base", Files("one"));
+            Start();
+            Assert.Equal(AssetsCheckError.Finished, Check("Base").Result);
+            Entity("Base", Files("two"));
+            File.Delete(Path.Combine(Served, "Base", "Base.zip"));
+            Assert.Equal(AssetsCheckError.DownloadNetError, Check("Base").Result);
+            Assert.Equal(13, PackRequests().Length); // the whole pack, then each of the 12 changed records
+        }
+
+        string Files(string text)
+        {
+            for (int i = 0; i < 12; i++) Write("src/Base/" + i + ".txt", text + i);
+            return Path.Combine(Dir, "src", "Base");
+        }
+
+        [Fact]
+        public void SplitRangesComeBackInRangeOrderAndLostFocusIsReadBeforeAnError()
+        {
+            Start();
+            var file = Enumerable.Range(0, 300).Select(i => (byte)i).ToArray();
+            File.WriteAllBytes(Path.Combine(Dir, "site", "f.bin"), file);
+            string url = Server.Url + "f.bin";
+            // The second range is whole on disk, so it is done before the first.
+            var temp = AssetsConst.GetDownloadTemporaryPath(url, new List<AssetsRequestRange> { new AssetsRequestRange(200, 299) });
+            File.WriteAllBytes(temp, file[200..]);
+            File.WriteAllText(Path.ChangeExtension(temp, "temp.meta"), "{\"ranges\":[{\"s\":200,\"e\":299}]}");
+            HostSettings.Platform = RuntimePlatform.IPhonePlayer;
+            using var r = AssetsDownloader.I.GetRequest(url, new List<AssetsRequestRange> { new AssetsRequestRange(0, 99), new AssetsRequestRange(200, 299) });
+            Assert.True(Host.RunUntil(() => r.isDone, 10));
+            Host.ApplicationPause(true);
+            Assert.False(r.iosLoseFocus);
+            Assert.False(r.isError);
+            Assert.Equal(file[..100].Concat(file[200..]), r.data);
+        }
+
         void Unpacked(string src) => Assert.Equal(File.ReadAllBytes(Path.Combine(src, "base_resources_pack")), File.ReadAllBytes(Path.Combine(Storage, "Base", "base_resources_pack")));
 
         /// <summary>The temp file and its meta a download of Base.zip's range s-e leaves.</summary>

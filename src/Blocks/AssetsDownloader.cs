@@ -400,7 +400,7 @@ namespace Blocks
     {
         private readonly List<UnityWebRequest> requestsList = new List<UnityWebRequest>();
         private readonly List<UnityWebRequest> runningRequestList = new List<UnityWebRequest>();
-        private readonly List<byte[]> dataList = new List<byte[]>();
+        private readonly Dictionary<int, byte[]> dataList = new Dictionary<int, byte[]>();
         private readonly Dictionary<UnityWebRequest, int> rangeIndex = new Dictionary<UnityWebRequest, int>();
 
         private DownloadType downloadType;
@@ -484,7 +484,7 @@ namespace Blocks
             {
                 if (Application.platform != RuntimePlatform.IPhonePlayer)
                     return false;
-                if (loseFocus && error.Equals("Unknown Error"))
+                if (loseFocus && error == "Unknown Error")
                     return true;
                 return false;
             }
@@ -495,8 +495,8 @@ namespace Blocks
         /// </summary>
         public byte[] data
         {
-            // In split mode each read builds a new array from dataList, in the order parts were
-            // added, which is the order each was found complete.
+            // In split mode each read builds a new array from dataList, in range order, whatever
+            // the order each part was found complete.
             get
             {
                 switch (downloadType)
@@ -665,7 +665,7 @@ namespace Blocks
                         {
                             // This part is complete on disk, so its bytes go straight to dataList
                             // with no request.
-                            dataList.Add(File.ReadAllBytes(tempPath));
+                            dataList[i] = File.ReadAllBytes(tempPath);
                         }
                         else
                         {
@@ -776,8 +776,8 @@ namespace Blocks
                 case DownloadType.RequestWithOutMultiRange:
                     bool isDone = true;
                     // Walks backwards so RemoveAt keeps the remaining indices valid. Finished
-                    // 200/206 requests stay in requestsList for isError and downloadedBytes and
-                    // start the next range; other codes leave the running list only.
+                    // requests start the next range; 200/206 and failed ones stay in requestsList
+                    // for isError and downloadedBytes, 412/416 ones leave it and are retried.
                     for (int i = runningRequestList.Count - 1; i >= 0; i--)
                     {
                         var r = runningRequestList[i];
@@ -787,13 +787,19 @@ namespace Blocks
                             long code = r.responseCode;
                             if (code == 200 || code == 206)
                             {
-                                dataList.Add(r.downloadHandler.data);
+                                dataList[rangeIndex[r]] = r.downloadHandler.data;
                                 SendMultiRequest(-1, true);
                             }
                             else if (code == 412 || code == 416)
                             {
                                 requestsList.Remove(r);
                                 SendMultiRequest(rangeIndex[r], false);
+                            }
+                            else
+                            {
+                                // A failed range frees its slot too, so the ranges not started
+                                // yet still go out and the wait ends; isError reports it.
+                                SendMultiRequest(-1, true);
                             }
                         }
                         else
