@@ -208,8 +208,12 @@ namespace Blocks
         public void CleanUpCache(params string[] entitiesName)
         {
             // Deletes temp files whose names start with each given name, except those reserved by
-            // a live download. Directory.GetFiles throws when the folder does not exist.
+            // a live download. Before any download there is no folder and nothing to delete.
             var dir = AssetsConst.GetDownloadTemporaryFolder();
+            if (!Directory.Exists(dir))
+            {
+                return;
+            }
 
             for (var i = 0; i < entitiesName.Length; i++)
             {
@@ -762,6 +766,7 @@ namespace Blocks
                         }
 
                         var url = request.url;
+                        ReleaseRequest(request);
                         request = UnityWebRequest.Get(url);
                         request.timeout = AssetsConst.AssetDownloadTimeOut;
                         request.SetRequestHeader("Range", AssetsConst.GetRangesHead(this.ranges));
@@ -777,7 +782,7 @@ namespace Blocks
                     bool isDone = true;
                     // Walks backwards so RemoveAt keeps the remaining indices valid. Finished
                     // requests start the next range; 200/206 and failed ones stay in requestsList
-                    // for isError and downloadedBytes, 412/416 ones leave it and are retried.
+                    // for isError and downloadedBytes, 412/416 ones are released and retried.
                     for (int i = runningRequestList.Count - 1; i >= 0; i--)
                     {
                         var r = runningRequestList[i];
@@ -793,6 +798,7 @@ namespace Blocks
                             else if (code == 412 || code == 416)
                             {
                                 requestsList.Remove(r);
+                                ReleaseRequest(r);
                                 SendMultiRequest(rangeIndex[r], false);
                             }
                             else
