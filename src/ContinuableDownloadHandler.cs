@@ -101,6 +101,15 @@ public class ContinuableDownloadHandler : DownloadHandlerScript {
         Release();
     }
 
+    /// <summary>
+    /// A download that fails or is aborted never reaches CompleteContent, so disposing the request
+    /// closes the temp file here, and a later try can open it again.
+    /// </summary>
+    public override void Dispose() {
+        Release();
+        base.Dispose();
+    }
+
     string GetDownloadTempPath(string url) {
         string fileName = Path.GetFileNameWithoutExtension(url);
         fileName = Path.ChangeExtension(fileName, TemplateFileExt);
@@ -226,6 +235,11 @@ public class ContinuableDownloadHandler : DownloadHandlerScript {
             Release();
             request.Abort();
             return true;
+        }
+
+        // A chunked reply has no Content-Length, so no length is reported and the stream opens here.
+        if (!responsed) {
+            ReceiveContentLength(0);
         }
 
         // When the data is full, incoming bytes are consumed without writing them.

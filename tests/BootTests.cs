@@ -3,8 +3,12 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
 using Blocks.Lua;
 using UnityEngine;
+using UnityEngine.Networking;
 using Xunit;
 
 namespace Blocks.Tests
@@ -139,6 +143,44 @@ namespace Blocks.Tests
             Alert("自动安装失败");
             Assert.Equal(apk, File.ReadAllBytes(Path.Combine(Dir, "Persistent", "Apk", "99.0.apk")));
             lock (Server.Requests) Assert.Contains(Server.Requests, r => r.StartsWith("GET /game.apk") && r.Contains("Range: bytes="));
+        }
+
+        [Fact]
+        public void AGivenUpApkDownloadFreesItsFileForTheNextTryAndAChunkedOneIsSaved()
+        {
+            var apk = new byte[4 << 20];
+            new System.Random(5).NextBytes(apk);
+            File.WriteAllBytes(Path.Combine(Dir, "site", "game.apk"), apk);
+            string save = Path.Combine(Dir, "game.apk");
+            var first = Download(Server.Url + "game.apk", save);
+            Assert.True(Host.RunUntil(() => ((ContinuableDownloadHandler)first.downloadHandler).downloaded > 0, 10));
+            first.Dispose();
+            var again = Download(Server.Url + "game.apk", save);
+            Assert.True(Host.RunUntil(() => again.isDone, 20));
+            Assert.Equal(apk, File.ReadAllBytes(save));
+
+            // A server that sends the body chunked, with no Content-Length.
+            var chunked = new TcpListener(IPAddress.Loopback, 0);
+            chunked.Start();
+            Task.Run(() =>
+            {
+                using var c = chunked.AcceptTcpClient();
+                var reader = new StreamReader(c.GetStream());
+                while (reader.ReadLine() != "") { }
+                c.GetStream().Write(System.Text.Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nTransfer-Encoding: chunked\r\nConnection: close\r\n\r\n5\r\nhello\r\n0\r\n\r\n"));
+            });
+            var r = Download("http://127.0.0.1:" + ((IPEndPoint)chunked.LocalEndpoint).Port + "/new.apk", save);
+            Assert.True(Host.RunUntil(() => r.isDone, 10));
+            chunked.Stop();
+            Assert.Equal("hello", File.ReadAllText(save));
+        }
+
+        static UnityWebRequest Download(string url, string save)
+        {
+            var r = UnityWebRequest.Get(url);
+            r.downloadHandler = new ContinuableDownloadHandler(r, save);
+            r.SendWebRequest();
+            return r;
         }
 
         [Fact]

@@ -266,7 +266,7 @@ namespace UnityEngine.Networking
         public bool isDone { get; internal set; }
         public byte[] data => GetData();
         public string text => GetText();
-        public void Dispose() { }
+        public virtual void Dispose() { }
 
         protected virtual byte[] GetData() => null;
         protected virtual string GetText() { var d = GetData(); return d == null ? null : Encoding.UTF8.GetString(d); }
