@@ -138,6 +138,11 @@ public class ContinuableDownloadHandler : DownloadHandlerScript {
     /// deleted before the temp file, so an interrupted copy leaves no meta pointing at stale data.
     /// </summary>
     protected override void CompleteContent() {
+        // An error reply with no body (a 404) brings no file: the partial download stays for the
+        // next try and nothing is saved.
+        if (request.responseCode != 200 && request.responseCode != 206) {
+            return;
+        }
         try {
             Release();
             contentData = File.ReadAllBytes(filePath);
@@ -168,7 +173,7 @@ public class ContinuableDownloadHandler : DownloadHandlerScript {
             }
             UnityEngine.Debug.LogError("UnityWebRequest Continuable Download Exception:" + e.Message);
         }
-        // This runs after every completion, success or failure.
+        // This runs after every completed 200 or 206, whether saving succeeded or failed.
         CleanUp();
     }
 

@@ -146,7 +146,7 @@ namespace Blocks.Tests
         }
 
         [Fact]
-        public void AGivenUpApkDownloadFreesItsFileForTheNextTryAndAChunkedOneIsSaved()
+        public void AGivenUpOrRefusedApkDownloadKeepsItsPartForTheNextTryAndAChunkedOneIsSaved()
         {
             var apk = new byte[4 << 20];
             new System.Random(5).NextBytes(apk);
@@ -155,9 +155,18 @@ namespace Blocks.Tests
             var first = Download(Server.Url + "game.apk", save);
             Assert.True(Host.RunUntil(() => ((ContinuableDownloadHandler)first.downloadHandler).downloaded > 0, 10));
             first.Dispose();
+            // Meanwhile the server has no such file: the reply saves nothing and keeps the part for the next try.
+            string served = Path.Combine(Dir, "site", "game.apk");
+            File.Move(served, served + ".x");
+            var missing = Download(Server.Url + "game.apk", save);
+            Assert.True(Host.RunUntil(() => missing.isDone, 10));
+            missing.Dispose();
+            Assert.False(File.Exists(save));
+            File.Move(served + ".x", served);
             var again = Download(Server.Url + "game.apk", save);
             Assert.True(Host.RunUntil(() => again.isDone, 20));
             Assert.Equal(apk, File.ReadAllBytes(save));
+            lock (Server.Requests) Assert.Contains("Range: bytes=", Server.Requests.Last());
 
             // A server that sends the body chunked, with no Content-Length.
             var chunked = new TcpListener(IPAddress.Loopback, 0);
