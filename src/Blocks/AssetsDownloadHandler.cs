@@ -202,8 +202,8 @@ namespace Blocks
 
         /// <summary>
         /// Expects boundary, Content-Type, Content-Range, a blank line, then the body. Returns -1
-        /// for the closing boundary, headers the buffer ends in, or any other layout; otherwise returns the bytes left in the
-        /// buffer after copying as much body as it holds.
+        /// for the closing boundary, headers the buffer ends in, or any other layout; otherwise
+        /// returns the bytes left in the buffer after copying as much body as it holds.
         /// </summary>
         int ReadSegment()
         {
