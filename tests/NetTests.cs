@@ -107,10 +107,7 @@ end)", "R.c ~= nil");
         [Fact]
         public void TcpBufferSizeOfADialThatFoundNoServerIsZero()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = FreePort();
             var r = Run(@"N.CreateNetWork(0, 'tcp')
 N.DialNetWork('tcp', '127.0.0.1', " + port + @", '', function()
     R.connected = N.GetNetAvaliable('tcp')
@@ -176,11 +173,7 @@ N.PostHttpRequest(url .. 'post', 'raw text', cb('raw'))",
         [Fact]
         public void BestHttpGetOfAnUnreachableServerCallsBackWithMinusOne()
         {
-            // A loopback port that nothing listens on any more.
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            probe.Stop();
-            var r = Run("N.GetBestHttpRequest('http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/', function(code, text) R.code, R.text = code, tostring(text) end)", "R.code ~= nil");
+            var r = Run("N.GetBestHttpRequest('http://127.0.0.1:" + FreePort() + "/', function(code, text) R.code, R.text = code, tostring(text) end)", "R.code ~= nil");
             Assert.Equal((-1L, "nil"), (r.Get<long>("code"), r.Get<string>("text")));
         }
     }
@@ -201,10 +194,7 @@ N.PostHttpRequest(url .. 'post', 'raw text', cb('raw'))",
         {
             tcp.Start();
             TcpPort = ((IPEndPoint)tcp.LocalEndpoint).Port;
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            HttpPort = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            HttpPort = TestHost.FreePort();
             http.Prefixes.Add(Url);
             http.Start();
             Task.Run(ServeTcp);

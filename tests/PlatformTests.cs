@@ -297,12 +297,8 @@ input:AddComponent(typeof(CS.Blocks.UI.AdaptiveMobileKeyboard)).OnKeyboardHeight
         public void AnAwaiterWhoseRequestEndsBeforeItIsAskedGoesOnWithoutAContinuation()
         {
             var log = CaptureLog();
-            var probe = new TcpListener(System.Net.IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
             // A refused request ends on the network thread; await asks IsCompleted after that and gives no continuation.
-            var op = UnityWebRequest.Get("http://127.0.0.1:" + port + "/").SendWebRequest();
+            var op = UnityWebRequest.Get("http://127.0.0.1:" + FreePort() + "/").SendWebRequest();
             var awaiter = op.GetAwaiter();
             Assert.True(System.Threading.SpinWait.SpinUntil(() => op.isDone, 10000));
             Assert.True(awaiter.IsCompleted);

@@ -1,6 +1,8 @@
 // Helpers of the tests: a fresh player state and a scratch folder per test.
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using UnityEngine;
 using Xunit;
 
@@ -39,6 +41,16 @@ namespace Blocks.Tests
             var log = new StringWriter();
             Console.SetOut(log);
             return log;
+        }
+
+        /// <summary>A loopback port that nothing listens on: free a moment ago, and not taken since.</summary>
+        internal static int FreePort()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
         }
 
         public virtual void Dispose()
