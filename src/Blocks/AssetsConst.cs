@@ -109,11 +109,11 @@ namespace Blocks
                         {
                             AndroidJavaClass jc = new AndroidJavaClass("com.unity3d.player.UnityPlayer");
                             AndroidJavaObject jo = jc.GetStatic<AndroidJavaObject>("currentActivity");
-                            AndroidJavaObject joo = jo.Call<AndroidJavaObject>("getFilesDir");
+                            AndroidJavaObject filesDir = jo.Call<AndroidJavaObject>("getFilesDir");
 
-                            bool canRead = joo.Call<bool>("canRead");
-                            bool canWrite = joo.Call<bool>("canWrite");
-                            string path = joo.Call<string>("getPath");
+                            bool canRead = filesDir.Call<bool>("canRead");
+                            bool canWrite = filesDir.Call<bool>("canWrite");
+                            string path = filesDir.Call<string>("getPath");
 
                             if (canRead && canWrite && !string.IsNullOrEmpty(path) && Directory.Exists(path))
                             {
