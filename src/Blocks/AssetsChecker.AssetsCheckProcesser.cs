@@ -284,7 +284,7 @@ namespace Blocks
                         string fileshash = AssetEntityManifest.GetDirectoryFilesHash(storagePath);
                         if (!serverManifest.fileshash.Equals(fileshash))
                         {
-                            var md5Provider2 = new MD5CryptoServiceProvider();
+                            var md5Provider = new MD5CryptoServiceProvider();
                             string[] files = Directory.GetFiles(storagePath, "*.*", SearchOption.AllDirectories);
                             for (int i = 0; i < files.Length; i++)
                             {
@@ -308,9 +308,9 @@ namespace Blocks
                                 }
                                 else
                                 {
-                                    byte[] fb = File.ReadAllBytes(files[i]);
-                                    string fbhash = AssetsConst.AssetFileHashToString(md5Provider2.ComputeHash(fb));
-                                    if (!serverElement.hash.Equals(fbhash))
+                                    byte[] fileBytes = File.ReadAllBytes(files[i]);
+                                    string fileHash = AssetsConst.AssetFileHashToString(md5Provider.ComputeHash(fileBytes));
+                                    if (!serverElement.hash.Equals(fileHash))
                                     {
                                         updates.Add(serverElement);
                                     }
