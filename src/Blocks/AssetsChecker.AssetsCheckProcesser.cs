@@ -605,11 +605,11 @@ namespace Blocks
                     {
                         yield return 0;
                     }
-                    var cl = AssetsChecker.I.globalManifest.GetElement(ele.name);
+                    var clientElement = AssetsChecker.I.globalManifest.GetElement(ele.name);
                     string path = Path.Combine(globalStoragePath, ele.name);
                     // The hash and the file must both match; a manifest entry without the file on
                     // disk still causes a download.
-                    if (cl != null && cl.hash == ele.hash && File.Exists(path))
+                    if (clientElement != null && clientElement.hash == ele.hash && File.Exists(path))
                     {
                         //完整的保存了此文件，无需下载
                         downloaded += (ulong)ele.size;
