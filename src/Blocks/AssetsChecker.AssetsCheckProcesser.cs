@@ -707,7 +707,6 @@ namespace Blocks
                     OnUpdateAssets?.Invoke("Global", 1, currentSizeStr, totalStr, speedStr);
                 }
 
-                // The 100 passed here is not explained by the code shown.
                 yield return AssetsCompress.IDecompressInfos(100, (string f,float p) =>
                 {
                     OnDecompressFiles?.Invoke(f, p);
