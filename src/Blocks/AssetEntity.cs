@@ -867,11 +867,11 @@ namespace Blocks
             if (asset == null)
             {
                 var allAsset = bundle.bundle.GetAllAssetNames();
-                string hashName = path.ToLower().Trim();
+                string lowerPath = path.ToLower().Trim();
                 foreach (var n in allAsset)
                 {
 
-                    if (n.Contains(hashName))
+                    if (n.Contains(lowerPath))
                     {
                         asset = bundle.bundle.LoadAsset<T>(n);
                         if (asset != null)
