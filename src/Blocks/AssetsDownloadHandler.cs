@@ -10,7 +10,7 @@ using Debug = UnityEngine.Debug;
 namespace Blocks
 {
     /// <summary>
-    /// Handler that appends the response body to the temp file at templatePath and writes the meta
+    /// Handler that appends the response body to the temp file at tempPath and writes the meta
     /// file on the first response so a later request can resume. For a multipart/byteranges
     /// response it strips the part headers and writes only the part bodies, one after another.
     /// GetData returns the whole temp file once complete, so it includes bytes written by earlier
@@ -29,8 +29,8 @@ namespace Blocks
         private Stream writeStream;
         private List<AssetsRequestRange> ranges;
 
-        private string templatePath;
-        private string templateMetaPath;
+        private string tempPath;
+        private string tempMetaPath;
 
         private bool isParticleContent;
         private byte[] contentData;
@@ -46,13 +46,13 @@ namespace Blocks
         bool responsed;
         long downloaded;
 
-        public AssetsDownloadHandler(UnityWebRequest request, List<AssetsRequestRange> ranges, string templatePath,
-            string templateMetaPath)
+        public AssetsDownloadHandler(UnityWebRequest request, List<AssetsRequestRange> ranges, string tempPath,
+            string tempMetaPath)
         {
             this.request = request;
             this.ranges = ranges;
-            this.templatePath = templatePath;
-            this.templateMetaPath = templateMetaPath;
+            this.tempPath = tempPath;
+            this.tempMetaPath = tempMetaPath;
             responsed = false;
         }
 
@@ -71,13 +71,13 @@ namespace Blocks
             // Release comes first so the append stream is flushed and closed before the file is
             // read back; if the file is missing, GetData returns null.
             Release();
-            if (File.Exists(templatePath))
+            if (File.Exists(tempPath))
             {
-                contentData = File.ReadAllBytes(templatePath);
+                contentData = File.ReadAllBytes(tempPath);
                 return;
             }
 
-            Debug.LogErrorFormat("Request {0} TemplatePath {1} not exist", request.url, templatePath);
+            Debug.LogErrorFormat("Request {0} TemplatePath {1} not exist", request.url, tempPath);
         }
 
         /// <summary>
@@ -137,9 +137,9 @@ namespace Blocks
                 }
 
                 AssetsDownloadTempInfo tempInfo = null;
-                if (File.Exists(templateMetaPath))
+                if (File.Exists(tempMetaPath))
                 {
-                    var tmp = File.ReadAllBytes(templateMetaPath);
+                    var tmp = File.ReadAllBytes(tempMetaPath);
                     tempInfo = JsonUtility.FromJson<AssetsDownloadTempInfo>(Encoding.UTF8.GetString(tmp));
                 }
 
@@ -156,10 +156,10 @@ namespace Blocks
                 tempInfo.last_modify = date;
                 var content = JsonUtility.ToJson(tempInfo);
                 var temp = Encoding.UTF8.GetBytes(content);
-                File.WriteAllBytes(templateMetaPath, temp);
+                File.WriteAllBytes(tempMetaPath, temp);
                 // Append mode, so bytes from a resumed session follow the bytes already in the
                 // file. A 200 carries the whole file from its first byte, so the file starts over.
-                writeStream = File.Open(templatePath, code == 200 ? FileMode.Create : FileMode.Append, FileAccess.Write);
+                writeStream = File.Open(tempPath, code == 200 ? FileMode.Create : FileMode.Append, FileAccess.Write);
                 return true;
             }
 
