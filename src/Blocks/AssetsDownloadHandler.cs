@@ -139,8 +139,8 @@ namespace Blocks
                 AssetsDownloadTempInfo tempInfo = null;
                 if (File.Exists(tempMetaPath))
                 {
-                    var tmp = File.ReadAllBytes(tempMetaPath);
-                    tempInfo = JsonUtility.FromJson<AssetsDownloadTempInfo>(Encoding.UTF8.GetString(tmp));
+                    var tempInfoArray = File.ReadAllBytes(tempMetaPath);
+                    tempInfo = JsonUtility.FromJson<AssetsDownloadTempInfo>(Encoding.UTF8.GetString(tempInfoArray));
                 }
 
                 if (tempInfo == null)
@@ -155,8 +155,8 @@ namespace Blocks
                 tempInfo.etag = etag;
                 tempInfo.last_modify = date;
                 var content = JsonUtility.ToJson(tempInfo);
-                var temp = Encoding.UTF8.GetBytes(content);
-                File.WriteAllBytes(tempMetaPath, temp);
+                var contentBytes = Encoding.UTF8.GetBytes(content);
+                File.WriteAllBytes(tempMetaPath, contentBytes);
                 // Append mode, so bytes from a resumed session follow the bytes already in the
                 // file. A 200 carries the whole file from its first byte, so the file starts over.
                 writeStream = File.Open(tempPath, code == 200 ? FileMode.Create : FileMode.Append, FileAccess.Write);
