@@ -9,7 +9,7 @@ using UnityEngine.Networking;
 /// </summary>
 public class ContinuableDownloadHandler : DownloadHandlerScript {
     private const string DownloadDirectory = "Download";
-    private const string TemplateFileExt = "temp";
+    private const string TempFileExt = "temp";
     private const string MetaFileExt = "temp.meta";
     private const string CleanUpDateKey = "TEMPLATE_DOWNLOAD_DATE";
 
@@ -112,7 +112,7 @@ public class ContinuableDownloadHandler : DownloadHandlerScript {
 
     string GetDownloadTempPath(string url) {
         string fileName = Path.GetFileNameWithoutExtension(url);
-        fileName = Path.ChangeExtension(fileName, TemplateFileExt);
+        fileName = Path.ChangeExtension(fileName, TempFileExt);
         var dir = Path.Combine(Application.persistentDataPath, DownloadDirectory);
         if (!Directory.Exists(dir)) {
             Directory.CreateDirectory(dir);
@@ -309,7 +309,7 @@ public class ContinuableDownloadHandler : DownloadHandlerScript {
             }
             File.Delete(metaFile);
             // The string replace turns "x.temp.meta" into "x.temp".
-            var fileName = metaFile.Replace(MetaFileExt, TemplateFileExt);
+            var fileName = metaFile.Replace(MetaFileExt, TempFileExt);
             if (File.Exists(fileName)) {
                 File.Delete(fileName);
             }
