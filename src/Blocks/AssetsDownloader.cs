@@ -78,7 +78,7 @@ namespace Blocks
             }
 
             long currlen = 0;
-            List<AssetsRequestRange> temp = new List<AssetsRequestRange>();
+            List<AssetsRequestRange> remaining = new List<AssetsRequestRange>();
             bool expand = false;
             for (int i = 0; i < ranges.Count; i++)
             {
@@ -90,14 +90,14 @@ namespace Blocks
                     {
                         if (expand)
                         {
-                            temp.Add(r);
+                            remaining.Add(r);
                         }
                         else
                         {
                             AssetsRequestRange range = new AssetsRequestRange();
                             range.s = r.s + (len - currlen);
                             range.e = r.e;
-                            temp.Add(range);
+                            remaining.Add(range);
                             expand = true;
                         }
                     }
@@ -106,12 +106,12 @@ namespace Blocks
                 }
             }
 
-            if (temp.Count == 0)
+            if (remaining.Count == 0)
             {
                 return null;
             }
 
-            return temp;
+            return remaining;
         }
     }
 
