@@ -381,10 +381,10 @@ namespace Blocks
 
                 for (int i = 0; i < globalAssetsName.Length; i++)
                 {
-                    string clipName = globalAssetsName[i];
-                    string clipPath = Path.Combine(baseGlobalPath, clipName);
-                    var serverElement = AssetsChecker.I.assetsManifest.globalManifest.GetElement(clipName);
-                    var clientElement = AssetsChecker.I.globalManifest.GetElement(clipName);
+                    string globalName = globalAssetsName[i];
+                    string globalPath = Path.Combine(baseGlobalPath, globalName);
+                    var serverElement = AssetsChecker.I.assetsManifest.globalManifest.GetElement(globalName);
+                    var clientElement = AssetsChecker.I.globalManifest.GetElement(globalName);
                     if (serverElement == null)
                     {
                         Debug.LogError("Server global element is null,please check the meta file is correct?");
@@ -394,7 +394,7 @@ namespace Blocks
                     {
                         updateInfo.globalElements.Add(serverElement);
                     }
-                    else if (!File.Exists(clipPath))
+                    else if (!File.Exists(globalPath))
                     {
                         updateInfo.globalElements.Add(serverElement);
                     }

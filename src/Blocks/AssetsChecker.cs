@@ -494,10 +494,10 @@ namespace Blocks
         /// globalAssetMutex. After that the entry is treated as stale and other processors may
         /// download the file themselves.
         /// </summary>
-        public bool CheckGloablAssetsDownloading(string clipName)
+        public bool CheckGloablAssetsDownloading(string globalName)
         {
             float downloadTime = 0f;
-            if (I.globalAssetMutex.TryGetValue(clipName,out downloadTime))
+            if (I.globalAssetMutex.TryGetValue(globalName,out downloadTime))
             {
                 if(Time.time - downloadTime < 30)//超过30秒认为网络超时失效
                 {
