@@ -27,47 +27,47 @@ namespace XLua.CSObjectWrap
             // removed.
             Utils.BeginObjectRegister(type, L, translator, 0, 13, 9, 9, -1);
 
-            // Index -3 is the method table set up by BeginObjectRegister. Names registered here
+            // METHOD_IDX is the method table set up by BeginObjectRegister. Names registered here
             // become callable as ejector:Name(...).
-            Utils.RegisterFunc(L, -3, "Eject", _m_Eject);
-            Utils.RegisterFunc(L, -3, "Collect", _m_Collect);
-            Utils.RegisterFunc(L, -3, "CollectFixation", _m_CollectFixation);
-            Utils.RegisterFunc(L, -3, "CollectArea", _m_CollectArea);
-            Utils.RegisterFunc(L, -3, "CollectExclude", _m_CollectExclude);
-            Utils.RegisterFunc(L, -3, "CleanUp", _m_CleanUp);
-            Utils.RegisterFunc(L, -3, "LuaEjectSetWeights", _m_LuaEjectSetWeights);
-            Utils.RegisterFunc(L, -3, "LuaEjectByNum", _m_LuaEjectByNum);
-            Utils.RegisterFunc(L, -3, "LuaEjectByAmount", _m_LuaEjectByAmount);
-            Utils.RegisterFunc(L, -3, "LuaCollect", _m_LuaCollect);
-            Utils.RegisterFunc(L, -3, "LuaCollectFixation", _m_LuaCollectFixation);
-            Utils.RegisterFunc(L, -3, "LuaCollectArea", _m_LuaCollectArea);
+            Utils.RegisterFunc(L, Utils.METHOD_IDX, "Eject", _m_Eject);
+            Utils.RegisterFunc(L, Utils.METHOD_IDX, "Collect", _m_Collect);
+            Utils.RegisterFunc(L, Utils.METHOD_IDX, "CollectFixation", _m_CollectFixation);
+            Utils.RegisterFunc(L, Utils.METHOD_IDX, "CollectArea", _m_CollectArea);
+            Utils.RegisterFunc(L, Utils.METHOD_IDX, "CollectExclude", _m_CollectExclude);
+            Utils.RegisterFunc(L, Utils.METHOD_IDX, "CleanUp", _m_CleanUp);
+            Utils.RegisterFunc(L, Utils.METHOD_IDX, "LuaEjectSetWeights", _m_LuaEjectSetWeights);
+            Utils.RegisterFunc(L, Utils.METHOD_IDX, "LuaEjectByNum", _m_LuaEjectByNum);
+            Utils.RegisterFunc(L, Utils.METHOD_IDX, "LuaEjectByAmount", _m_LuaEjectByAmount);
+            Utils.RegisterFunc(L, Utils.METHOD_IDX, "LuaCollect", _m_LuaCollect);
+            Utils.RegisterFunc(L, Utils.METHOD_IDX, "LuaCollectFixation", _m_LuaCollectFixation);
+            Utils.RegisterFunc(L, Utils.METHOD_IDX, "LuaCollectArea", _m_LuaCollectArea);
             // The script-visible name keeps this exact spelling, so Lua callers must spell it the
             // same way.
-            Utils.RegisterFunc(L, -3, "LuaCollectExculde", _m_LuaCollectExculde);
+            Utils.RegisterFunc(L, Utils.METHOD_IDX, "LuaCollectExculde", _m_LuaCollectExculde);
 
-            // Index -2 holds the getters. Reading ejector.name from Lua calls the matching _g_get_
+            // GETTER_IDX holds the getters. Reading ejector.name from Lua calls the matching _g_get_
             // function.
-            Utils.RegisterFunc(L, -2, "allowRotate", _g_get_allowRotate);
-            Utils.RegisterFunc(L, -2, "samples", _g_get_samples);
-            Utils.RegisterFunc(L, -2, "weights", _g_get_weights);
-            Utils.RegisterFunc(L, -2, "objPools", _g_get_objPools);
-            Utils.RegisterFunc(L, -2, "objActives", _g_get_objActives);
-            Utils.RegisterFunc(L, -2, "objHeaps", _g_get_objHeaps);
-            Utils.RegisterFunc(L, -2, "defaultMax", _g_get_defaultMax);
-            Utils.RegisterFunc(L, -2, "ejectDuration", _g_get_ejectDuration);
-            Utils.RegisterFunc(L, -2, "ejectEase", _g_get_ejectEase);
+            Utils.RegisterFunc(L, Utils.GETTER_IDX, "allowRotate", _g_get_allowRotate);
+            Utils.RegisterFunc(L, Utils.GETTER_IDX, "samples", _g_get_samples);
+            Utils.RegisterFunc(L, Utils.GETTER_IDX, "weights", _g_get_weights);
+            Utils.RegisterFunc(L, Utils.GETTER_IDX, "objPools", _g_get_objPools);
+            Utils.RegisterFunc(L, Utils.GETTER_IDX, "objActives", _g_get_objActives);
+            Utils.RegisterFunc(L, Utils.GETTER_IDX, "objHeaps", _g_get_objHeaps);
+            Utils.RegisterFunc(L, Utils.GETTER_IDX, "defaultMax", _g_get_defaultMax);
+            Utils.RegisterFunc(L, Utils.GETTER_IDX, "ejectDuration", _g_get_ejectDuration);
+            Utils.RegisterFunc(L, Utils.GETTER_IDX, "ejectEase", _g_get_ejectEase);
 
-            // Index -1 holds the setters. Assigning ejector.name = v from Lua calls the matching
+            // SETTER_IDX holds the setters. Assigning ejector.name = v from Lua calls the matching
             // _s_set_ function.
-            Utils.RegisterFunc(L, -1, "allowRotate", _s_set_allowRotate);
-            Utils.RegisterFunc(L, -1, "samples", _s_set_samples);
-            Utils.RegisterFunc(L, -1, "weights", _s_set_weights);
-            Utils.RegisterFunc(L, -1, "objPools", _s_set_objPools);
-            Utils.RegisterFunc(L, -1, "objActives", _s_set_objActives);
-            Utils.RegisterFunc(L, -1, "objHeaps", _s_set_objHeaps);
-            Utils.RegisterFunc(L, -1, "defaultMax", _s_set_defaultMax);
-            Utils.RegisterFunc(L, -1, "ejectDuration", _s_set_ejectDuration);
-            Utils.RegisterFunc(L, -1, "ejectEase", _s_set_ejectEase);
+            Utils.RegisterFunc(L, Utils.SETTER_IDX, "allowRotate", _s_set_allowRotate);
+            Utils.RegisterFunc(L, Utils.SETTER_IDX, "samples", _s_set_samples);
+            Utils.RegisterFunc(L, Utils.SETTER_IDX, "weights", _s_set_weights);
+            Utils.RegisterFunc(L, Utils.SETTER_IDX, "objPools", _s_set_objPools);
+            Utils.RegisterFunc(L, Utils.SETTER_IDX, "objActives", _s_set_objActives);
+            Utils.RegisterFunc(L, Utils.SETTER_IDX, "objHeaps", _s_set_objHeaps);
+            Utils.RegisterFunc(L, Utils.SETTER_IDX, "defaultMax", _s_set_defaultMax);
+            Utils.RegisterFunc(L, Utils.SETTER_IDX, "ejectDuration", _s_set_ejectDuration);
+            Utils.RegisterFunc(L, Utils.SETTER_IDX, "ejectEase", _s_set_ejectEase);
 
             Utils.EndObjectRegister(type, L, translator, null, null, null, null, null);
 
