@@ -13,22 +13,22 @@ namespace XLua.CSObjectWrap
             // the table layout.
             Type type = typeof(Blocks.UI.AdaptiveMobileKeyboard);
             Utils.BeginObjectRegister(type, L, translator, 0, 4, 4, 4);
-            Utils.RegisterFunc(L, Utils.METHOD_IDX, "AdjustHeightByKeyboard", new LuaDLL.lua_CSFunction(BlocksUIAdaptiveMobileKeyboardWrap._m_AdjustHeightByKeyboard));
-            Utils.RegisterFunc(L, Utils.METHOD_IDX, "GetAndroidKeyboardHeight", new LuaDLL.lua_CSFunction(BlocksUIAdaptiveMobileKeyboardWrap._m_GetAndroidKeyboardHeight));
-            Utils.RegisterFunc(L, Utils.METHOD_IDX, "GetIOSKeyboardHeight", new LuaDLL.lua_CSFunction(BlocksUIAdaptiveMobileKeyboardWrap._m_GetIOSKeyboardHeight));
-            Utils.RegisterFunc(L, Utils.METHOD_IDX, "SetKeyboardHeightChangedFunc", new LuaDLL.lua_CSFunction(BlocksUIAdaptiveMobileKeyboardWrap._m_SetKeyboardHeightChangedFunc));
-            Utils.RegisterFunc(L, Utils.GETTER_IDX, "Inputfield", new LuaDLL.lua_CSFunction(BlocksUIAdaptiveMobileKeyboardWrap._g_get_Inputfield));
-            Utils.RegisterFunc(L, Utils.GETTER_IDX, "AdaptRt", new LuaDLL.lua_CSFunction(BlocksUIAdaptiveMobileKeyboardWrap._g_get_AdaptRt));
-            Utils.RegisterFunc(L, Utils.GETTER_IDX, "OnKeyboardHeightChanged", new LuaDLL.lua_CSFunction(BlocksUIAdaptiveMobileKeyboardWrap._g_get_OnKeyboardHeightChanged));
-            Utils.RegisterFunc(L, Utils.GETTER_IDX, "HideInput", new LuaDLL.lua_CSFunction(BlocksUIAdaptiveMobileKeyboardWrap._g_get_HideInput));
-            Utils.RegisterFunc(L, Utils.SETTER_IDX, "Inputfield", new LuaDLL.lua_CSFunction(BlocksUIAdaptiveMobileKeyboardWrap._s_set_Inputfield));
-            Utils.RegisterFunc(L, Utils.SETTER_IDX, "AdaptRt", new LuaDLL.lua_CSFunction(BlocksUIAdaptiveMobileKeyboardWrap._s_set_AdaptRt));
-            Utils.RegisterFunc(L, Utils.SETTER_IDX, "OnKeyboardHeightChanged", new LuaDLL.lua_CSFunction(BlocksUIAdaptiveMobileKeyboardWrap._s_set_OnKeyboardHeightChanged));
-            Utils.RegisterFunc(L, Utils.SETTER_IDX, "HideInput", new LuaDLL.lua_CSFunction(BlocksUIAdaptiveMobileKeyboardWrap._s_set_HideInput));
+            Utils.RegisterFunc(L, Utils.METHOD_IDX, "AdjustHeightByKeyboard", _m_AdjustHeightByKeyboard);
+            Utils.RegisterFunc(L, Utils.METHOD_IDX, "GetAndroidKeyboardHeight", _m_GetAndroidKeyboardHeight);
+            Utils.RegisterFunc(L, Utils.METHOD_IDX, "GetIOSKeyboardHeight", _m_GetIOSKeyboardHeight);
+            Utils.RegisterFunc(L, Utils.METHOD_IDX, "SetKeyboardHeightChangedFunc", _m_SetKeyboardHeightChangedFunc);
+            Utils.RegisterFunc(L, Utils.GETTER_IDX, "Inputfield", _g_get_Inputfield);
+            Utils.RegisterFunc(L, Utils.GETTER_IDX, "AdaptRt", _g_get_AdaptRt);
+            Utils.RegisterFunc(L, Utils.GETTER_IDX, "OnKeyboardHeightChanged", _g_get_OnKeyboardHeightChanged);
+            Utils.RegisterFunc(L, Utils.GETTER_IDX, "HideInput", _g_get_HideInput);
+            Utils.RegisterFunc(L, Utils.SETTER_IDX, "Inputfield", _s_set_Inputfield);
+            Utils.RegisterFunc(L, Utils.SETTER_IDX, "AdaptRt", _s_set_AdaptRt);
+            Utils.RegisterFunc(L, Utils.SETTER_IDX, "OnKeyboardHeightChanged", _s_set_OnKeyboardHeightChanged);
+            Utils.RegisterFunc(L, Utils.SETTER_IDX, "HideInput", _s_set_HideInput);
             Utils.EndObjectRegister(type, L, translator, null, null, null, null, null);
             // One class-level slot holds the constructor; there are no static fields or functions
             // to register.
-            Utils.BeginClassRegister(type, L, new LuaDLL.lua_CSFunction(BlocksUIAdaptiveMobileKeyboardWrap.__CreateInstance), 1, 0, 0);
+            Utils.BeginClassRegister(type, L, __CreateInstance, 1, 0, 0);
             Utils.EndClassRegister(type, L, translator);
         }
 
