@@ -715,9 +715,9 @@ namespace XLua.CSObjectWrap
             {
                 ObjectTranslator translator = ObjectTranslatorPool.Instance.Find(L);
                 Blocks.Core.ObjectEjector ejector = (Blocks.Core.ObjectEjector)translator.FastGetCSObj(L, 1);
-                // The cast to object makes the translator push the DOTween Ease value as a boxed
-                // enum, matching what the setter reads back with Get.
-                translator.Push(L, (object)ejector.ejectEase);
+                // The translator pushes the DOTween Ease value as a boxed enum, matching what the
+                // setter reads back with Get.
+                translator.Push(L, ejector.ejectEase);
             }
             catch (Exception e)
             {

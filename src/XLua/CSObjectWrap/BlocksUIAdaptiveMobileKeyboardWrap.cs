@@ -97,7 +97,7 @@ namespace XLua.CSObjectWrap
                 // The float height is widened to double because Lua numbers are doubles; the
                 // Android height above is pushed as an integer instead, so scripts get different
                 // number kinds per platform.
-                LuaDLL.Lua.lua_pushnumber(L, (double)iOSKeyboardHeight);
+                LuaDLL.Lua.lua_pushnumber(L, iOSKeyboardHeight);
                 return 1;
             }
             catch (Exception exception)
