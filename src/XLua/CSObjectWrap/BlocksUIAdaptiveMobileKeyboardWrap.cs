@@ -116,8 +116,8 @@ namespace XLua.CSObjectWrap
                 // Slot 2 is taken as a LuaFunction and handed to LuaExtension rather than assigned
                 // to OnKeyboardHeightChanged directly, so this path and the
                 // OnKeyboardHeightChanged setter are two separate ways to install a callback.
-                LuaFunction setHeightchangefuncFunction = (LuaFunction)translator.GetObject(L, 2, typeof(LuaFunction));
-                LuaExtension.SetKeyboardHeightChangedFunc(adaptiveMobileKeyboard, setHeightchangefuncFunction);
+                LuaFunction func = (LuaFunction)translator.GetObject(L, 2, typeof(LuaFunction));
+                LuaExtension.SetKeyboardHeightChangedFunc(adaptiveMobileKeyboard, func);
                 return 0;
             }
             catch (Exception exception)
