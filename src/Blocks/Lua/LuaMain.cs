@@ -118,10 +118,10 @@ namespace Blocks.Lua {
         }
         public LuaTable RequireTable (string req) {
             // Gives null unless the chunk returns exactly one value and that value is a table.
-            var luatable = luaEnv.DoString ($"return require '{req}'");
-            if (luatable == null) { return null; }
-            if (luatable.Length != 1) { return null; }
-            return luatable[0] as LuaTable;
+            var results = luaEnv.DoString ($"return require '{req}'");
+            if (results == null) { return null; }
+            if (results.Length != 1) { return null; }
+            return results[0] as LuaTable;
         }
         public LuaTable NewTable (LuaTable metatable = null) {
             var luatable = luaEnv.NewTable ();
@@ -137,10 +137,10 @@ namespace Blocks.Lua {
             luaEnv.DoString ($"require '{req}'");
         }
         public LuaTable DoString (string content) {
-            var luatable = luaEnv.DoString (content);
-            if (luatable == null) { return null; }
-            if (luatable.Length != 1) { return null; }
-            return luatable[0] as LuaTable;
+            var results = luaEnv.DoString (content);
+            if (results == null) { return null; }
+            if (results.Length != 1) { return null; }
+            return results[0] as LuaTable;
         }
 
         public void UnRequire (string moduleName) {
