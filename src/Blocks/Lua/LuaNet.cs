@@ -40,11 +40,11 @@ namespace Blocks.Lua {
             // frame.
             networks.Clear ();
 
-            var networkTcps = GameObject.FindObjectsOfType<NetWorkBase> ();
-            for (int i = 0; i < networkTcps.Length; i++) {
-                if (networkTcps[i] != null) {
-                    networkTcps[i].Dispose ();
-                    networkTcps[i].Destroy ();
+            var sceneNetworks = GameObject.FindObjectsOfType<NetWorkBase> ();
+            for (int i = 0; i < sceneNetworks.Length; i++) {
+                if (sceneNetworks[i] != null) {
+                    sceneNetworks[i].Dispose ();
+                    sceneNetworks[i].Destroy ();
                 }
             }
 
