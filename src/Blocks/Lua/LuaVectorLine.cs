@@ -59,11 +59,11 @@ namespace Blocks.Lua
             // lineType is cast straight to Vectrosity.LineType, so Lua must pass that enum's
             // numeric value.
             var type = (Vectrosity.LineType)lineType;
-            var line3D = new Vectrosity.VectorLine(name, points, width, type);
-            line3D.SetCanvas(canvas, true);
-            SetupTransform(line3D.rectTransform);
-            line3D.Draw();
-            return line3D; //返回前端，便于前端后续所有操作唯一性
+            var line = new Vectrosity.VectorLine(name, points, width, type);
+            line.SetCanvas(canvas, true);
+            SetupTransform(line.rectTransform);
+            line.Draw();
+            return line; //返回前端，便于前端后续所有操作唯一性
         }
 
         /// <summary>
