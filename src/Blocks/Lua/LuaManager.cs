@@ -50,9 +50,9 @@ namespace Blocks.Lua {
 
             // Measures only the synchronous call; the scene itself finishes loading later in the
             // frame.
-            long afterCostStamp = GameUtils.GetTimeStamp () - costTimeStamp;
+            long elapsed = GameUtils.GetTimeStamp () - costTimeStamp;
 
-            Debug.Log ("Load Scene:" + sceneName + " Cost :" + afterCostStamp);
+            Debug.Log ("Load Scene:" + sceneName + " Cost :" + elapsed);
 
         }
 
@@ -64,9 +64,9 @@ namespace Blocks.Lua {
             // Only starts the unload; the time logged covers the call, not the finished unload.
             SceneManager.UnloadSceneAsync (sceneName);
 
-            long afterCostStamp = GameUtils.GetTimeStamp () - costTimeStamp;
+            long elapsed = GameUtils.GetTimeStamp () - costTimeStamp;
 
-            Debug.Log ("UnLoad Scene:" + sceneName + " Cost :" + afterCostStamp);
+            Debug.Log ("UnLoad Scene:" + sceneName + " Cost :" + elapsed);
 
         }
 
@@ -125,9 +125,9 @@ namespace Blocks.Lua {
 
             AssetsLoader.I.LoadEntity (entityName, keep, preloadAll);
 
-            long afterCostStamp = GameUtils.GetTimeStamp () - costTimeStamp;
+            long elapsed = GameUtils.GetTimeStamp () - costTimeStamp;
 
-            Debug.Log ("Load AssetEntity :" + entityName + " Cost :" + afterCostStamp);
+            Debug.Log ("Load AssetEntity :" + entityName + " Cost :" + elapsed);
 
         }
         static public void LoadAssetEntityAsync (string entityName, LuaFunction callback, bool keep = false, bool preloadAll = false) {
@@ -140,9 +140,9 @@ namespace Blocks.Lua {
             AssetsLoader.I.LoadEntityAsync (entityName, (isDone, progress) => {
                 callback.Call (isDone, progress);
                 if (isDone) {
-                    long afterCostStamp = GameUtils.GetTimeStamp () - costTimeStamp;
+                    long elapsed = GameUtils.GetTimeStamp () - costTimeStamp;
                     int frames = Time.frameCount - frame;
-                    Debug.Log ("Load AssetEntity Async:" + entityName + " Cost:" + afterCostStamp + " Use Frame:" + frames);
+                    Debug.Log ("Load AssetEntity Async:" + entityName + " Cost:" + elapsed + " Use Frame:" + frames);
                 }
             }, keep, preloadAll);
         }
