@@ -13,6 +13,6 @@ public static partial class LuaExtension
     /// </summary>
     public static void SetKeyboardHeightChangedFunc(this AdaptiveMobileKeyboard keyboard, LuaFunction func)
     {
-        keyboard.OnKeyboardHeightChanged = func == null ? (AdaptiveMobileKeyboard.KeyboardHeightChanged)null : height => func.Call(height);
+        keyboard.OnKeyboardHeightChanged = func == null ? null : height => func.Call(height);
     }
 }
