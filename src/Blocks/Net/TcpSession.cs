@@ -201,8 +201,7 @@ namespace Blocks.Net
             pack_len -= PACK_HEAD_SIZE;
             if (pack_len == 0)
             {
-                var empty = new byte[0];
-                responseDelegate.OnResponse(op, NetError.OK, empty);
+                responseDelegate.OnResponse(op, NetError.OK, new byte[0]);
                 return;
             }
             // Too little data for the whole payload: what is there is read now, and the rest comes
