@@ -29,7 +29,7 @@ public class TelromexAd
 
     public static int CacheCount(string placementId)
     {
-        return (int) TelromexAdClass.CallStatic<int>(TelromexPlugin.msaacc(), placementId);
+        return TelromexAdClass.CallStatic<int>(TelromexPlugin.msaacc(), placementId);
     }
 
     public static bool Cached(string placementId)
@@ -40,7 +40,7 @@ public class TelromexAd
 
     public static int CacheCountAsync(string placementId, long interval)
     {
-        return (int)TelromexAdClass.CallStatic<int>(TelromexPlugin.msaacca(), placementId, interval);
+        return TelromexAdClass.CallStatic<int>(TelromexPlugin.msaacca(), placementId, interval);
     }
 
     public static bool CachedAsync(string placementId, long interval)
@@ -50,12 +50,12 @@ public class TelromexAd
 
     public static int CacheCountOfShowPriority(string placementId, int showPriority)
     {
-        return (int)TelromexAdClass.CallStatic<int>(TelromexPlugin.msaaccosp(), placementId, showPriority);
+        return TelromexAdClass.CallStatic<int>(TelromexPlugin.msaaccosp(), placementId, showPriority);
     }
 
     public static int CacheCountOfShowPriority(string placementId)
     {
-        return (int)TelromexAdClass.CallStatic<int>(TelromexPlugin.msaaccosps(), placementId);
+        return TelromexAdClass.CallStatic<int>(TelromexPlugin.msaaccosps(), placementId);
     }
 
     public static string DebugInfo(string placementId)
