@@ -53,9 +53,8 @@ public class Zxing
     /// <param name="qrCodeUrl">存储到二维码的地址</param>
     public void ShowQrCode(Image img, string qrCodeUrl)
     {
-        string url = qrCodeUrl;
         // A null URL leaves the image's current sprite as it was.
-        if (url != null)
+        if (qrCodeUrl != null)
         {
             Texture2D t2d = new Texture2D(256, 256);
             var color32 = Encode(qrCodeUrl, t2d.width, t2d.height);
