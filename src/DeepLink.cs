@@ -21,27 +21,27 @@ public class DeepLink {
             return 0;
         }
 
-        string[] arr1 = url.Split('?');
-        if (arr1.Length == 0) {
+        string[] queryParts = url.Split('?');
+        if (queryParts.Length == 0) {
             return 0;
         }
 
-        string[] arr2 = url.Split('/');
-        if (arr2.Length == 0) {
+        string[] pathParts = url.Split('/');
+        if (pathParts.Length == 0) {
             return 0;
         }
-        if (arr2[arr2.Length - 1] == "room") {
+        if (pathParts[pathParts.Length - 1] == "room") {
             return 0;
         }
 
-        string[] arr4 = arr1[arr1.Length - 1].Split('=');
-        if (arr4.Length != 2) {
+        string[] keyValue = queryParts[queryParts.Length - 1].Split('=');
+        if (keyValue.Length != 2) {
             return 0;
         }
-        if (arr4[0] != "code") {
+        if (keyValue[0] != "code") {
             return 0;
         }
-        string strId = arr4[1];
+        string strId = keyValue[1];
 
         uint id = 0;
         // A failed parse leaves id at 0, which is the same as "no code".
