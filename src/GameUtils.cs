@@ -78,7 +78,7 @@ public static class GameUtils
     /// Partitions arr[low..high] (high inclusive) around a median-of-three pivot and returns the
     /// pivot's final index.
     /// </summary>
-    private static int PopSort(int[] arr, int low, int high)
+    private static int Partition(int[] arr, int low, int high)
     {
         if (arr.Length == 0)
             return 0;
@@ -128,7 +128,7 @@ public static class GameUtils
     {
         if (low >= high)
             return;
-        int lowHigh = PopSort(arr, low, high);
+        int lowHigh = Partition(arr, low, high);
         QuickSort(arr, low, lowHigh - 1);
         QuickSort(arr, lowHigh + 1, high);
     }
