@@ -128,9 +128,9 @@ public static class GameUtils
     {
         if (low >= high)
             return;
-        int lowHigh = Partition(arr, low, high);
-        QuickSort(arr, low, lowHigh - 1);
-        QuickSort(arr, lowHigh + 1, high);
+        int pivot = Partition(arr, low, high);
+        QuickSort(arr, low, pivot - 1);
+        QuickSort(arr, pivot + 1, high);
     }
     /// <summary>
     /// 快速静态随机
