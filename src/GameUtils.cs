@@ -145,9 +145,8 @@ public static class GameUtils
         // Shuffles in place and returns the same list, not a copy.
         if (arr.Count <= 0)
             return arr;
-        List<T> varr = arr;
         int varLow = 0;
-        int varHigh = varr.Count;
+        int varHigh = arr.Count;
         if (isPortion)
         {
             varLow = low;
@@ -161,14 +160,14 @@ public static class GameUtils
         System.Random random = new System.Random();
         for (int i = varLow; i < varHigh - 1; i++)
         {
-            t = varr[i];
+            t = arr[i];
             // Each slot swaps with a strictly later index, so every element leaves its starting
             // position.
             RandId = random.Next(i + 1, varHigh);
-            varr[i] = varr[RandId];
-            varr[RandId] = t;
+            arr[i] = arr[RandId];
+            arr[RandId] = t;
         }
-        return varr;
+        return arr;
     }
 
     public enum ImageFilterMode : int
