@@ -5,8 +5,8 @@ using UnityEngine;
     /// </summary>
     public class GameCameraSizeAdapter : MonoBehaviour
     {
-        [SerializeField] public float GAME_WIDTH = (float)505;
-        [SerializeField] public float GAME_HEIGHT= (float)900;
+        [SerializeField] public float GAME_WIDTH = 505;
+        [SerializeField] public float GAME_HEIGHT= 900;
         // Use this for initialization
         void Start()
         {
