@@ -12,12 +12,12 @@ using UnityEngine;
         {
             // orthographicSize is half the visible height. Keeping GAME_WIDTH in view gives height
             // = width × screen aspect, e.g. 505 × 1920 / 1080 ≈ 898, size ≈ 449.
-            float fov =GAME_WIDTH*Screen.height/Screen.width;
+            float viewHeight =GAME_WIDTH*Screen.height/Screen.width;
             
             Camera camera= this.transform.GetComponent<Camera>();
             if (camera)
             {
-                camera.orthographicSize = fov * 0.5f;
+                camera.orthographicSize = viewHeight * 0.5f;
             }
             
         }
